@@ -1,0 +1,25 @@
+namespace LorriTor;
+
+/// <summary>
+/// Members take values from zero in declaration order, so reordering or inserting changes stored
+/// integers.
+/// </summary>
+public enum AutopilotMode
+{ Stop, Asteroid, Tour, Landing, Mining, Sun, RecordDock, Coordinates, ReturnBase, Welding, SelectShip, Printer, Formation, GroupJump, ShipControl }
+public enum FlightBackend
+{ Plugin, ProgrammableBlock }
+public enum PrinterBackend
+{ Plugin, ProgrammableBlock }
+public enum FleetPattern
+{ Wedge, Line, Column, Ring }
+public enum FleetJumpStage
+{ Acquire, Countdown, Release, Done }
+/// <summary>
+/// Unknown is zero, the default value.
+/// </summary>
+public enum FleetRole
+{ Unknown, Railgun, TorpedoBuilder, Frigate }
+public enum PrinterAction
+{ Pause, Check, Align, RecordZero, Start, Resume, Skip, Home, Speed, AlignNear }
+public enum InventoryCategory
+{ Other, Refinery, Cargo, Generator, Assembler, Tank, Reactor }
