@@ -7,7 +7,7 @@ namespace LorriTor;
 public enum AutopilotMode
 { Stop, Asteroid, Tour, Landing, Mining, Sun, RecordDock, Coordinates, ReturnBase, Welding, SelectShip, Printer, Formation, GroupJump, ShipControl }
 public enum FlightBackend
-{ Plugin, ProgrammableBlock }
+{ Plugin, ProgrammableBlock, Preferred }
 public enum PrinterBackend
 { Plugin, ProgrammableBlock }
 public enum FleetPattern
@@ -18,8 +18,8 @@ public enum FleetJumpStage
 /// Unknown is zero, the default value.
 /// </summary>
 public enum FleetRole
-{ Unknown, Railgun, TorpedoBuilder, Frigate }
+{ Unknown, Railgun, TorpedoBuilder, Frigate, MiningStatus }
 public enum PrinterAction
-{ Pause, Check, Align, RecordZero, Start, Resume, Skip, Home, Speed, AlignNear }
+{ Pause, Check, Align, RecordZero, Start, Resume, Skip, Home, Speed, AlignNear, Stop }
 public enum InventoryCategory
 { Other, Refinery, Cargo, Generator, Assembler, Tank, Reactor }

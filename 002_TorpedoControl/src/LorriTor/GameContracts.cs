@@ -6,9 +6,6 @@ using System.Text.Json.Serialization;
 
 namespace LorriTor;
 
-public enum AutopilotMode { Field, WorldField, ReturnSpace, MineSun, ReturnHome, ReturnSafe, Dock, AtmosphericTest, StopAtmospheric, TargetGravity, Printer, Ore, GroupJump, Formation }
-public enum FlightBackend { Preferred, RemoteControl, ShipController }
-public enum FleetPattern { Triangle }
 public sealed class AutopilotCommand {
   public AutopilotMode Mode;
   public string Id = Guid.NewGuid().ToString("N"), Session = "";
@@ -216,7 +213,7 @@ public static class NavigationRules {
     if (text.StartsWith("GPS:", StringComparison.OrdinalIgnoreCase)) return TryGps("GPS:" + text[4..], out x, out y, out z);
     // Three bare numbers may be separated by spaces, semicolons, colons or line breaks; any other
     // count fails.
-    var parts = text.Split([';', ' ', '\t', '\r', '\n', ':'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+    var parts = text.Split([';', ' ', '\t', '\r', '\n', ':'], StringSplitOptions.RemoveEmptyEntries);
     return parts.Length == 3 && ParseComponent(parts[0], out x) && ParseComponent(parts[1], out y) && ParseComponent(parts[2], out z);
   }
   // GPS:name:x:y:z:... needs at least six fields.
@@ -242,9 +239,6 @@ public static class NavigationRules {
   // Culture-independent coordinate component; a comma counts as the decimal point.
   internal static bool ParseComponent(string part, out double value) => double.TryParse(part.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value) && double.IsFinite(value);
 }
-public enum PrinterAction { Align, Start, Stop, Reset, Pause, Speed, StartBackup, StopBackup }
-public enum PrinterBackend { Autopilot, ProgrammableBlock }
-public enum PrinterSupplyStatus { None, Reconnecting, Reserved, Transferring, Loading, NoMaterials, Conveyor, InsufficientHydrogenTanks, NoHydrogenTanks }
 public sealed class PrinterCommand { public string Id = Guid.NewGuid().ToString("N"), Session = ""; public DateTime Utc = DateTime.UtcNow; public PrinterAction Action; public double Feed = .2; public long RemoteId, ProjectorId, WallId; public PrinterBackend Backend; public long ProgramId; }
 public sealed class PrinterStatus {
   public bool Supported, Active, Calibrated, Inspecting, LocalAlignmentSupported, ProgrammableBlockSupported;

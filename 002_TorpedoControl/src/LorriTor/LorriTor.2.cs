@@ -49,7 +49,7 @@ sealed class RefiningPlanPanel : Panel
         Build();
     }
 
-    private int Scale(int value) => (int)Math.Round(value * (double)DeviceDpi / 96);
+    private int Scale(int value) => (int)Math.Round(value * (double)this.ScreenDpi / 96);
 
     private void Build()
     {
@@ -218,7 +218,7 @@ sealed class ResourceStockPanel : Panel
         return new Rectangle(visibleIndex / rows * columnWidth, top + (visibleIndex % rows) * RowHeight + AutoScrollPosition.Y, columnWidth, RowHeight);
     }
 
-    private int Scale(int value) => (int)Math.Round(value * DeviceDpi / 96.0);
+    private int Scale(int value) => (int)Math.Round(value * this.ScreenDpi / 96.0);
 
     public ResourceStockPanel()
     {

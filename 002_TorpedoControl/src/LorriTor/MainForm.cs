@@ -537,9 +537,9 @@ internal sealed class MainForm : Form
         if (latest is null) return;
         var current = grid.CurrentRow;
         var currentColumn = grid.CurrentCell?.ColumnIndex ?? 0;
-        // Is -1 when no row is displayed.
+        // Is -1 when no row is displayed (Mono gives 0 on an empty grid).
         var firstIndex = grid.FirstDisplayedScrollingRowIndex;
-        var firstRow = firstIndex >= 0 ? grid.Rows[firstIndex] : null;
+        var firstRow = firstIndex >= 0 && firstIndex < grid.Rows.Count ? grid.Rows[firstIndex] : null;
         var horizontal = grid.HorizontalScrollingOffset;
         var sortedColumn = grid.SortedColumn;
         var direction = grid.SortOrder == SortOrder.Descending ? ListSortDirection.Descending : ListSortDirection.Ascending;

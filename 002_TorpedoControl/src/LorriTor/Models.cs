@@ -294,7 +294,7 @@ public static class OreRules
             return false;
         // Comma-separated terms, any one of which may match. An empty or null filter matches every
         // ore.
-        var requested = (filter ?? "").Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+        var requested = (filter ?? "").Split(',').Select(term => term.Trim()).Where(term => term.Length > 0).ToArray();
         if (requested.Length == 0)
             return true;
         // A term may hit the localized name, the raw name or the asteroid name.

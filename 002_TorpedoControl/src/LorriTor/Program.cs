@@ -11,7 +11,7 @@ static class Program {
         }
         // When several flags are given, highlight wins over printer, and printer over inventory.
         string initialMode = args.Contains("--highlight") ? "Подсветка блоков" : args.Contains("--printer") ? "Принтер" : args.Contains("--inventory") ? "Заполненность инвентарей" : "";
-        WinFormsApp.Run(new MainForm(autoConnect: false, autopilotShortcut: args.Contains("--autopilot"), initialMode));
+        WinFormsApp.Run(new MainForm(test: false, showAutopilot: args.Contains("--autopilot"), initialMode));
         return 0;
     }
 
@@ -70,7 +70,7 @@ static class Program {
         var bounded = new Settings { RadiusMeters=double.NaN, BudgetMilliseconds=100, MaxAsteroids=-5 }; bounded.Validate(); if (bounded.RadiusMeters!=5000||bounded.BudgetMilliseconds!=5||bounded.MaxAsteroids!=0) throw new Exception("Bounds failed");
         // 250 must survive Validate, so the asteroid count has no cap at that value.
         bounded.MaxAsteroids=250; bounded.Validate(); if(bounded.MaxAsteroids!=250) throw new Exception("Asteroid count is still capped");
-        using var form = new MainForm(autoConnect:true,autopilotShortcut:false,"");
+        using var form = new MainForm(test:true,showAutopilot:false,"");
         form.Show(); form.Render(roundTrip); Application.DoEvents();
         // Four ores go in, but Stone is hidden. That leaves 3 rows in 2 asteroid groups.
         if (form.RowCount != 3 || form.GroupCount != 2) throw new Exception("Rows/groups missing or stone visible");
@@ -93,8 +93,8 @@ static class Program {
         form.VerifyStableUpdates(); form.VerifyResourceSetting(); BlockHighlightView.Verify(folder);
         using (var calcForm = new Form { ClientSize=new Size(1100,720) }) { var calc=new OreCalculatorView(); calcForm.Controls.Add(calc); calcForm.Show(); Application.DoEvents(); calc.Verify(roundTrip,folder); }
         using (var invForm = new Form { ClientSize=new Size(1100,720) }) { var inv=new InventoryFillView(); invForm.Controls.Add(inv); invForm.Show(); Application.DoEvents(); inv.Verify(folder); }
-        using (var printerForm=new Form{ClientSize=new Size(1200,720)}){var printer=new PrinterView(simulator:true);printerForm.Controls.Add(printer);printerForm.Show();Application.DoEvents();printer.Verify(folder);}
-        using (var autopilotForm=new Form{ClientSize=new Size(1100,720)}){var autopilot=new AutopilotView(simulator:true);autopilotForm.Controls.Add(autopilot);autopilotForm.Show();Application.DoEvents();autopilot.VerifyAndCapture(folder);autopilot.VerifyFleetAndCapture(folder);}
+        using (var printerForm=new Form{ClientSize=new Size(1200,720)}){var printer=new PrinterView(test:true);printerForm.Controls.Add(printer);printerForm.Show();Application.DoEvents();printer.Verify(folder);}
+        using (var autopilotForm=new Form{ClientSize=new Size(1100,720)}){var autopilot=new AutopilotView(test:true);autopilotForm.Controls.Add(autopilot);autopilotForm.Show();Application.DoEvents();autopilot.VerifyAndCapture(folder);autopilot.VerifyFleetAndCapture(folder);}
         string gps = GpsExport.Build(roundTrip);
         // Three lines come from the three non-stone ores. The 42% Uranium must carry the
         // "[partial]" mark.

@@ -49,7 +49,7 @@ sealed class ShipView : UserControl
         // Current cell, scroll position and sort are captured before the update and restored
         // afterwards.
         var currentRow = grid.CurrentRow; int currentColumn = grid.CurrentCell?.ColumnIndex ?? 0;
-        int firstRowIndex = grid.FirstDisplayedScrollingRowIndex; var firstRow = firstRowIndex < 0 ? null : grid.Rows[firstRowIndex];
+        int firstRowIndex = grid.FirstDisplayedScrollingRowIndex; var firstRow = firstRowIndex < 0 || firstRowIndex >= grid.Rows.Count ? null : grid.Rows[firstRowIndex];
         int horizontalOffset = grid.HorizontalScrollingOffset;
         var sortColumn = grid.SortedColumn;
         ListSortDirection sortDirection = grid.SortOrder == SortOrder.Descending ? ListSortDirection.Descending : ListSortDirection.Ascending;

@@ -23,7 +23,7 @@ internal sealed class StableGrid : DataGridView {
   /// Redrawing is switched back on before the invalidate, so the repaint covers every change made
   /// while it was off.
   /// </summary>
-  public void EndUpdate() { ResumeLayout(); if (IsHandleCreated) SendMessage(Handle, 11, new nint(1), nint.Zero); Invalidate(); }
+  public void EndUpdate() { ResumeLayout(); if (IsHandleCreated) SendMessage(Handle, 11, (nint)1, nint.Zero); Invalidate(); }
 }
 public sealed class DockProfile {
   public long ShipGridId, CabinId, ShipConnectorId, BaseConnectorId;
@@ -152,14 +152,14 @@ public sealed class FleetJumpProgress {
   public int Confirmed => Completed + (Stage == FleetJumpStage.Release ? 1 : 0);
   public FleetJumpProgress(int total) { if (total < 1) throw new ArgumentOutOfRangeException(nameof(total)); Total = total; }
   /// <summary>
-  /// Only one jump can be pending at a time; a request outside Idle throws.
+  /// Only one jump can be pending at a time; a request outside Acquire throws.
   /// </summary>
-  public void Requested() { if (Stage != FleetJumpStage.Idle) throw new InvalidOperationException(); Stage = FleetJumpStage.Countdown; freshCountdown = false; }
+  public void Requested() { if (Stage != FleetJumpStage.Acquire) throw new InvalidOperationException(); Stage = FleetJumpStage.Countdown; freshCountdown = false; }
   public bool Observe(bool jumping, bool jumped) { if (Stage != FleetJumpStage.Countdown) return false; if (jumping && !jumped) freshCountdown = true; if (!freshCountdown || !jumped) return false; Stage = FleetJumpStage.Release; return true; }
   /// <summary>
   /// After the last of Total jumps the progress stays Done, and any further Requested call throws.
   /// </summary>
-  public void Released() { if (Stage != FleetJumpStage.Release) throw new InvalidOperationException(); Completed++; Stage = Completed == Total ? FleetJumpStage.Done : FleetJumpStage.Idle; }
+  public void Released() { if (Stage != FleetJumpStage.Release) throw new InvalidOperationException(); Completed++; Stage = Completed == Total ? FleetJumpStage.Done : FleetJumpStage.Acquire; }
 }
 public static class InventoryFilterRules {
   /// <summary>

@@ -9,7 +9,7 @@ public static class RadarHudRules
     public static bool HasEquipment(GridInfo? grid)=>grid is { HasPower:true, HasWeapons:true };
     public static RadarHudKind Kind(GridInfo? grid)=>!HasEquipment(grid)?RadarHudKind.None:
         grid!.IsEnemy?RadarHudKind.Enemy:
-        grid.Ownership is "Свой" or "Союзный" ?RadarHudKind.Friendly:RadarHudKind.Neutral;
+        grid.Ownership is "Свой" or "Союзный" ?RadarHudKind.Ally:RadarHudKind.Neutral;
 }
 
 /// <summary>Controls equipped enemy hulls displayed in the radar table.</summary>
