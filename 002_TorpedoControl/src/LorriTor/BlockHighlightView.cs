@@ -13,7 +13,7 @@ namespace LorriTor
     /// </summary>
     sealed class BlockHighlightView : UserControl
     {
-        private readonly CheckBox enabled=new(){Text="Подсвечивать блоки",AutoSize=true},own=new(){Text="Свои / союзники",AutoSize=true},enemy=new(){Text="Вражеские",AutoSize=true},neutral=new(){Text="Нейтральные / без владельца",AutoSize=true},area=new(){Text="Сварка по области: свои/союзные блоки, предел дальности сервера",AutoSize=true},unfinished=new(){Text="Только недоваренные блоки",AutoSize=true},automatic=new(){Text="Автосварка без ЛКМ (экипирует сварщик)",AutoSize=true},supply=new(){Text="Запоминать компоненты и брать с базы / корабля",AutoSize=true},refill=new(){Text="Пополнять турели: из рюкзака, свои/союзные, до 200 м (% над турелями)",AutoSize=true};
+        private readonly CheckBox enabled=new(){Text="Подсвечивать блоки",AutoSize=true},own=new(){Text="Свои / союзники",AutoSize=true},enemy=new(){Text="Вражеские",AutoSize=true},neutral=new(){Text="Нейтральные / без владельца",AutoSize=true},area=new(){Text="Сварка по области: свои/союзные блоки, предел дальности сервера",AutoSize=true},unfinished=new(){Text="Только недоваренные блоки",AutoSize=true},automatic=new(){Text="Автосварка без ЛКМ (экипирует сварщик)",AutoSize=true},projections=new(){Text="Строить блоки проекций",AutoSize=true},supply=new(){Text="Запоминать компоненты и брать с базы / корабля",AutoSize=true},refill=new(){Text="Пополнять турели: из рюкзака, свои/союзные, до 200 м (% над турелями)",AutoSize=true};
         private readonly Button selectAll=new(){Text="Отметить все",AutoSize=true},clearAll=new(){Text="Снять все",AutoSize=true},resetRequests=new(){Text="Сбросить запросы",AutoSize=true};
         private readonly ComboBox source=new(){Width=360,DropDownStyle=ComboBoxStyle.DropDownList};
         private readonly TextBox search=new(){Dock=DockStyle.Top,PlaceholderText="Фильтр типов блоков"};
@@ -60,14 +60,14 @@ namespace LorriTor
                 Rebuild();Save();};
             clearAll.Click+=delegate{settings.HighlightTypes=new();Rebuild();Save();};options.SetFlowBreak(clearAll,true);
             options.Controls.Add(unfinished);options.Controls.Add(automatic);options.SetFlowBreak(automatic,true);
-            options.Controls.Add(area);options.SetFlowBreak(area,true);
+            options.Controls.Add(area);options.Controls.Add(projections);options.SetFlowBreak(projections,true);
             options.Controls.Add(supply);options.Controls.Add(source);options.Controls.Add(resetRequests);options.SetFlowBreak(resetRequests,true);
             options.Controls.Add(refill);
             // A fresh GUID on every click, so a repeated reset still reads as a new command rather
             // than the same value.
             resetRequests.Click+=delegate{settings.AreaWeldSupplyReset=Guid.NewGuid().ToString("N");Save();};
             Controls.Add(list);Controls.Add(search);Controls.Add(options);Controls.Add(status);
-            foreach(var box in new[]{enabled,own,enemy,neutral,area,supply,unfinished,automatic,refill})box.CheckedChanged+=delegate{if(!updating)Save();};
+            foreach(var box in new[]{enabled,own,enemy,neutral,area,supply,unfinished,automatic,refill,projections})box.CheckedChanged+=delegate{if(!updating)Save();};
             // Automatic welding needs area welding, so checking it also checks area; unchecking
             // area leaves automatic as it is.
             automatic.CheckedChanged+=delegate{if(!updating&&automatic.Checked&&!area.Checked)area.Checked=true;};
@@ -84,13 +84,13 @@ namespace LorriTor
             settings=value;settings.HighlightTypes??=new(){"MyObjectBuilder_Reactor"};save=persist;updating=true;
             enabled.Checked=value.HighlightBlocks;own.Checked=value.HighlightOwn;enemy.Checked=value.HighlightEnemies;
             neutral.Checked=value.HighlightNeutral;area.Checked=value.AreaWelding;supply.Checked=value.AreaWeldSupply;
-            unfinished.Checked=value.HighlightUnfinishedOnly;automatic.Checked=value.AutoAreaWelding;refill.Checked=value.RefillTurrets;updating=false;Rebuild();
+            unfinished.Checked=value.HighlightUnfinishedOnly;automatic.Checked=value.AutoAreaWelding;refill.Checked=value.RefillTurrets;projections.Checked=value.AreaWeldProjections;updating=false;Rebuild();
         }
         /// <summary>
         /// Copies every checkbox into settings before persisting; HighlightTypes is kept up to date
         /// by its own handlers.
         /// </summary>
-        private void Save(){settings.HighlightBlocks=enabled.Checked;settings.HighlightOwn=own.Checked;settings.HighlightEnemies=enemy.Checked;settings.HighlightNeutral=neutral.Checked;settings.AreaWelding=area.Checked;settings.AreaWeldSupply=supply.Checked;settings.HighlightUnfinishedOnly=unfinished.Checked;settings.AutoAreaWelding=automatic.Checked;settings.RefillTurrets=refill.Checked;save?.Invoke();}
+        private void Save(){settings.HighlightBlocks=enabled.Checked;settings.HighlightOwn=own.Checked;settings.HighlightEnemies=enemy.Checked;settings.HighlightNeutral=neutral.Checked;settings.AreaWelding=area.Checked;settings.AreaWeldSupply=supply.Checked;settings.HighlightUnfinishedOnly=unfinished.Checked;settings.AutoAreaWelding=automatic.Checked;settings.RefillTurrets=refill.Checked;settings.AreaWeldProjections=projections.Checked;save?.Invoke();}
         private void Rebuild()
         {
             // Lists available plus selected types, so a selected type the game no longer reports
@@ -151,7 +151,7 @@ namespace LorriTor
                 throw new Exception("Missing supply ship silently switched to a different source");
             // Mixed visibility/preferences must never delete hidden types on an operator toggle.
             view.enabled.Checked=true;view.enemy.Checked=true;view.area.Checked=true;view.supply.Checked=true;
-            view.unfinished.Checked=true;view.automatic.Checked=true;view.refill.Checked=true;
+            view.unfinished.Checked=true;view.automatic.Checked=true;view.refill.Checked=true;view.projections.Checked=true;
             // The search leaves only the gyro row at index 0; the reactor, now hidden, must stay
             // selected.
             view.search.Text="Гироскоп";view.list.SetItemChecked(0,true);
@@ -182,7 +182,7 @@ namespace LorriTor
             view.selectAll.PerformClick();
             var file=Path.Combine(folder,"block-highlight-settings.xml");Files.Write(file,settings);
             var loaded=Files.Read<Settings>(file);
-            if(loaded.AreaWeldSupplyReset!=settings.AreaWeldSupplyReset||!loaded.RefillTurrets||
+            if(!loaded.AreaWeldProjections||loaded.AreaWeldSupplyReset!=settings.AreaWeldSupplyReset||!loaded.RefillTurrets||
                 !loaded.AutoAreaWelding||!loaded.HighlightUnfinishedOnly||loaded.AreaWeldSupplyGrid!=77||
                 !loaded.AreaWeldSupply||!loaded.AreaWelding||!loaded.HighlightBlocks||
                 !loaded.HighlightOwn||

@@ -172,11 +172,12 @@ internal sealed class MainForm : Form
 
         actions.Controls.Add(row3, 0, 2);
         actions.Controls.Add(row2, 0, 1);
-        actions.Visible = false;
+        actions.Visible = false; root.Controls.Add(actions, 0, 2);
         root.RowStyles[2].SizeType = SizeType.Absolute; root.RowStyles[2].Height = 0;
         grid.Dock = DockStyle.Fill; grid.BackgroundColor = PanelColor; grid.BorderStyle = BorderStyle.None; grid.AllowUserToAddRows = grid.AllowUserToDeleteRows = false; grid.ReadOnly = true; grid.RowHeadersVisible = false; grid.MultiSelect = false; grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect; grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
         grid.EnableHeadersVisualStyles = false; grid.ColumnHeadersHeight = 42; grid.ColumnHeadersDefaultCellStyle = new() { BackColor = Color.FromArgb(34, 48, 65), ForeColor = Color.White, Font = new(Font, FontStyle.Bold) };
-        grid.DefaultCellStyle = new() { BackColor = PanelColor, ForeColor = Color.Gainsboro, SelectionBackColor = Color.FromArgb(40, 85, 85), SelectionForeColor = Color.White, Padding = new(5) };
+        // Mono, unlike .NET, does not fall back to the grid's font, so the cell style names it.
+        grid.DefaultCellStyle = new() { BackColor = PanelColor, ForeColor = Color.Gainsboro, SelectionBackColor = Color.FromArgb(40, 85, 85), SelectionForeColor = Color.White, Padding = new(5), Font = Font };
         grid.RowTemplate.Height = 37; grid.GridColor = Color.FromArgb(40, 52, 68);
         grid.Columns.Add("asteroid", "Астероид"); grid.Columns.Add("ore", "Руда"); grid.Columns.Add("distance", "≈ до руды, м"); grid.Columns.Add("volume", "Объём, м³"); grid.Columns.Add("state", "Статус");
         grid.Columns[0].FillWeight = 105; grid.Columns[4].FillWeight = 115;
@@ -217,11 +218,11 @@ internal sealed class MainForm : Form
         groups.AfterCollapse += (_, e) => { if (!rebuilding && e.Node.Tag is AsteroidInfo a) expanded[a.Id] = false; };
         content.Controls.Add(groups, 0, 0); content.Controls.Add(grid, 1, 0);
         var tabs = new TabControl { Dock = DockStyle.Fill };
-        var asteroidTab = new TabPage("Астероиды"); asteroidTab.Controls.Add(content);
+        var asteroidTab = new TabPage("Астероиды"); asteroidTab.Controls.Add(content); tabs.TabPages.Add(asteroidTab);
         var shipTab = new TabPage("Корабли / Tech"); shipTab.Controls.Add(shipView); tabs.TabPages.Add(shipTab);
         var highlightTab = new TabPage("Подсветка блоков"); highlightTab.Controls.Add(blockHighlightView); tabs.TabPages.Add(highlightTab);
         var miningTab = new TabPage("Автопилот"); miningTab.Controls.Add(autopilotView); tabs.TabPages.Add(miningTab);
-        var calculatorTab = new TabPage("Калькулятор руд"); calculatorTab.Controls.Add(oreCalculatorView);
+        var calculatorTab = new TabPage("Калькулятор руд"); calculatorTab.Controls.Add(oreCalculatorView); tabs.TabPages.Add(calculatorTab);
         var printerTab = new TabPage("Принтер"); printerTab.Controls.Add(printerView); tabs.TabPages.Add(printerTab);
         var inventoryTab = new TabPage("Заполненность инвентарей"); inventoryTab.Controls.Add(inventoryFillView); tabs.TabPages.Add(inventoryTab);
         if (showAutopilot) tabs.SelectedTab = miningTab;
@@ -231,11 +232,11 @@ internal sealed class MainForm : Form
         root.Controls.Add(tabs, 0, 3);
         var footerRow = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 5, RowCount = 1, Margin = Padding.Empty };
         footerRow.ColumnStyles.Add(new(SizeType.Percent, 100));
-        for (var i = 0; i < 2; i++) footerRow.ColumnStyles.Add(new(SizeType.Absolute, 180));
+        for (var i = 0; i < 4; i++) footerRow.ColumnStyles.Add(new(SizeType.Absolute, 180));
         footerRow.RowStyles.Add(new(SizeType.Percent, 100));
         footer.Text = ""; footer.Dock = DockStyle.Fill; footer.Padding = new(0, 10, 0, 0);
         footerRow.Controls.Add(footer, 0, 0);
-        foreach (var (button, column) in new[] { (startGame, 1), (restartGame, 2) })
+        foreach (var (button, column) in new[] { (startGame, 1), (restartGame, 2), (Button("Скопировать GPS", CopyGps), 3), (Button("Выгрузить все GPS", ExportAllGps), 4) })
         {
             button.AutoSize = false; button.Size = new(168, 32); button.Anchor = AnchorStyles.None; button.Margin = new(6, 0, 6, 0);
             footerRow.Controls.Add(button, column, 0);
@@ -270,6 +271,12 @@ internal sealed class MainForm : Form
         }
         // Each preference callback saves at once. Write errors go to the footer instead of being
         // thrown.
+        autopilotView.ConfigureFleet(settings.FleetWorld, settings.FleetMembers, settings.FleetPattern, settings.FleetGap, (world, ids, pattern, gap) => { settings.FleetWorld = world; settings.FleetMembers = ids; settings.FleetPattern = pattern; settings.FleetGap = gap; if (!test) Files.Write(Files.SettingsPath, settings); });
+        inventoryFillView.ConfigureCategories(settings.InventoryCategoryMask, mask => { settings.InventoryCategoryMask = mask; if (!test) Files.Write(Files.SettingsPath, settings); });
+        printerView.Configure(settings, () => { if (!test) Files.Write(Files.SettingsPath, settings); });
+        blockHighlightView.Configure(settings, () => { if (!test) Files.Write(Files.SettingsPath, settings); });
+        autopilotView.ConfigureResourceSettings(settings.MinimumBatteryPercent, settings.MinimumHydrogenPercent, (battery, hydrogen) => { settings.MinimumBatteryPercent = battery; settings.MinimumHydrogenPercent = hydrogen;
+            try { if (!test) Files.Write(Files.SettingsPath, settings); } catch (Exception ex) { footer.Text = "Не удалось сохранить пороги вылета: " + ex.Message; } });
         autopilotView.ConfigureMiningPreferences(
             settings.MiningAllowUncovered,
             settings.MiningAutoDock,

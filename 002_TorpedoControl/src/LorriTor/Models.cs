@@ -40,6 +40,7 @@ public sealed class Settings
     public bool HighlightEnemies;
     public bool HighlightNeutral;
     public bool AreaWelding;
+    public bool AreaWeldProjections;
     public bool AutoAreaWelding;
     public bool HighlightUnfinishedOnly;
     public bool AreaWeldSupply;
