@@ -9,14 +9,13 @@ namespace VRage.Game.Entity
     public class MyEntity : VRage.ModAPI.IMyEntity
     {
         static long lastId = 1000;
-        MyPhysicsComponentBase? physics = new MyPhysicsComponentBase();
         public MyEntity() { EntityId = Interlocked.Increment(ref lastId); PositionComp = new MyPositionComponentBase(this); }
-        public long EntityId { get; set; }
+        public long EntityId { get; }
         public string? DisplayName { get; set; }
         public bool Closed { get; private set; }
         public bool MarkedForClose { get; private set; }
         public MyPositionComponentBase PositionComp { get; }
-        public MyPhysicsComponentBase? Physics { get => physics; set => physics = value; }
+        public MyPhysicsComponentBase? Physics { get; set; } = new();
         public MyRenderComponentBase Render { get; } = new();
         public MyEntityComponentContainer Components { get; } = new();
         public Dictionary<string, MyEntity> Subparts { get; } = new();
