@@ -162,7 +162,7 @@ public sealed class CameraForm:Form
    ? left ? 13 : right ? 14 : 12
    : bottom ? left ? 16 : right ? 17 : 15
    : left ? 10 : right ? 11 : 1;
-  m.Result = result;
+  m.Result = (IntPtr)result;
  }
 
  protected override bool ShowWithoutActivation=>true;

@@ -477,8 +477,8 @@ public sealed class MainForm : Form
             Command command = new()
             {
                 Session = snapshot.Session,
-                TargetId = grid.Id, Power = enabled ? TargetPowerAction.Enable
-                    : TargetPowerAction.Disable
+                TargetId = grid.Id, Power = enabled ? TargetPowerAction.On
+                    : TargetPowerAction.Off
             };
             Files.Write("lease", BuildLease(grid.Id)); Files.Write("command", command);
             pending = command.Id; pendingAutomatic = false; sentAt = DateTime.UtcNow;

@@ -679,8 +679,8 @@ public sealed class RadarControls : UserControl
         if (liveAlerts && voiceAlert.Checked)
         {
             if (missileChanged) siren.SpeakIncomingMissile();
-            siren.Speak(alert.Lost, alert.SelectedConfirmed);
-            siren.SpeakCombat(combat.HealthLost, combat.HealthReduced);
+            siren.Speak(alert.Enemy, alert.Lock);
+            siren.SpeakCombat(combat.Caption, combat.Phrase);
         }
         var state = snapshot.HasRadarTelemetry
             ? $"{snapshot.World} · контактов: {grids.Length} · игроков: {observers.Length} · карта относительно персонажа · позиции обновляются раз в 2 с"
@@ -731,7 +731,7 @@ public sealed class RadarControls : UserControl
                 {
                     grid.Name + (grid.HasPilot ? " · пилот" : ""),
                     $"{grid.Distance:N0} м",
-                    snapshot.HasRadarTelemetry ? $"{RadarMath.Project(snapshot, grid).Z:+0;-0;0} м" : "—",
+                    snapshot.HasRadarTelemetry ? $"{RadarMath.Project(snapshot, grid).Vertical:+0;-0;0} м" : "—",
                     grid.Ownership,
                     grid.BlockCount > 0 ? $"{grid.BlockCount:N0}" : "—"
                 };
