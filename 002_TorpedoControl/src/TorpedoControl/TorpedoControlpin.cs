@@ -44,6 +44,8 @@ static class Program
             return;
         }
         if (args.Length == 2 && args[0] == "--autopilot-self-test") { LorriTor.Program.Main(["--self-test", args[1]]); return; }
+        // The LorriTor viewer on its own, with its switches (--highlight, --printer, --inventory, --autopilot).
+        if (args.Contains("--viewer")) { LorriTor.Program.Main(args); return; }
         if (args.Length == 2 && args[0] == "--audio-check") { File.WriteAllText(args[1], System.Text.Json.JsonSerializer.Serialize(EnemySiren.ValidateAssets())); return; }
         if (args.Length == 2 && args[0] == "--connection-check")
         {
