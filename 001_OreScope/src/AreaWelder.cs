@@ -18,7 +18,7 @@ using VRage.Game.Entity;
 using VRage.ModAPI;
 using VRageMath;
 
-namespace OreScope
+namespace LorriTor
 {
     internal static class AreaWelder
     {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using VRageMath;
 
-namespace OreScope;
+namespace LorriTor;
 
 static class DirectNavigation
 {

@@ -1,7 +1,7 @@
 using System;
 using VRageMath;
 
-namespace OreScope;
+namespace LorriTor;
 
 static class DockingGeometry
 {

@@ -14,7 +14,7 @@ using Sandbox.Graphics;
 using Sandbox.Game.Gui;
 using Sandbox.Game.World;
 
-namespace OreScope;
+namespace LorriTor;
 
 /// <summary>
 /// SetSnapshot builds frames and the HUD postfix reads them, so whole frames are swapped with

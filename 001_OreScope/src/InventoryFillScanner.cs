@@ -9,7 +9,7 @@ using VRage.Game.Entity;
 using VRage.Game.ModAPI;
 using VRageMath;
 
-namespace OreScope;
+namespace LorriTor;
 
 internal sealed class InventoryFillScanner {
     private readonly Queue<(InventoryGroup Group, IMyTerminalBlock[] Blocks)> jobs = new();

@@ -1,4 +1,4 @@
-namespace OreScope;
+namespace LorriTor;
 
 using System;
 using System.Collections.Generic;

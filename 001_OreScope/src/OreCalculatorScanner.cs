@@ -13,7 +13,7 @@ using VRage.ObjectBuilders;
 using VRageMath;
 using IMyInventory = VRage.Game.ModAPI.IMyInventory;
 
-namespace OreScope;
+namespace LorriTor;
 
 /// <summary>
 /// Totals ore and ingot stock and lists working refineries for static grids near a point. The work

@@ -24,9 +24,9 @@ using VRage.Game.Voxels;
 using VRage.Voxels;
 using VRageMath;
 
-namespace OreScope;
+namespace LorriTor;
 
-public sealed class Plugin : IPlugin, IDisposable
+public sealed class Plugin : IDisposable
 {
     Sandbox.Game.World.MySession session;
     readonly Dictionary<long, Scan> scans = new();

@@ -8,7 +8,7 @@ using Sandbox.Game.World;
 using VRage.Game.Entity;
 using VRageMath;
 
-namespace OreScope
+namespace LorriTor
 {
     internal sealed class RemoteFleetJump : IDisposable
     {

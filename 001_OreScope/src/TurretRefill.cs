@@ -15,7 +15,7 @@ using VRage.ModAPI;
 using VRage.ObjectBuilders;
 using VRageMath;
 
-namespace OreScope;
+namespace LorriTor;
 
 /// <summary>Discrete client-side turret reloading through the normal Move Item path; never overfills a target.</summary>
 internal static class TurretRefill

@@ -2,7 +2,7 @@ using System;
 using VRage.Voxels;
 using VRageMath;
 
-namespace OreScope;
+namespace LorriTor;
 
 /// <summary>Constant-memory exact voxel selection and completion-safe iteration helpers.</summary>
 internal static class VoxelAnalysis

@@ -15,3 +15,13 @@ public sealed class SeparationReadiness {
   }
   private int stableFrames;
 }
+
+public enum SeparationStatus
+{
+    /// <summary>
+    /// Waiting is zero, so an unset status reads as waiting.
+    /// </summary>
+    Waiting,
+    Ready,
+    TimedOut
+}

@@ -1,15 +1,5 @@
 namespace TorpedoControl
 {
-    public enum SeparationStatus
-    {
-        /// <summary>
-        /// Waiting is zero, so an unset status reads as waiting.
-        /// </summary>
-        Waiting,
-        Ready,
-        TimedOut
-    }
-
     public enum FlightMode
     {
         Direct,
