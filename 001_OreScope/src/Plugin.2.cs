@@ -47,6 +47,10 @@ public sealed class Plugin : IDisposable
     Autopilot autopilot = new ();
     int turn;
     int loaded;
+    /// <summary>
+    /// Saved fleet applies only in the world it was recorded for.
+    /// </summary>
+    public FleetShipInfo[] HudMembers => autopilot.HudMembers(settings.FleetWorld == session?.Name ? settings.FleetMembers : Array.Empty<long>());
 
     public void Init(object gameInstance)
     {

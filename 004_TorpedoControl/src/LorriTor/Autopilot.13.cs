@@ -137,6 +137,7 @@ namespace LorriTor
             return true;
         }
 
+        static double[] Norm(Vector3D v) => new[] { v.X, v.Y, v.Z };
         void PrinterTrace(Vector3D error, Vector3D velocity, Vector3D force)
         {
             // At most one row every 500 ms and 2000 rows in total, about 1000 s of trace.

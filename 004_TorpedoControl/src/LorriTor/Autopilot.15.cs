@@ -166,6 +166,7 @@ if(shipWeapons==null){Status.ShipWeaponsShip=ShipWeaponsController.CurrentShipNa
 // with mode 0.
 try{if(DateTime.UtcNow>=shipWeaponsTargetAt){shipWeaponsTargetAt=DateTime.UtcNow.AddMilliseconds(200);long id=0;int mode=0;try{var declaration=Files.Read<FleetAttackTarget>(Files.FleetAttackTargetPath);if(declaration!=null&&declaration.Fresh(session,DateTime.UtcNow)){id=declaration.TargetId;mode=declaration.AimMode;}}catch(IOException){}catch(InvalidOperationException){}shipWeapons.Target(id,mode);}shipWeapons.Update();Status.ShipWeaponsState=shipWeapons.State;Status.ShipWeaponsShip=shipWeapons.Ship;}catch(Exception e){StopShipWeapons("Вооружение остановлено: "+e.Message);}Status.ShipWeaponsActive=shipWeapons!=null;
 }
+double MaxThrust(Vector3D direction)=>thrusters.Where(t=>Vector3D.Dot(t.WorldMatrix.Backward,direction)>.5).Where(GridThrustSystem.WithinLimit).Sum(GridThrustSystem.EffectiveForce);
 void StartSunAlignment(){
 if(pilot.GetShipSpeed()>.2)throw new Exception("Сначала остановите корабль для разворота к Солнцу");
 // Example: 100000 kg at 9.81 m/s² needs at least 1177200 N in each of the six directions.

@@ -19,3 +19,13 @@ static class FleetThrustMath
             ? (float)Math.Clamp(required/capacity,0,1) : 0;
     }
 }
+/// <summary>
+/// A thruster counts toward an axis while it can still take an override: open, working, enabled
+/// and giving thrust where it is; its force is the thrust it gives there.
+/// </summary>
+static class GridThrustSystem
+{
+    public static bool WithinLimit(Sandbox.ModAPI.IMyThrust thruster) =>
+        !thruster.Closed && thruster.IsWorking && thruster.Enabled && thruster.MaxEffectiveThrust > 0;
+    public static double EffectiveForce(Sandbox.ModAPI.IMyThrust thruster) => thruster.MaxEffectiveThrust;
+}

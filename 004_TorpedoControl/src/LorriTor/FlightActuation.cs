@@ -110,6 +110,21 @@ namespace LorriTor
             return native();
         }
 
+        public static T Set<T>(IMyTerminalBlock block, string property, T value, Action<T> native)
+        {
+            if (!Enabled) { native(value); return value; }
+            var channel = Owner(block);
+            string key = block.EntityId + "," + property;
+            // Only a changed value is queued; Desired keeps it for Read and for ReleaseAll.
+            if (!channel.Desired.TryGetValue(key, out var old) || !Equals(old, value))
+            {
+                channel.Desired[key] = value;
+                channel.Pending[key] = key + "," + Convert.ToDouble(value, System.Globalization.CultureInfo.InvariantCulture)
+                    .ToString("R", System.Globalization.CultureInfo.InvariantCulture);
+            }
+            return value;
+        }
+
         public static void Action(IMyTerminalBlock b, string action, Action native)
         {
             if (!Enabled) { native(); return; }
