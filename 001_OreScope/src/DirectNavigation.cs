@@ -55,7 +55,7 @@ static class DirectNavigation
     /// Dijkstra over a visibility graph, with point 0 as start and point 1 as end. Waypoints
     /// exclude start. Throws when end is unreachable.
     /// </summary>
-    internal static List<Vector3D> Route(Vector3D start, Vector3D end, IReadOnlyList<BoundingBoxD> obstacles)
+    internal static List<Vector3D> Route(Vector3D start, Vector3D end, IReadOnlyList<BoundingBoxD> obstacles, int maximumIterations = 32, System.Threading.CancellationToken cancellation = default)
     {
         bool Direct(Vector3D a, Vector3D b) =>
             !obstacles.Any(box => Blocked(a, b, box));
@@ -63,7 +63,7 @@ static class DirectNavigation
 
         var points = new List<Vector3D> { start, end };
         // Obstacles crossing the direct line come first, then by gap from the segment to the box's
-        // bounding sphere. At most 32 are used, so there are at most 2 + 32×14 = 450 nodes.
+        // bounding sphere. At most maximumIterations (32: 2 + 32×14 = 450 nodes) are used.
         foreach (var source in obstacles.OrderBy(box =>
             !Blocked(start, end, box) ? 1 : 0)
             .ThenBy(box =>
@@ -74,7 +74,7 @@ static class DirectNavigation
                     ? Math.Clamp(Vector3D.Dot(box.Center - start, axis) / square, 0, 1) : 0;
                 return Math.Max(0, Vector3D.Distance(box.Center,
                     start + axis * along) - box.HalfExtents.Length());
-            }).Take(32))
+            }).Take(maximumIterations))
         {
             var box = source;
             // The 10-unit inflation keeps waypoints outside the box.
@@ -98,6 +98,7 @@ static class DirectNavigation
         cost[0] = 0;
         for (var round = 0; round < points.Count; round++)
         {
+            cancellation.ThrowIfCancellationRequested();
             var index = -1;
             for (var candidate = 0; candidate < points.Count; candidate++)
                 if (!visited[candidate] && (index < 0 || cost[candidate] < cost[index]))
@@ -126,7 +127,7 @@ static class DirectNavigation
         throw new InvalidOperationException("Не найден свободный маршрут: отведите корабль от препятствия");
     }
 
-    internal static (Vector3D Sun, Vector3D Right) SunFrame(Vector3D sun, Vector3D rotationAxis)
+    internal static (Vector3D Aim, Vector3D RollReference) SunFrame(Vector3D sun, Vector3D rotationAxis)
     {
         // The component sum is non-finite if any component is NaN or infinite.
         if (!double.IsFinite(sun.X + sun.Y + sun.Z)

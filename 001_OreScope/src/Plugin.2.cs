@@ -213,7 +213,7 @@ public sealed class Plugin : IDisposable
         {
             // After any error, the autopilot stops, scans are dropped, an error-only snapshot is
             // queued directly, and updates pause for 5 s.
-            autopilot.Stop("Ошибка плагина");
+            autopilot.Stop("Ошибка плагина", true);
             Log(ex);
             Clear();
             status = "Ошибка сканера: " + ex.Message;

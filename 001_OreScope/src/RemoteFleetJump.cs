@@ -188,7 +188,7 @@ namespace LorriTor
                 }
                 throw new Exception("Управление изменено вручную; дальнейшие прыжки отменены");
             }
-            if (progress.Stage == FleetJumpStage.Prepare)
+            if (progress.Stage == FleetJumpStage.Acquire)
             {
                 if (controlled == leg.Remote)
                 {
@@ -248,7 +248,7 @@ namespace LorriTor
                 try { leg.Remote.Use(); } catch { /* closed terminal/race */ }
             // A bounded waiter for the case where the requested control arrives
             // shortly after the jump has been cancelled.
-            if (requestedControl && progress.Stage == FleetJumpStage.Prepare && MySession.Static.ControlledEntity != leg.Remote)
+            if (requestedControl && progress.Stage == FleetJumpStage.Acquire && MySession.Static.ControlledEntity != leg.Remote)
                 lateControls.Add(new LateControl { Remote = leg.Remote, Until = DateTime.UtcNow.AddSeconds(30) });
             requestOutstanding = false;
         }

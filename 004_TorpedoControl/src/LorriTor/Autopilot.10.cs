@@ -48,7 +48,7 @@ sealed partial class Autopilot
         // only.
         Status.MiningProgress = System.Math.Max(0, progress); Status.Distance = System.Math.Max(0, miningLimit - progress);
         // Any change in block count triggers a return, whether blocks were lost or added.
-        if (miningStage != MiningStage.Returning && (grid.GetBlocks().Count != miningBlockCount || miningDrills.Any(d => d.BlockClosed || d.BlockBroken)))
+        if (miningStage != MiningStage.Returning && (grid.GetBlocks().Count != miningBlockCount || miningDrills.Any(d => d.Block.Closed || !d.Block.IsFunctional)))
             BeginMiningReturn("Повреждение корабля или буров");
         if (miningStage != MiningStage.Returning && System.DateTime.UtcNow >= miningCargoAt)
             {

@@ -146,7 +146,7 @@ internal sealed partial class Autopilot : IDisposable
     void PrinterCapture(PrinterCommand c, bool align)
     {
         if (!printerInspection.Empty()) throw new Exception("Для настройки нужен пустой буксир без уже строящегося корабля; старые перемычка и затравка не нужны");
-        MatrixD wall = PrinterWallMatrix(printerReference), first = PrinterStart(wall);
+        MatrixD wall = PrinterWallMatrix(printerReference); Vector3D first = PrinterStart(wall);
         Vector3D delta = printerProjector.PositionComp.GetPosition() - first;
         // Auto-approach is limited to within 5 km.
         if (align && delta.Length() > 5000) throw new Exception("Для автоподлёта подведите буксир ближе 5 км к стенке");

@@ -134,7 +134,7 @@ namespace LorriTor
             weldSupplyBefore = WeldShipStock();
             weldSupplyNeeds = WeldRemainingNeeds();
             weldSupplyCritical = WeldingSupplyRules.Shortages(critical, weldSupplyBefore);
-            foreach (var tool in weldTools) FlightActuation.Set(tool.Item1, "Enabled", false);
+            foreach (var tool in weldTools) FlightActuation.Set(tool.Item1, "Enabled", false, v => tool.Item1.Enabled = v);
             weldSupplyReturning = true; weldSupplyRetreat = true; weldAtSite = false;
             weldStage = WeldStage.Retreat; weldStageAt = DateTime.UtcNow;
             Status.State = "Автосварка: выход из конструкции перед пополнением компонентов";
@@ -161,10 +161,10 @@ namespace LorriTor
                 weldSupplyCritical = WeldingSupplyRules.Shortages(weldSupplyNeeds, weldSupplyBefore);
             }
             CleanupDocking(); ReleaseGyros();
-            foreach (IMyShipWelder tool in grid.GetFatBlocks().OfType<IMyShipWelder>()) FlightActuation.Set(tool, "Enabled", false);
-            foreach (IMyThrust thruster in thrusters.Where(t => !t.Closed)) FlightActuation.Set(thruster, "ThrustOverridePercentage", 0);
+            foreach (IMyShipWelder tool in grid.GetFatBlocks().OfType<IMyShipWelder>()) FlightActuation.Set(tool, "Enabled", false, v => tool.Enabled = v);
+            foreach (IMyThrust thruster in thrusters.Where(t => !t.Closed)) FlightActuation.Set(thruster, "ThrustOverridePercentage", 0, v => thruster.ThrustOverridePercentage = v);
             modifiedThrust = true;
-            FlightActuation.Set(pilot, "DampenersOverride", true);
+            FlightActuation.Set(pilot, "DampenersOverride", true, v => pilot.DampenersOverride = v);
             weldSupplyConnector = connector; weldSupplyBaseConnector = profile.BaseConnectorId;
             weldSupplyActive = true; weldSupplyInitial = initial;
             weldSupplyReturning = weldSupplyRetreat = false; weldSupplyCursor = 0;
@@ -235,11 +235,11 @@ namespace LorriTor
                     tanks.Any(t => !t.HasPlayerAccess(MySession.Static.LocalPlayerId)))
                     throw new Exception("Нет доступа к батареям или бакам сварщика");
                 foreach (IMyBatteryBlock battery in batteries)
-                { FlightActuation.Set(battery, "Enabled", true);
-                  FlightActuation.Set(battery, "ChargeMode", ChargeMode.Recharge); }
+                { FlightActuation.Set(battery, "Enabled", true, v => battery.Enabled = v);
+                  FlightActuation.Set(battery, "ChargeMode", ChargeMode.Recharge, v => battery.ChargeMode = v); }
                 foreach (IMyGasTank tank in tanks)
-                { FlightActuation.Set(tank, "Enabled", true);
-                  FlightActuation.Set(tank, "Stockpile", true); }
+                { FlightActuation.Set(tank, "Enabled", true, v => tank.Enabled = v);
+                  FlightActuation.Set(tank, "Stockpile", true, v => tank.Stockpile = v); }
                 Dictionary<string, double> stock = WeldShipStock();
                 Dictionary<string, double> shortages = WeldingSupplyRules.Shortages(weldSupplyNeeds, stock);
                 bool waitingForDelivery = false;
@@ -284,9 +284,9 @@ namespace LorriTor
                 // Batteries return to Auto and tanks stop stockpiling before the ship leaves the
                 // base.
                 foreach (IMyBatteryBlock battery in batteries)
-                    FlightActuation.Set(battery, "ChargeMode", ChargeMode.Auto);
+                    FlightActuation.Set(battery, "ChargeMode", ChargeMode.Auto, v => battery.ChargeMode = v);
                 foreach (IMyGasTank tank in tanks)
-                    FlightActuation.Set(tank, "Stockpile", false);
+                    FlightActuation.Set(tank, "Stockpile", false, v => tank.Stockpile = v);
                 // The command is held locally so Start still gets it after both cleanup calls.
                 AutopilotCommand resume = command;
                 CleanupWeldSupply();

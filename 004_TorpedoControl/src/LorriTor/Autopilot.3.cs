@@ -119,7 +119,7 @@ namespace LorriTor
                     catch (Exception ex) { StopShipWeapons("Вооружение не включено: " + ex.Message); }
                     return;
                   }
-                  if (next.ToggleTargetDrone || next.Mode == AutopilotMode.HoldPosition || next.Mode == AutopilotMode.FollowRemote || next.Mode == AutopilotMode.Formation || next.Mode == AutopilotMode.ApproachRemote || next.Mode == AutopilotMode.MagneticDock)
+                  if (next.ToggleTargetDrone)
                   {
                     Status.CommandId = next.Id;
                     Status.State = "Режим удалён из VELLANIA";

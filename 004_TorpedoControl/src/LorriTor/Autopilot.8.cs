@@ -74,7 +74,7 @@ namespace LorriTor
                 Stop("Недостаточно тяги для удержания загруженного корабля у базы");
                 return;
             }
-            if (dockStage == DockStage.Maneuver)
+            if (dockStage == DockStage.Transit)
             {
                 // Keep the exact return to the resolved dock until it is reached or a safety check stops it.
                 DirectUpdate(position, velocity);
@@ -425,18 +425,26 @@ namespace LorriTor
                     Name = r.Name,
                     RemoteId = r.Id,
                     GridId = r.GridId,
-                    Role = r.Attack != null ? FleetShipRole.Attack : r.Missiles.Length > 0
-                        ? FleetShipRole.Missile : FleetShipRole.Transport,
-                    WeaponCount = r.Attack != null ? r.Attack.PrimaryWeapons + r.Attack.SecondaryWeapons
-                        : r.Missiles.Sum(m => Math.Max(1, m.LauncherCount)),
-                    Roll = r.Roll,
-                    Pitch = r.Pitch,
-                    Yaw = r.Yaw,
-                    Available = r.Available,
-                    Available2D = r.Available2D
                 })
+                .Select(ShipHardware)
                 .OrderBy(s => s.Name)
                 .ToList();
+        }
+
+        /// <summary>
+        /// Counts what the fleet list shows of a ship: railguns, welders and guns on its grid and
+        /// the grids joined to it, and its jump drives with the range they reach.
+        /// </summary>
+        static FleetShipInfo ShipHardware(FleetShipInfo ship)
+        {
+            if (!MyEntities.TryGetEntityById(ship.RemoteId, out VRage.Game.Entity.MyEntity entity) || entity is not Sandbox.ModAPI.IMyRemoteControl remote) return ship;
+            var blocks = FleetHardware.Carrier(remote); var drives = blocks.OfType<MyJumpDrive>().ToArray(); long user = MySession.Static.LocalPlayerId;
+            ship.Railguns = RailgunWeapons.Guns((MyCubeGrid)remote.CubeGrid).Length;
+            ship.Welders = blocks.OfType<Sandbox.ModAPI.IMyShipWelder>().Count();
+            ship.Weapons = blocks.OfType<Sandbox.ModAPI.IMyUserControllableGun>().Count();
+            ship.JumpDrives = drives.Length; ship.ChargedDrives = drives.Count(d => d.CanJumpAndHasAccess(user));
+            ship.JumpRange = ((MyCubeGrid)remote.CubeGrid).GridSystems.JumpSystem.GetMaxJumpDistance(user);
+            return ship;
         }
 
         void StartFleet(AutopilotCommand c)

@@ -19,7 +19,6 @@ using Sandbox.ModAPI;
 using Sandbox.ModAPI.Ingame;
 using Sandbox.ModAPI.Interfaces;
 using SpaceEngineers.Game.Entities.Blocks;
-using LorriTor.UI;
 
 namespace LorriTor
 {

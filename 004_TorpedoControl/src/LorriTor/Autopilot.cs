@@ -278,7 +278,7 @@ internal sealed partial class Autopilot : IDisposable
     private string dockObstacle = "";
     private readonly Dictionary<Vector3I, List<int>> dockBaseCells = new Dictionary<Vector3I, List<int>>();
     private string fleetPreparedRequest = "";
-    private readonly List<(IMyShipDrill, bool, bool)> miningDrills = new List<(IMyShipDrill, bool, bool)>();
+    private readonly List<(IMyShipDrill Block, bool, bool)> miningDrills = new List<(IMyShipDrill, bool, bool)>();
     private bool[] miningHullMask = Array.Empty<bool>();
     private string miningReturnReason = "";
     private readonly MyStorageData miningData = new MyStorageData();
@@ -299,13 +299,13 @@ internal sealed partial class Autopilot : IDisposable
     private readonly List<IMyShipWelder> printerWall = new List<IMyShipWelder>();
     private string printerSeen = "";
     private string printerStage = "";
-    private readonly Dictionary<long, (float, DateTime)> printerThrottle = new Dictionary<long, (float, DateTime)>();
-    private readonly Dictionary<long, (Vector3D, DateTime)> printerGyroCommands = new Dictionary<long, (Vector3D, DateTime)>();
+    private readonly Dictionary<long, (float Value, DateTime At)> printerThrottle = new Dictionary<long, (float, DateTime)>();
+    private readonly Dictionary<long, (Vector3D Value, DateTime At)> printerGyroCommands = new Dictionary<long, (Vector3D, DateTime)>();
     private readonly Dictionary<IMyGyro, float> printerGyroPower = new Dictionary<IMyGyro, float>();
     private string printerProgramToken = "";
     private string printerProgramKey = "";
     private string printerProgramSeen = "";
-    private readonly List<(MyShipWelder, bool)> weldTools = new List<(MyShipWelder, bool)>();
+    private readonly List<(MyShipWelder Tool, bool)> weldTools = new List<(MyShipWelder, bool)>();
     private readonly Queue<Vector3D> weldLocalPath = new Queue<Vector3D>();
     private string weldFailureReason = "";
     private string weldClearanceReason = "";
@@ -335,7 +335,7 @@ internal sealed partial class Autopilot : IDisposable
         }
         // Written after both paths, so the status shows the actuation state even after a failure.
         Status.FlightBackendSupported = true;
-        Status.Backend = FlightActuation.Enabled ? FlightBackend.Actuation : FlightBackend.Legacy;
+        Status.Backend = FlightActuation.Enabled ? FlightBackend.ProgrammableBlock : FlightBackend.Plugin;
         Status.FlightBackendState = FlightActuation.Summary;
     }
 }

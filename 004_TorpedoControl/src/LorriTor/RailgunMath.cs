@@ -60,7 +60,7 @@ internal sealed class RailgunTargetPoint
         if (target != grid || mode != requested || now >= selectAt || (selected != null && (!Eligible(selected, requested) || (selected.CubeGrid != grid && !selected.CubeGrid.IsConnectedTo(grid, VRage.Game.ModAPI.GridLinkTypeEnum.Physical)))))
         {
             target = grid; mode = requested; selectAt = now.AddSeconds(.5); selected = null;
-            if (mode != TargetAimMode.Grid)
+            if (mode != TargetAimMode.Hull)
                 selected = Blocks(grid, now).Where(b => Eligible(b, mode))
                     .OrderByDescending(b => b is IMyFunctionalBlock { Enabled: true } f && f.IsWorking).ThenBy(b => Vector3D.DistanceSquared(b.PositionComp.WorldAABB.Center, from)).ThenBy(b => b.EntityId).FirstOrDefault();
         }
@@ -68,9 +68,9 @@ internal sealed class RailgunTargetPoint
         if (selected is null)
         {
             var point = grid.PositionComp.WorldAABB.Center;
-            // With no matching block, aim at the hull centre. In any mode other than Grid the
+            // With no matching block, aim at the hull centre. In any mode other than Hull the
             // label says none were found.
-            Label = mode == TargetAimMode.Grid ? label : label + " не найдены — корпус";
+            Label = mode == TargetAimMode.Hull ? label : label + " не найдены — корпус";
             return new RailgunAimTarget(point, grid.Physics.GetVelocityAtPoint(point), grid.PositionComp.WorldVolume.Radius, false);
         }
         var position = selected.PositionComp.WorldAABB.Center;

@@ -9,7 +9,7 @@ namespace TorpedoControl
         /// Breadth-first walk that never crosses a cut edge. Visited is owned by the caller, so
         /// repeated calls split cells into disjoint groups.
         /// </summary>
-        public static (List<T> Cells,bool Truncated)Collect<T>(T start,
+        public static (List<T> Blocks,bool TooLarge)Collect<T>(T start,
             Func<T,IEnumerable<T>> neighbors,Func<T,T,bool> cutEdge,
             HashSet<T> visited,int maximum=100000)
         {

@@ -12,7 +12,6 @@ using VRage.Game;
 using VRage.Game.ModAPI;
 using VRage.Plugins;
 using VRageMath;
-using TorpedoTelemetry;
 
 namespace TorpedoControl {
     public sealed class Plugin : IPlugin {
