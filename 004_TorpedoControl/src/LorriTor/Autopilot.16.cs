@@ -95,7 +95,7 @@ sealed partial class Autopilot : IDisposable
   if(remoteId==0L) return MySession.Static?.ControlledEntity?.Entity as IMyShipController;
   MyEntities.TryGetEntityById(remoteId,out var entity);
   var remote=entity as IMyRemoteControl; var grid=remote?.CubeGrid as MyCubeGrid;
-  if(remote==null||remote.Closed||grid==null||grid.Closed||grid.MarkedForClose||grid.IsStatic||grid.Physics==null||!remote.IsWorking||!TorpedoControl.ControlAccess.Allowed(remote,MySession.Static.LocalPlayerId)) throw new Exception("Р’С‹Р±СЂР°РЅРЅС‹Р№ Р±Р»РѕРє СѓРґР°Р»С‘РЅРЅРѕРіРѕ СѓРїСЂР°РІР»РµРЅРёСЏ РЅРµРґРѕСЃС‚СѓРїРµРЅ, РІС‹РєР»СЋС‡РµРЅ РёР»Рё РІС‹РіСЂСѓР¶РµРЅ");
+  if(remote==null||remote.Closed||grid==null||grid.Closed||grid.MarkedForClose||grid.IsStatic||grid.Physics==null||!remote.IsWorking||!TorpedoControl.ControlAccess.Allowed(remote,MySession.Static.LocalPlayerId)) throw new Exception("Выбранный блок удалённого управления недоступен, выключен или выгружен");
   return remote;
  }
  void UpdateRemoteSummary()
