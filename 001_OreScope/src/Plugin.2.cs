@@ -24,9 +24,9 @@ using VRage.Game.Voxels;
 using VRage.Voxels;
 using VRageMath;
 
-namespace OreScope;
+namespace LorriTor;
 
-public sealed class Plugin : IPlugin, IDisposable
+public sealed class Plugin : IDisposable
 {
     Sandbox.Game.World.MySession session;
     readonly Dictionary<long, Scan> scans = new();
@@ -47,6 +47,10 @@ public sealed class Plugin : IPlugin, IDisposable
     Autopilot autopilot = new ();
     int turn;
     int loaded;
+    /// <summary>
+    /// Saved fleet applies only in the world it was recorded for.
+    /// </summary>
+    public FleetShipInfo[] HudMembers => autopilot.HudMembers(settings.FleetWorld == session?.Name ? settings.FleetMembers : Array.Empty<long>());
 
     public void Init(object gameInstance)
     {
@@ -209,7 +213,7 @@ public sealed class Plugin : IPlugin, IDisposable
         {
             // After any error, the autopilot stops, scans are dropped, an error-only snapshot is
             // queued directly, and updates pause for 5 s.
-            autopilot.Stop("Ошибка плагина");
+            autopilot.Stop("Ошибка плагина", true);
             Log(ex);
             Clear();
             status = "Ошибка сканера: " + ex.Message;
