@@ -276,17 +276,29 @@ namespace Sandbox.Game.GameSystems
     {
         readonly MyCubeGrid grid;
         internal MyGridJumpDriveSystem(MyCubeGrid grid) { this.grid = grid; }
-        public bool IsJumping { get; private set; }
-        public bool Jumped { get; private set; }
+        DateTime? jumpAt;
+        Vector3D jumpTo;
+        bool jumped;
+        /// <summary>The countdown between RequestJump and the jump; the game's is 10 s.</summary>
+        public static TimeSpan Countdown { get; set; } = TimeSpan.FromSeconds(10);
+        public bool IsJumping { get { Advance(); return jumpAt != null; } }
+        public bool Jumped { get { Advance(); return jumped; } }
         public double GetMinJumpDistance(long userId) => 5000;
         public double GetMaxJumpDistance(long userId) => grid.GetFatBlocks().OfType<MyJumpDrive>().Where(d => d.IsWorking).Sum(d => d.MaxJumpDistance);
         public Vector3D? FindSuitableJumpLocation(Vector3D target) => target;
         public void RequestJump(Vector3D destination, long userId, float minimumDistance = 0, long? usedJumpDriveId = null)
         {
-            var offset = destination - grid.WorldMatrix.Translation;
-            foreach (var g in grid.GetConnectedGrids(GridLinkTypeEnum.Physical)) { var m = g.WorldMatrix; m.Translation += offset; g.WorldMatrix = m; }
-            Jumped = true;
+            if (jumpAt != null) return;
+            jumpAt = DateTime.UtcNow + Countdown; jumpTo = destination; jumped = false;
         }
-        internal void AbortJump() => IsJumping = false;
+        // The jump happens when the countdown has run out, seen on the next read.
+        void Advance()
+        {
+            if (jumpAt == null || DateTime.UtcNow < jumpAt) return;
+            var offset = jumpTo - grid.WorldMatrix.Translation;
+            foreach (var g in grid.GetConnectedGrids(GridLinkTypeEnum.Physical)) { var m = g.WorldMatrix; m.Translation += offset; g.WorldMatrix = m; }
+            jumpAt = null; jumped = true;
+        }
+        internal void AbortJump() => jumpAt = null;
     }
 }
