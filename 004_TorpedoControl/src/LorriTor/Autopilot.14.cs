@@ -216,9 +216,10 @@ internal sealed partial class Autopilot : IDisposable
     void PrinterRequireUnoccupied() { if (grid.GetFatBlocks().OfType<IMyShipController>().Any(c => c.IsUnderControl)) throw new Exception("Для работы принтера выйдите из кабины и отпустите ручное удалённое управление буксиром"); }
     IEnumerable<Vector3D> PrinterAxes() => new[] { grid.WorldMatrix.Right, grid.WorldMatrix.Left, grid.WorldMatrix.Up, grid.WorldMatrix.Down, grid.WorldMatrix.Forward, grid.WorldMatrix.Backward };
     /// <summary>
-    /// A thruster counts for an axis when its Forward is within about 18° of it (dot &gt; .95).
+    /// A working thruster counts for an axis when its Backward, the way it pushes, is within about
+    /// 18° of it (dot &gt; .95).
     /// </summary>
-    double PrinterCapacity(Vector3D a) => thrusters.Where(e => Vector3D.Dot(e.WorldMatrix.Forward, a) > .95).Sum(e => e.MaxEffectiveThrust);
+    double PrinterCapacity(Vector3D a) => thrusters.Where(e => e.IsWorking && e.Enabled && Vector3D.Dot(e.WorldMatrix.Backward, a) > .95).Sum(e => e.MaxEffectiveThrust);
     void PrinterValidateWall()
     {
         // 228 is the full 19 × 12 wall.
