@@ -29,9 +29,7 @@ sealed class LiveWindow : IDisposable
     public readonly MainForm Form = new() { ShowInTaskbar = false };
     public LiveWindow()
     {
-        // Shown binds the hotkeys; their message-only window needs Windows, so until the stand-ins
-        // land it throws here, after the window is open.
-        try { Form.Show(); } catch (NullReferenceException) { }
+        Form.Show();
         // The torpedo tab, as --torpedoes-preview opens it; buttons on a hidden tab do not click.
         Form.Controls.OfType<TabControl>().Single().SelectedIndex = 1;
         Application.DoEvents();
