@@ -107,6 +107,8 @@ namespace Sandbox.Game.Entities
         static readonly HashSet<MyEntity> entities = new();
         public static void Add(MyEntity entity) { byId[entity.EntityId] = entity; entities.Add(entity); }
         internal static void Remove(MyEntity entity) { byId.Remove(entity.EntityId); entities.Remove(entity); }
+        /// <summary>Closes every entity, as unloading a world does.</summary>
+        public static void CloseAll() { foreach (var entity in entities.ToList()) entity.Close(); byId.Clear(); }
         public static HashSet<MyEntity> GetEntities() => entities;
         public static bool TryGetEntityById(long id, out MyEntity entity, bool allowClosed = false)
         {

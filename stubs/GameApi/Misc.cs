@@ -40,7 +40,7 @@ namespace Sandbox.Game.GUI
 {
     public static class MyBlueprintUtils
     {
-        public static string BLUEPRINT_FOLDER_LOCAL { get; set; } = Path.Combine(Path.GetTempPath(), "Blueprints", "local");
+        public static string BLUEPRINT_FOLDER_LOCAL { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SpaceEngineers", "Blueprints", "local");
     }
 }
 
@@ -100,4 +100,3 @@ namespace VRage.Network { internal static class NamespaceMarker { } }
 namespace VRage.Sync { internal static class NamespaceMarker { } }
 namespace Sandbox.Game.Entities.Inventory { internal static class NamespaceMarker { } }
 namespace Sandbox.ModAPI.Ingame.Interfaces { internal static class NamespaceMarker { } }
-namespace Sandbox.Engine.Physics { internal static class NamespaceMarker { } }

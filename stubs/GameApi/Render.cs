@@ -17,12 +17,18 @@ namespace VRage.Utils
 
 namespace VRageRender
 {
+    /// <summary>HUD calls are kept for the current frame (MySandboxGame.Step starts a new one), so a host can see what would be drawn.</summary>
     public static class MyRenderProxy
     {
-        public static void DebugDrawLine2D(Vector2 pointFrom, Vector2 pointTo, Color colorFrom, Color colorTo, Matrix? projection = null, bool depthRead = false) { }
-        public static void DebugDrawText2D(Vector2 screenCoord, string text, Color color, float scale, MyGuiDrawAlignEnum align = MyGuiDrawAlignEnum.HORISONTAL_LEFT_AND_VERTICAL_TOP, bool persistent = false) { }
+        public readonly record struct Drawn(string Kind, Vector2 Position, string Text, Color Color);
+        public static List<Drawn> Frame { get; } = new();
+        public static void DebugDrawLine2D(Vector2 pointFrom, Vector2 pointTo, Color colorFrom, Color colorTo, Matrix? projection = null, bool depthRead = false) =>
+            Frame.Add(new("line", pointFrom, "", colorFrom));
+        public static void DebugDrawText2D(Vector2 screenCoord, string text, Color color, float scale, MyGuiDrawAlignEnum align = MyGuiDrawAlignEnum.HORISONTAL_LEFT_AND_VERTICAL_TOP, bool persistent = false) =>
+            Frame.Add(new("text", screenCoord, text, color));
         public static void DrawSprite(string texture, ref RectangleF destination, RectangleF? sourceRectangle, Color color, float rotation,
-            bool ignoreBounds = false, bool waitTillLoaded = true, string? targetTexture = null, Vector2? rightVector = null, float depth = 0) { }
+            bool ignoreBounds = false, bool waitTillLoaded = true, string? targetTexture = null, Vector2? rightVector = null, float depth = 0) =>
+            Frame.Add(new("sprite", new Vector2(destination.X, destination.Y), texture, color));
     }
 
     public class MyBillboard
@@ -43,6 +49,16 @@ namespace VRageRender
         public static void DrawScene() => frames++;
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void DrawGameScene(IRtvBindable renderTarget, out IBorrowedRtvTexture? debugAmbientOcclusion) { debugAmbientOcclusion = null; }
+        // The render thread's frame: takes the main camera, then draws the scene.
+        internal static void Frame()
+        {
+            MyRenderProxy.Frame.Clear();
+            var camera = Sandbox.Game.World.MySector.MainCamera;
+            if (camera == null) return;
+            SetupCameraMatrices(new MyRenderMessageSetCameraViewMatrix { ViewMatrix = camera.ViewMatrix, ProjectionMatrix = Matrix.CreatePerspectiveFieldOfView(camera.FieldOfView, ResolutionI.X / (float)ResolutionI.Y, 0.05f, 1e6f),
+                FOV = camera.FieldOfView, FOVForSkybox = camera.FieldOfView, NearPlane = 0.05f, FarPlane = 1e6f, FarFarPlane = 1e7f, CameraPosition = camera.WorldMatrix.Translation });
+            DrawScene();
+        }
     }
 
     public static class MyBillboardRenderer
@@ -134,7 +150,8 @@ namespace VRage.Render11.Common
     {
         sealed class Texture : IBorrowedRtvTexture
         {
-            public object? Resource => null;
+            // There is no GPU here: a frame can't be read back.
+            public object? Resource => throw new NotSupportedException("Direct3D 11 is not available: the stand-in renderer has no GPU texture to read back");
             public void Release() { }
         }
         [MethodImpl(MethodImplOptions.NoInlining)]

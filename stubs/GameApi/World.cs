@@ -1,6 +1,5 @@
 // Stand-in of the game's API for building and running the plug-in without the game; stores state, draws nothing.
 // Session, players, identities, factions and relations, characters, control, multiplayer and camera.
-using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using Sandbox.Definitions;
 using Sandbox.Game.Entities;
@@ -11,15 +10,6 @@ using VRage.Game;
 using VRage.Game.Entity;
 using VRage.Game.ModAPI;
 using VRageMath;
-
-namespace Sandbox
-{
-    public static class MySandboxGame
-    {
-        static readonly Stopwatch clock = Stopwatch.StartNew();
-        public static int TotalGamePlayTimeInMilliseconds => (int)clock.ElapsedMilliseconds;
-    }
-}
 
 namespace Sandbox.Game.World
 {
