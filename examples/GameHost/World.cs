@@ -96,6 +96,8 @@ public sealed partial class World
             Charged(Place<MyBatteryBlock>(Raider, Battery, 1, 1, 1, "Батарея рейдера 2", PirateId))];
         Place<MyLargeTurretBase>(Raider, Turret, 0, 1, -1, "Турель рейдера", PirateId);
         Place<MyGyro>(Raider, Gyro, 1, 1, -1, "Гироскоп рейдера", PirateId);
+        Place<MyThrust>(Raider, Thruster, 0, 0, 2, "Двигатель рейдера", PirateId, Dir.Backward);
+        Place<MyThrust>(Raider, Thruster, 0, 0, -2, "Двигатель рейдера", PirateId, Dir.Forward);
     }
 
     public static readonly MyCubeBlockDefinition

@@ -206,7 +206,7 @@ namespace Sandbox.Game.Entities.Cube
                 addToDictionary[name] = addToDictionary.TryGetValue(name, out var old) ? old + missing : missing;
             }
         }
-        internal MyObjectBuilder_CubeBlock GetObjectBuilder() => FatBlock?.CreateObjectBuilder() ?? new MyObjectBuilder_CubeBlock();
+        internal MyObjectBuilder_CubeBlock GetObjectBuilder() => FatBlock?.CreateObjectBuilder() ?? new MyObjectBuilder_CubeBlock { SubtypeName = BlockDefinition.Id.SubtypeName };
         IMyCubeBlock? IMySlimBlock.FatBlock => FatBlock;
     }
 
