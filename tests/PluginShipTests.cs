@@ -37,16 +37,15 @@ sealed class ShipWorld : IDisposable
     public static readonly MyBlockOrientation Straight = new(Dir.Forward, Dir.Up);
     public ShipWorld()
     {
-        Clear();
+        MyEntities.CloseAll();
         var session = MySession.Static = new MySession { Name = "Мир" };
         var player = new MyPlayer(Me);
         session.Players.Add(player); session.LocalHumanPlayer = player;
         MyEntities.Add(Character = new MyCharacter(Me)); player.Controller.ControlledEntity = Character;
     }
-    static void Clear() { foreach (var entity in MyEntities.GetEntities().ToArray()) entity.Close(); }
     public void Dispose()
     {
-        Plugin.Dispose(); Clear();
+        Plugin.Dispose(); MyEntities.CloseAll();
         MySession.Static = null; MySector.MainCamera = null; MyGridJumpDriveSystem.Countdown = TimeSpan.FromSeconds(10);
         data.Dispose();
     }
@@ -226,9 +225,9 @@ public class PluginShipJobTests
         var hand = Def<MyEngineerToolBaseDefinition>("Welder", "Welder"); hand.PhysicalItemId = Id("PhysicalGunObject", "WelderItem"); hand.DistanceMultiplier = 2;
         w.Character.CurrentWeapon = new MyWelder { PhysicalItemDefinition = new() { Id = hand.PhysicalItemId } };
         Def<MyVoxelMaterialDefinition>("VoxelMaterialDefinition", "Stone").MinedOre = "Stone";
-        var iron = Def<MyVoxelMaterialDefinition>("VoxelMaterialDefinition", "Iron_01"); iron.MinedOre = "Iron"; iron.Index = 2;
+        var iron = Def<MyVoxelMaterialDefinition>("VoxelMaterialDefinition", "Iron_01"); iron.MinedOre = "Iron"; iron.Index = 1;
         var storage = new MyOctreeStorage(new(64, 64, 64));
-        for (int x = 16; x < 48; x++) for (int y = 16; y < 48; y++) for (int z = 16; z < 48; z++) storage.SetVoxel(new(x, y, z), 255, (byte)(x < 32 ? 0 : 2));
+        for (int x = 16; x < 48; x++) for (int y = 16; y < 48; y++) for (int z = 16; z < 48; z++) storage.SetVoxel(new(x, y, z), 255, (byte)(x < 32 ? 0 : 1));
         MyEntities.Add(new MyVoxelMap(storage, "Астероид") { WorldMatrix = MatrixD.CreateWorld(new(0, 300, 0), Vector3D.Forward, Vector3D.Up) });
         MySector.MainCamera = new();
         Files.Write(Files.SettingsPath, new Settings { RadiusMeters = 1000, ScanLod = 0, ShowResources = true, HighlightBlocks = true, HighlightTypes = ["MyObjectBuilder_CargoContainer"],
@@ -238,7 +237,7 @@ public class PluginShipJobTests
 
         Assert.Equal(40, s.Ships.Single(x => x.Name == "База").Inventory.Tech2x);
         Assert.Equal(["Склад", "Турель"], s.InventoryGroups.Single().Inventories.Select(i => i.Name));
-        Assert.Equal(["Ingot Железо 500", "Ore Железо 1000"], s.Bases.Single().Stock.Select(r => $"{r.Kind} {r.Name} {r.Amount}"));
+        Assert.Equal(["MyObjectBuilder_Ingot/Iron 500", "MyObjectBuilder_Ore/Iron 1000"], s.Bases.Single().Stock.Select(r => $"{r.Id} {r.Amount}"));
         Assert.Equal(("Iron", 16384d, 1), (s.Ores.Single().Ore, s.Ores.Single().VolumeM3, s.LoadedAsteroids));
         Assert.NotEmpty(s.ResourceMarkers);
         Assert.Equal(("Подсветка: 1 ближайших блоков • радиус 2 км", "ESP включён"), (s.BlockHighlightStatus, s.EspStatus));
