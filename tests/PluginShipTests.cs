@@ -130,7 +130,7 @@ public class PluginShipJobTests
         w.Start();
         long leadRemote = Remote(lead).EntityId, wingRemote = Remote(wing).EntityId;
 
-        var a = w.Send(new() { Mode = Formation, RemoteControllerId = leadRemote, FleetMembers = [wingRemote] }, x => x.Autopilot.FleetState != "");
+        var a = w.Send(new() { Mode = Formation, RemoteControllerId = leadRemote, FleetMembers = [wingRemote] }, x => x.Autopilot.State.StartsWith("Боевое построение"));
         Assert.Equal("FormationStarted", a.FleetActionKind);
         Assert.StartsWith("Боевое построение • Ведущий: Ведущий • В строю: 0 / 1", a.State);
         Assert.True(Driven(wing));
