@@ -98,7 +98,8 @@ namespace Sandbox.Game.Entities
         public float GyroStrengthMultiplier { get; set; } = 1;
         public float MaxGyroForce { get; set; } = 3.36e7f;
         public Vector3 Torque { get; private set; }
-        public void SetGyroTorque(Vector3 torque) => Torque = torque;
+        // Sets the override's turn rate in the gyro's own axes; Pitch, Yaw and Roll read it back negated.
+        public void SetGyroTorque(Vector3 torque) { Torque = torque; Pitch = -torque.X; Yaw = -torque.Y; Roll = -torque.Z; }
     }
 
     public class MyThrust : MyFunctionalBlock, IMyThrust
@@ -325,7 +326,8 @@ namespace SpaceEngineers.Game.Entities.Blocks
 {
     public class MyShipWelder : Sandbox.Game.Weapons.MyShipToolBase, IMyShipWelder
     {
-        public BoundingSphereD DetectorSphere => new(WorldMatrix.Translation + WorldMatrix.Forward * CubeGrid.GridSize, CubeGrid.GridSize * 1.5);
+        // In the grid's own coordinates, as the game keeps it: one cell ahead of the welder.
+        public BoundingSphereD DetectorSphere => new(Vector3D.Transform(WorldMatrix.Translation + WorldMatrix.Forward * CubeGrid.GridSize, MatrixD.Invert(CubeGrid.WorldMatrix)), CubeGrid.GridSize * 1.5);
     }
 
     public class MyShipMergeBlock : MyFunctionalBlock

@@ -49,7 +49,8 @@ namespace VRageRender
         public static void DrawScene() => frames++;
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void DrawGameScene(IRtvBindable renderTarget, out IBorrowedRtvTexture? debugAmbientOcclusion) { debugAmbientOcclusion = null; }
-        // The render thread's frame: takes the main camera, then draws the scene.
+        static readonly Sandbox.Game.Gui.MyGuiScreenHudSpace hud = new();
+        // The render thread's frame: takes the main camera, draws the scene, then the HUD screen over it.
         internal static void Frame()
         {
             MyRenderProxy.Frame.Clear();
@@ -58,6 +59,7 @@ namespace VRageRender
             SetupCameraMatrices(new MyRenderMessageSetCameraViewMatrix { ViewMatrix = camera.ViewMatrix, ProjectionMatrix = Matrix.CreatePerspectiveFieldOfView(camera.FieldOfView, ResolutionI.X / (float)ResolutionI.Y, 0.05f, 1e6f),
                 FOV = camera.FieldOfView, FOVForSkybox = camera.FieldOfView, NearPlane = 0.05f, FarPlane = 1e6f, FarFarPlane = 1e7f, CameraPosition = camera.WorldMatrix.Translation });
             DrawScene();
+            hud.Draw();
         }
     }
 
