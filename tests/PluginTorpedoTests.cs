@@ -64,7 +64,7 @@ public class PluginTorpedoJobTests
         using var host = new PluginHost();
         var first = host.Snapshot;
         Assert.Equal(("Полигон", true, true), (first.World, first.HasRadarTelemetry, first.SupportsAutomaticLaunch));
-        Assert.Equal(["Торпеда-1", "Носитель", "База", "Рейдер"], first.Grids.Select(g => g.Name));
+        Assert.Equal(["Эскорт", "Торпеда-1", "Носитель", "Шахтёр", "База", "Рейдер"], first.Grids.Select(g => g.Name));
         Assert.Equal("Пират", Assert.Single(first.Players).Name);
         Assert.True(host.Run(() => File.Exists(LorriTor.Files.SnapshotPath) && host.Snapshot.Utc > first.Utc, 3));
         Assert.Equal("Полигон", XDocument.Load(LorriTor.Files.SnapshotPath).Root!.Element("World")!.Value);

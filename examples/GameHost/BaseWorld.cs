@@ -15,7 +15,10 @@ namespace GameHost;
 
 /// <summary>
 /// The world's base part: an asteroid with ore in its voxel storage, and a static base with cargo (ores, ingots,
-/// Tech2x/4x/8x components, ammunition), a refinery, a projector with welders and a turret.
+/// Tech2x/4x/8x components, ammunition), a refinery, a reactor, a projector with welders, a turret, a docking port
+/// and a 19 × 12 welder wall for the 3D printer; an escort (formation member, printer tug with a projection,
+/// railgun, jump drive, one damaged hull block) and a miner docked to the base (drills, welder); a jump drive on
+/// the carrier; a planet far off; the character holds a welder and carries ammunition.
 /// </summary>
 public sealed partial class World
 {
@@ -25,6 +28,12 @@ public sealed partial class World
     public MyRefinery Refinery = null!;
     public MyProjectorBase Projector = null!;
     public MyLargeTurretBase BaseTurret = null!;
+    public MyCubeGrid Escort = null!, Miner = null!;
+    public MyRemoteControl EscortRemote = null!, MinerRemote = null!;
+    public MyProjectorBase EscortProjector = null!;
+    public MyShipConnector BasePort = null!, MinerConnector = null!;
+    public MyShipWelder WallReference = null!;
+    public MyPlanet Planet = null!;
 
     public static readonly MyDefinitionId IronOre = Item("Ore", "Iron"), GoldOre = Item("Ore", "Gold"), StoneOre = Item("Ore", "Stone"),
         IronIngot = Item("Ingot", "Iron"), GoldIngot = Item("Ingot", "Gold"), SteelPlate = Item("Component", "SteelPlate"),
@@ -36,6 +45,15 @@ public sealed partial class World
         RefineryBlock = Block(new MyRefineryDefinition(), "Refinery", "LargeRefinery", 10000),
         ProjectorBlock = Block(new MyCubeBlockDefinition(), "Projector", "LargeProjector", 500),
         WelderBlock = Block(new MyCubeBlockDefinition(), "ShipWelder", "LargeShipWelder", 1500);
+
+    public static readonly MyDefinitionId RailgunAmmo = Item("AmmoMagazine", "LargeRailgunAmmo"), WelderItem = Item("PhysicalGunObject", "Welder2Item");
+    public static readonly MyCubeBlockDefinition
+        ReactorBlock = Block(new MyCubeBlockDefinition(), "Reactor", "LargeBlockSmallGenerator", 2500),
+        JumpDriveBlock = Block(new MyCubeBlockDefinition(), "JumpDrive", "LargeJumpDrive", 22000),
+        RailgunBlock = Block(new MyCubeBlockDefinition(), "SmallMissileLauncherReload", "LargeRailgun", 9000),
+        DrillBlock = Block(new MyShipDrillDefinition { CutOutRadius = 1.9f, CutOutOffset = 1.5f }, "Drill", "LargeBlockDrill", 6000),
+        HullBlock = Block(new MyCubeBlockDefinition { Components = [new() { Definition = (MyComponentDefinition)MyDefinitionManager.Static.GetPhysicalItemDefinition(SteelPlate)!, Count = 25 }] },
+            "CubeBlock", "LargeHeavyBlockArmorBlock", 3300);
 
     void BuildBase()
     {
@@ -80,6 +98,68 @@ public sealed partial class World
         Projector.ProjectedGrid = projection;
         Place<MyShipWelder>(Base, WelderBlock, -1, 1, 0, "Сварщик 1", PlayerId, Dir.Right);
         Place<MyShipWelder>(Base, WelderBlock, 1, 1, 0, "Сварщик 2", PlayerId, Dir.Left);
+        BuildShips();
+    }
+
+    /// <summary>Input for the ship autopilot, the printer and the scanners (P8–P10).</summary>
+    void BuildShips()
+    {
+        Place<MyFunctionalBlock>(Base, ReactorBlock, 2, 1, 2, "Реактор", PlayerId);
+        BasePort = Place<MyShipConnector>(Base, Connector, 3, 0, 0, "Порт базы", PlayerId, Dir.Right);
+        // The printer wall: 19 columns × 12 rows of welders facing -Z, 5 m apart; columns run to -X from the named one.
+        for (int row = 0; row < 12; row++) for (int column = 0; column < 19; column++)
+        {
+            var welder = Place<MyShipWelder>(Base, WelderBlock, 20 - 2 * column, 2 + 2 * row, -8, row + column == 0 ? "[P3D] WELD 001" : $"[P3D] WELD {row * 19 + column + 1:000}", PlayerId);
+            welder.Enabled = false;
+            WallReference ??= welder;
+        }
+        Place<MyJumpDrive>(Carrier, JumpDriveBlock, 0, -1, -2, "Прыжковый двигатель носителя", PlayerId);
+
+        // The escort beside the character: a formation member and the printer's tug, with a projected hull.
+        Escort = Ship("Эскорт", new Vector3D(12, 5, 30), out EscortRemote);
+        Place<MyJumpDrive>(Escort, JumpDriveBlock, -1, 0, 1, "Прыжковый двигатель эскорта", PlayerId);
+        var railgun = Place<MySmallMissileLauncher>(Escort, RailgunBlock, 1, 0, 1, "Рельсотрон", PlayerId);
+        railgun.GunBase.AmmoMagazines.Add(RailgunAmmo);
+        railgun.GetInventory()!.AddItems(5, RailgunAmmo);
+        EscortProjector = Place<MyProjectorBase>(Escort, ProjectorBlock, 0, 1, -2, "Проектор печати", PlayerId);
+        var hull = new MyCubeGrid(MyCubeSize.Large) { DisplayName = "Корпус P3D", IsPreview = true, WorldMatrix = MatrixD.CreateWorld(EscortProjector.WorldMatrix.Translation + EscortProjector.WorldMatrix.Forward * 5, Vector3D.Forward, Vector3D.Up) };
+        for (int z = 0; z < 3; z++) hull.AddBlock(HullBlock, new Vector3I(0, 0, -z), null, new MyBlockOrientation(Dir.Forward, Dir.Up), PlayerId);
+        EscortProjector.ProjectedGrid = hull;
+        // A damaged hull block within the held welder's reach.
+        Escort.AddBlock(HullBlock, new Vector3I(-2, 0, 0), null, new MyBlockOrientation(Dir.Forward, Dir.Up), PlayerId).Integrity = HullBlock.MaxIntegrity * .3f;
+
+        // The miner, docked to the base's port: drills and a welder facing forward, a hold.
+        Miner = Ship("Шахтёр", new Vector3D(-75, 0, 30), out MinerRemote);
+        for (int x = -1; x <= 1; x++) Place<MyShipDrill>(Miner, DrillBlock, x, 0, -2, "Бур", PlayerId).Enabled = false;
+        Place<MyShipWelder>(Miner, WelderBlock, 0, 1, -2, "Сварщик шахтёра", PlayerId).Enabled = false;
+        Place<MyCargoContainer>(Miner, CargoBlock, 0, 1, 1, "Трюм", PlayerId);
+        MinerConnector = Place<MyShipConnector>(Miner, Connector, -2, 0, 0, "Коннектор шахтёра", PlayerId, Dir.Left);
+        MinerConnector.Connect();
+
+        Planet = new MyPlanet(new MyOctreeStorage(new Vector3I(8)), "Планета", 60000, 1) { DisplayName = "Планета", WorldMatrix = MatrixD.CreateWorld(new Vector3D(0, -130000, 0), Vector3D.Forward, Vector3D.Up) };
+        MyEntities.Add(Planet);
+
+        // The player controls the character, which holds a welder whose hand item gives its reach and carries
+        // ammunition for the turrets.
+        Session.LocalHumanPlayer!.Controller.ControlledEntity = Character;
+        MyDefinitionManager.Static.Add(new MyEngineerToolBaseDefinition { Id = Id("Welder", "Welder2"), PhysicalItemId = WelderItem, DistanceMultiplier = 2 });
+        var backpack = Character.GetInventory()!;
+        backpack.AddItems(20, Ammo);
+        backpack.AddItems(1, WelderItem);
+        Character.SwitchToWeapon(backpack.GetItems().Last().ItemId);
+    }
+
+    /// <summary>A ship around a three-block keel: remote, gyro, charged battery and a thruster pushing along each axis.</summary>
+    MyCubeGrid Ship(string name, Vector3D position, out MyRemoteControl remote)
+    {
+        var ship = Grid(name, position);
+        for (int z = -1; z <= 1; z++) Armor(ship, 0, 0, z, PlayerId);
+        remote = Place<MyRemoteControl>(ship, Remote, 0, 1, 0, "RC " + name, PlayerId);
+        Place<MyGyro>(ship, Gyro, 1, 1, 0, "Гироскоп", PlayerId);
+        Charged(Place<MyBatteryBlock>(ship, Battery, -1, 1, 0, "Батарея", PlayerId));
+        foreach (var (x, y, z, flame) in new[] { (0, 0, 2, Dir.Backward), (1, 0, -1, Dir.Forward), (-1, 0, 0, Dir.Left), (1, 0, 0, Dir.Right), (0, -1, 0, Dir.Down), (0, 2, 0, Dir.Up) })
+            Place<MyThrust>(ship, Thruster, x, y, z, "Двигатель", PlayerId, flame, flame is Dir.Up or Dir.Down ? Dir.Forward : Dir.Up);
+        return ship;
     }
 
     static MyDefinitionId Item(string type, string subtype)
