@@ -1,0 +1,47 @@
+using Microsoft.CSharp;
+using System.CodeDom.Compiler;
+using TorpedoControl;
+using Xunit;
+
+namespace Tests;
+
+public class GameLauncherTests
+{
+    [Fact]
+    public async Task RestartStartsTheLauncherAndPassesTheLastServerAsSeparateArguments()
+    {
+        // Application data is ~/.config under Mono, which takes it from XDG_CONFIG_HOME on every call.
+        var previous = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        var root = Path.Combine(Path.GetTempPath(), "launcher-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", root);
+        try
+        {
+            var folder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            Assert.StartsWith(root, folder);
+            Assert.StartsWith("Не найден Pulsar Interim", await GameLauncher.RunAsync(false, _ => { }));
+            var saves = Directory.CreateDirectory(Path.Combine(folder, "SpaceEngineers", "Saves", "76561198000000000"));
+            File.WriteAllText(Path.Combine(saves.FullName, "LastSession.sbl"),
+                "<MyObjectBuilder_LastSession><IsOnline>true</IsOnline><GameName>Сервер с пробелом</GameName><ServerIP>10.0.0.5</ServerIP><ServerPort>27016</ServerPort></MyObjectBuilder_LastSession>");
+            Assert.Null(GameLauncher.LastServer("Другой мир"));
+            var target = GameLauncher.LastServer("сервер с пробелом")!;
+            // The stand-in launcher records the arguments it was started with, one per line.
+            var launcher = Directory.CreateDirectory(Path.Combine(folder, "Pulsar")).FullName;
+            var compiled = new CSharpCodeProvider().CompileAssemblyFromSource(
+                new CompilerParameters { GenerateExecutable = true, OutputAssembly = Path.Combine(launcher, "Interim.exe") },
+                "class Launcher { static void Main(string[] args) { System.IO.File.WriteAllLines(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, \"args.txt\"), args); } }");
+            Assert.False(compiled.Errors.HasErrors);
+            var progress = new List<string>();
+            var result = await GameLauncher.RunAsync(true, progress.Add, target);
+            Assert.Contains("«Сервер с пробелом» (10.0.0.5:27016)", result);
+            Assert.Equal(["Запуск Pulsar с подключением к серверу «Сервер с пробелом»…"], progress);
+            var recorded = Path.Combine(launcher, "args.txt");
+            for (var waited = 0; !File.Exists(recorded) && waited < 200; waited++) await Task.Delay(50);
+            Assert.Equal(["+connect", "10.0.0.5:27016"], File.ReadAllLines(recorded));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previous);
+            try { Directory.Delete(root, true); } catch (IOException) { }
+        }
+    }
+}
