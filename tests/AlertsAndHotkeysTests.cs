@@ -10,7 +10,7 @@ public class AlertsAndHotkeysTests
 {
     static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
     static bool Pump(Func<bool> done) { for (int i = 0; i < 60 && !done(); i++) { Application.DoEvents(); Thread.Sleep(50); } return done(); }
-    static string RunCheck(DataFolder data, string check)
+    internal static string RunCheck(DataFolder data, string check)
     {
         var file = Path.Combine(data.Root, check);
         try { typeof(MainForm).Assembly.EntryPoint!.Invoke(null, [new[] { check, file }]); }

@@ -45,3 +45,20 @@ public class GameLauncherTests
         }
     }
 }
+
+public class ProgramSwitchTests
+{
+    [Fact]
+    public void CheckSwitchesRunAndWriteTheirResults()
+    {
+        using var data = new DataFolder();
+        foreach (var check in new[] { "--radar-transparency-check", "--radar-topmost-check", "--radar-filters-check" })
+            Assert.StartsWith("PASS", AlertsAndHotkeysTests.RunCheck(data, check));
+        Assert.Contains("\"stable\": true", AlertsAndHotkeysTests.RunCheck(data, "--ui-stability-check"));
+        // With no plug-in running, the probe's timer polls and reports the missing snapshot.
+        Assert.Contains("\"timerEnabled\":true", AlertsAndHotkeysTests.RunCheck(data, "--connection-check"));
+        Assert.Contains("snapshot.json", AlertsAndHotkeysTests.RunCheck(data, "--diagnose"));
+        File.WriteAllText(Files.At("snapshot"), "{\"World\":\"Полигон\",\"Session\":\"s1\",\"Grids\":[{\"Id\":2,\"IsEnemy\":true}]}");
+        Assert.Contains("\"enemies\":1", AlertsAndHotkeysTests.RunCheck(data, "--diagnose"));
+    }
+}
