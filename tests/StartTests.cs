@@ -24,11 +24,11 @@ public class GameLauncherTests
                 "<MyObjectBuilder_LastSession><IsOnline>true</IsOnline><GameName>Сервер с пробелом</GameName><ServerIP>10.0.0.5</ServerIP><ServerPort>27016</ServerPort></MyObjectBuilder_LastSession>");
             Assert.Null(GameLauncher.LastServer("Другой мир"));
             var target = GameLauncher.LastServer("сервер с пробелом")!;
-            // The stand-in launcher records the arguments it was started with, one per line.
+            // The stand-in launcher records the arguments it was started with, one per line, and then renames the file.
             var launcher = Directory.CreateDirectory(Path.Combine(folder, "Pulsar")).FullName;
             var compiled = new CSharpCodeProvider().CompileAssemblyFromSource(
                 new CompilerParameters { GenerateExecutable = true, OutputAssembly = Path.Combine(launcher, "Interim.exe") },
-                "class Launcher { static void Main(string[] args) { System.IO.File.WriteAllLines(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, \"args.txt\"), args); } }");
+                "class Launcher { static void Main(string[] args) { var file = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, \"args\"); System.IO.File.WriteAllLines(file + \".tmp\", args); System.IO.File.Move(file + \".tmp\", file + \".txt\"); } }");
             Assert.False(compiled.Errors.HasErrors);
             var progress = new List<string>();
             var result = await GameLauncher.RunAsync(true, progress.Add, target);
