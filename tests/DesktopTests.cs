@@ -57,8 +57,8 @@ public class DesktopJobTests
     public void MainWindowShowsTheSnapshotAndWritesTheLeaseHeartbeat()
     {
         using var data = new DataFolder();
-        Files.Write("snapshot", World());
         using var live = new LiveWindow();
+        Files.Write("snapshot", World());
         Assert.Equal(["Автопилот", "Торпеды"], live.Form.Controls.OfType<TabControl>().Single().TabPages.Cast<TabPage>().Select(p => p.Text));
         live.Poll();
         live.Find<Label>(l => l.Text == "Мир: Тестовый мир · загружено гридов: 3");
@@ -72,14 +72,16 @@ public class DesktopJobTests
     public void LaunchAndStopWriteTheirCommandsAndAPickedShipIsExported()
     {
         using var data = new DataFolder();
-        Files.Write("snapshot", World());
         using var live = new LiveWindow();
+        Files.Write("snapshot", World());
         live.Poll();
         live.Find<Button>(b => b.Text.StartsWith("ПУСК —")).PerformClick();
         var launch = data.Read<Command>("command");
         Assert.Equal((10L, 11L, 2L, false), (launch.RemoteId, launch.MergeId, launch.TargetId, launch.Stop));
         live.Find<Button>(b => b.Text.StartsWith("СТОП —")).PerformClick();
         Assert.True(data.Read<Command>("command").Stop);
+        // Blueprints need game data under 3 s old, and a loaded machine may take longer to get here.
+        Files.Write("snapshot", World()); live.Poll();
         // The picker is modal: pick the enemy in it once it opens.
         using var timer = new System.Windows.Forms.Timer { Interval = 50 };
         timer.Tick += (_, _) =>
@@ -122,8 +124,8 @@ public class DesktopJobTests
     public void RadarWindowShowsContactsAndAClickSelectsTheTarget()
     {
         using var data = new DataFolder();
-        Files.Write("snapshot", World());
         using var live = new LiveWindow();
+        Files.Write("snapshot", World());
         live.Poll();
         live.Find<Button>(b => b.Text == "Радар ↗").PerformClick();
         var radar = Application.OpenForms.OfType<RadarForm>().Single();
