@@ -754,6 +754,8 @@ sealed class AutopilotView : UserControl
         latestSnapshot.Autopilot.ShipWeaponsMounts = ["Рельсотрон 1 · осей: 2"];
         latestSnapshot.Autopilot.Active = true;
         latestSnapshot.Autopilot.Target = "Боевое построение";
+        // Fresh again, since the checks above may take longer than the 3 s a launch accepts.
+        latestSnapshot.Utc = DateTime.UtcNow;
         AttackTarget = () => 777;
         mode.SelectedIndex = 10;
         Render(latestSnapshot, false);
