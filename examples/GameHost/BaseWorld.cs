@@ -1,3 +1,4 @@
+// Host example: stands in for the game that loads the plug-in (see README, "Run").
 using Sandbox.Definitions;
 using Sandbox.Engine.Voxels;
 using Sandbox.Game;

@@ -1,3 +1,4 @@
+// Host example: stands in for the game that loads the plug-in (see README, "Run").
 using Sandbox.Definitions;
 using Sandbox.Game.Entities;
 using Sandbox.Game.Entities.Character;
