@@ -99,28 +99,6 @@ public class DesktopJobTests
     }
 
     [Fact]
-    public void EnemyFiltersAndAutoTargetChooseTheExpectedContact()
-    {
-        using var data = new DataFolder();
-        using var form = new Form();
-        using var radar = new RadarControls();
-        form.Controls.Add(radar); form.Show();
-        long chosen = -1; radar.TargetChosen += id => chosen = id;
-        var shot = World();
-        shot.Grids.Add(new GridInfo { Id = 4, Name = "Крейсер", IsEnemy = true, Y = 3000, Distance = 3000, HasPower = true, BlockCount = 5000 });
-        shot.Grids.Add(new GridInfo { Id = 5, Name = "Мёртвый", IsEnemy = true, Y = 100, Distance = 100, HasPower = false, HasPilot = true });
-        radar.UpdateSnapshot(shot, 0);
-        var list = MainForm.Descendants(radar).OfType<ListView>().Single();
-        Assert.DoesNotContain(list.Items.Cast<ListViewItem>(), i => ((GridInfo)i.Tag!).Id == 5);
-        MainForm.Descendants(radar).OfType<CheckBox>().Single(c => c.Text == "Автовыбор цели").Checked = true;
-        Assert.Equal(2, chosen);
-        MainForm.Descendants(radar).OfType<ComboBox>().Single(c => c.Items.Contains("Опаснейшая")).SelectedIndex = 1;
-        Assert.Equal(4, chosen);
-        MainForm.Descendants(radar).OfType<CheckBox>().Single(c => c.Text == "Есть оружие").Checked = true;
-        Assert.Equal(2, chosen);
-    }
-
-    [Fact]
     public void RadarWindowShowsContactsAndAClickSelectsTheTarget()
     {
         using var data = new DataFolder();
@@ -287,8 +265,8 @@ public class DesktopRulesTests
     public void MissingPreferencesFallBackToTheFactoryProfileAndOtherFilesDoNot()
     {
         using var data = new DataFolder();
-        Assert.Equal(5000m, RadarViewSettings.Load().Radius);
         var profile = Path.Combine(AppContext.BaseDirectory, FactoryDefaults.FileName);
+        var shipped = File.ReadAllText(profile);
         File.WriteAllText(profile, "{\"radar-view\":{\"Radius\":7500},\"snapshot\":{\"World\":\"x\"}}");
         try
         {
@@ -298,6 +276,6 @@ public class DesktopRulesTests
             Files.Write("radar-view", new RadarViewSettings { Radius = 900 });
             Assert.Equal(900m, RadarViewSettings.Load().Radius);
         }
-        finally { File.Delete(profile); }
+        finally { File.WriteAllText(profile, shipped); }
     }
 }

@@ -171,7 +171,7 @@ public class PluginTorpedoJobTests
     }
 
     [Fact]
-    public void CameraRequestForAFlyingTorpedoIsAnsweredWithWhyTheStreamStopped()
+    public void CameraRequestIsRefusedForAnotherFlightOrAnUnpoweredCameraAndAcceptedForItsOwnFlight()
     {
         using var host = new PluginHost(w => w.Raider.WorldMatrix = MatrixD.CreateWorld(new Vector3D(0, 10, -6000), Vector3D.Forward, Vector3D.Up));
         var w = host.World;
@@ -179,11 +179,25 @@ public class PluginTorpedoJobTests
         host.Launch();
         Assert.True(host.Run(() => host.Snapshot.Flights.Count == 1));
         var flight = host.Snapshot.Flights[0];
-        Assert.Equal(w.Torpedo.EntityId, flight.GridId);
-        Files.Write("camera-request", new CameraRequest { Session = host.Snapshot.Session, Id = Guid.NewGuid().ToString("N"), CameraId = w.TorpedoCamera.EntityId, FlightId = flight.FlightId, Utc = DateTime.UtcNow, Enabled = true });
-        Assert.True(host.Run(() => host.Data.Read<CameraStatus>("camera-status").Message.StartsWith("Видеопоток остановлен: Direct3D 11 is not available")));
-        var camera = host.Data.Read<CameraStatus>("camera-status").Cameras.Single(c => c.Id == w.TorpedoCamera.EntityId);
-        Assert.Equal((flight.FlightId, true), (camera.FlightId, camera.Available));
+        CameraStatus Request(string flightId)
+        {
+            Files.Write("camera-request", new CameraRequest { Session = host.Snapshot.Session, Id = Guid.NewGuid().ToString("N"), CameraId = w.TorpedoCamera.EntityId, FlightId = flightId, Utc = DateTime.UtcNow, Enabled = true });
+            var written = DateTime.UtcNow;
+            Assert.True(host.Run(() => host.Data.Read<CameraStatus>("camera-status").Utc > written));
+            return host.Data.Read<CameraStatus>("camera-status");
+        }
+        const string refused = "Камера недоступна: проверьте питание, доступ и загрузку грида";
+        var status = Request(Guid.NewGuid().ToString("N"));
+        var camera = status.Cameras.Single(c => c.Id == w.TorpedoCamera.EntityId);
+        Assert.Equal((refused, flight.FlightId, true), (status.Message, camera.FlightId, camera.Available));
+        w.TorpedoCamera.Enabled = false;
+        status = Request(flight.FlightId);
+        camera = status.Cameras.Single(c => c.Id == w.TorpedoCamera.EntityId);
+        Assert.Equal((refused, false, "Нет питания или повреждена"), (status.Message, camera.Available, camera.Reason));
+        // Accepted, the renderer takes the camera's view; the stand-in has no Direct3D to read a frame back.
+        w.TorpedoCamera.Enabled = true;
+        Request(flight.FlightId);
+        Assert.True(host.Run(() => host.Data.Read<CameraStatus>("camera-status").Message.StartsWith("Видеопоток остановлен: ")));
         Assert.False(File.Exists(Path.Combine(Files.Folder, "camera-frame.bin")));
     }
 

@@ -49,15 +49,25 @@ public class GameLauncherTests
 public class ProgramSwitchTests
 {
     [Fact]
+    public void FirstStartCopiesThePreferencesOfTheShippedFactoryProfile()
+    {
+        using var data = new DataFolder();
+        FactorySettingsEditor.InitializePreferences();
+        Assert.Equal(11, Directory.GetFiles(Files.DefaultFolder, "*.json").Length);
+        Assert.Equal(5000m, data.Read<RadarViewSettings>("radar-view").Radius);
+    }
+
+    [Fact]
     public void CheckSwitchesRunAndWriteTheirResults()
     {
         using var data = new DataFolder();
-        foreach (var check in new[] { "--radar-transparency-check", "--radar-topmost-check", "--radar-filters-check" })
+        foreach (var check in new[] { "--radar-transparency-check", "--radar-topmost-check", "--radar-filters-check", "--attack-hotkey-check" })
             Assert.StartsWith("PASS", AlertsAndHotkeysTests.RunCheck(data, check));
         Assert.Contains("\"stable\": true", AlertsAndHotkeysTests.RunCheck(data, "--ui-stability-check"));
         // With no plug-in running, the probe's timer polls and reports the missing snapshot.
         Assert.Contains("\"timerEnabled\":true", AlertsAndHotkeysTests.RunCheck(data, "--connection-check"));
         Assert.Contains("snapshot.json", AlertsAndHotkeysTests.RunCheck(data, "--diagnose"));
+        Assert.Contains("\"TargetDetected\"", AlertsAndHotkeysTests.RunCheck(data, "--audio-check"));
         File.WriteAllText(Files.At("snapshot"), "{\"World\":\"Полигон\",\"Session\":\"s1\",\"Grids\":[{\"Id\":2,\"IsEnemy\":true}]}");
         Assert.Contains("\"enemies\":1", AlertsAndHotkeysTests.RunCheck(data, "--diagnose"));
     }

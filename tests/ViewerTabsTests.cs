@@ -71,7 +71,10 @@ public class ViewerTabsTests : IDisposable
         var snapshot = new Snapshot { World = "W", Autopilot = new() { Supported = true, UnattendedSupported = true, DepartureResourcesSupported = true, FleetSupported = true, RemoteFleetJumpSupported = true, FleetAttackWaitingSupported = true, DockingSupported = true, ShipWeaponsSupported = true, CurrentControlledGridId = 900, Session = "s" } };
         snapshot.Autopilot.RemoteControllers.Add(new() { Id = 901, GridId = 900, Name = "Ведущий" });
         snapshot.Autopilot.FleetShips.Add(new() { RemoteId = 902, GridId = 910, Name = "Эскорт", Weapons = 1 });
+        snapshot.Autopilot.FleetShips.Add(new() { RemoteId = 903, GridId = 920, Name = "Без вооружения" });
         form.Render(snapshot);
+        // A ship with no role (no railgun, welder or weapon) is not listed.
+        Assert.Null(Find<FleetShipTile>(form, t => t.Ship.RemoteId == 903));
         Assert.Equal(777, Read<FleetAttackTarget>("fleet-attack-target.xml").TargetId);
         AutopilotCommand Sent() => Read<AutopilotCommand>("autopilot.xml");
         var start = Find<Button>(form, b => b.Text == "ЗАПУСК");

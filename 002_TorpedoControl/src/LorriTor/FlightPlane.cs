@@ -15,10 +15,10 @@ public enum FleetPattern
 public enum FleetJumpStage
 { Acquire, Countdown, Release, Done }
 /// <summary>
-/// Unknown is zero, the default value.
+/// Unknown is zero, the default value; MiningStatus is the same value, and the fleet list hides ships with that role.
 /// </summary>
 public enum FleetRole
-{ Unknown, Railgun, TorpedoBuilder, Frigate, MiningStatus }
+{ Unknown, Railgun, TorpedoBuilder, Frigate, MiningStatus = 0 }
 public enum PrinterAction
 { Pause, Check, Align, RecordZero, Start, Resume, Skip, Home, Speed, AlignNear, Stop }
 public enum InventoryCategory
