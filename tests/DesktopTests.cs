@@ -197,6 +197,30 @@ public class DesktopJobTests
         MainForm.Descendants(radar).OfType<Button>().Single(b => b.Text == "Время постройки торпед").PerformClick();
         Assert.Equal([["Ракета", $"{42.5:N1} с"], ["Торпеда", "не измерено"]], rows);
     }
+
+    static string Preview(DataFolder data, string preview)
+    {
+        AlertsAndHotkeysTests.RunCheck(data, preview);
+        return Path.Combine(data.Root, preview);
+    }
+
+    [Fact]
+    public void PreviewImageHoldsTheChildControls()
+    {
+        using var data = new DataFolder();
+        using var image = new Bitmap(Preview(data, "--torpedoes-preview"));
+        var colours = new HashSet<int>();
+        for (int y = 0; y < image.Height; y += 4)
+            for (int x = 0; x < image.Width; x += 4) colours.Add(image.GetPixel(x, y).ToArgb());
+        Assert.True(colours.Count > 100, $"{colours.Count} colours");
+    }
+
+    [Fact]
+    public void RadarHudShowsThatAutoInterceptIsOn()
+    {
+        using var data = new DataFolder();
+        Assert.NotEqual(File.ReadAllBytes(Preview(data, "--radar-preview")), File.ReadAllBytes(Preview(data, "--radar-intercept-preview")));
+    }
 }
 
 public class DesktopRulesTests

@@ -47,6 +47,7 @@ public sealed class RadarControls : UserControl
     {
         var changed = AutoInterceptEnabled != enabled;
         AutoInterceptEnabled = enabled;
+        canvas.AutoIntercept = enabled;
         autoIntercept.Text = enabled ? "Автоперехват ракет: ВКЛ" : "Автоперехват ракет: ВЫКЛ";
         autoIntercept.BackColor = enabled ? Color.FromArgb(26, 130, 65) : Color.FromArgb(150, 35, 35);
         if (changed && announce && liveAlerts && voiceAlert.Checked)

@@ -121,6 +121,8 @@ public sealed class RadarCanvas : Control
     public event Action<int>? ZoomRequested;
     /// <summary>Where each contact was drawn last.</summary>
     internal IReadOnlyList<(long Id, PointF At)> Marks => marks;
+    /// <summary>Auto-intercept is on: the map says so in its lower left corner.</summary>
+    internal bool AutoIntercept { get; set { field = value; Invalidate(); } }
 
     public RadarCanvas()
     {
@@ -164,6 +166,8 @@ public sealed class RadarCanvas : Control
         g.DrawLine(ring, center.X, center.Y - size, center.X, center.Y + size);
         using (var self = new SolidBrush(Color.White))
             g.FillPolygon(self, [new PointF(center.X, center.Y - 7), new PointF(center.X - 5, center.Y + 5), new PointF(center.X + 5, center.Y + 5)]);
+        if (AutoIntercept)
+            using (var on = new SolidBrush(Color.LimeGreen)) g.DrawString("Автоперехват ракет: ВКЛ", Font, on, 8, Height - 22);
         if (snapshot is null || !snapshot.HasRadarTelemetry)
         {
             g.DrawString(snapshot is null ? "Нет свежих данных" : "Нет координат радара — доступен только список", Font, label, 8, 8);
