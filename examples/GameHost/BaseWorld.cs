@@ -30,10 +30,8 @@ public sealed partial class World
     public MyProjectorBase Projector = null!;
     public MyLargeTurretBase BaseTurret = null!;
     public MyCubeGrid Escort = null!, Miner = null!;
-    public MyRemoteControl EscortRemote = null!, MinerRemote = null!;
     public MyProjectorBase EscortProjector = null!;
-    public MyShipConnector BasePort = null!, MinerConnector = null!;
-    public MyShipWelder WallReference = null!;
+    public MyShipConnector MinerConnector = null!;
     public MyPlanet Planet = null!;
 
     public static readonly MyDefinitionId IronOre = Item("Ore", "Iron"), GoldOre = Item("Ore", "Gold"), StoneOre = Item("Ore", "Stone"),
@@ -106,18 +104,17 @@ public sealed partial class World
     void BuildShips()
     {
         Place<MyFunctionalBlock>(Base, ReactorBlock, 2, 1, 2, "Реактор", PlayerId);
-        BasePort = Place<MyShipConnector>(Base, Connector, 3, 0, 0, "Порт базы", PlayerId, Dir.Right);
+        Place<MyShipConnector>(Base, Connector, 3, 0, 0, "Порт базы", PlayerId, Dir.Right);
         // The printer wall: 19 columns × 12 rows of welders facing -Z, 5 m apart; columns run to -X from the named one.
         for (int row = 0; row < 12; row++) for (int column = 0; column < 19; column++)
         {
             var welder = Place<MyShipWelder>(Base, WelderBlock, 20 - 2 * column, 2 + 2 * row, -8, row + column == 0 ? "[P3D] WELD 001" : $"[P3D] WELD {row * 19 + column + 1:000}", PlayerId);
             welder.Enabled = false;
-            WallReference ??= welder;
         }
         Place<MyJumpDrive>(Carrier, JumpDriveBlock, 0, -1, -2, "Прыжковый двигатель носителя", PlayerId);
 
         // The escort beside the character: a formation member and the printer's tug, with a projected hull.
-        Escort = Ship("Эскорт", new Vector3D(12, 5, 30), out EscortRemote);
+        Escort = Ship("Эскорт", new Vector3D(12, 5, 30));
         Place<MyJumpDrive>(Escort, JumpDriveBlock, -1, 0, 1, "Прыжковый двигатель эскорта", PlayerId);
         var railgun = Place<MySmallMissileLauncher>(Escort, RailgunBlock, 1, 0, 1, "Рельсотрон", PlayerId);
         railgun.GunBase.AmmoMagazines.Add(RailgunAmmo);
@@ -130,7 +127,7 @@ public sealed partial class World
         Escort.AddBlock(HullBlock, new Vector3I(-2, 0, 0), null, new MyBlockOrientation(Dir.Forward, Dir.Up), PlayerId).Integrity = HullBlock.MaxIntegrity * .3f;
 
         // The miner, docked to the base's port: drills and a welder facing forward, a hold.
-        Miner = Ship("Шахтёр", new Vector3D(-75, 0, 30), out MinerRemote);
+        Miner = Ship("Шахтёр", new Vector3D(-75, 0, 30));
         for (int x = -1; x <= 1; x++) Place<MyShipDrill>(Miner, DrillBlock, x, 0, -2, "Бур", PlayerId).Enabled = false;
         Place<MyShipWelder>(Miner, WelderBlock, 0, 1, -2, "Сварщик шахтёра", PlayerId).Enabled = false;
         Place<MyCargoContainer>(Miner, CargoBlock, 0, 1, 1, "Трюм", PlayerId);
@@ -151,11 +148,11 @@ public sealed partial class World
     }
 
     /// <summary>A ship around a three-block keel: remote, gyro, charged battery and a thruster pushing along each axis.</summary>
-    MyCubeGrid Ship(string name, Vector3D position, out MyRemoteControl remote)
+    MyCubeGrid Ship(string name, Vector3D position)
     {
         var ship = Grid(name, position);
         for (int z = -1; z <= 1; z++) Armor(ship, 0, 0, z, PlayerId);
-        remote = Place<MyRemoteControl>(ship, Remote, 0, 1, 0, "RC " + name, PlayerId);
+        Place<MyRemoteControl>(ship, Remote, 0, 1, 0, "RC " + name, PlayerId);
         Place<MyGyro>(ship, Gyro, 1, 1, 0, "Гироскоп", PlayerId);
         Charged(Place<MyBatteryBlock>(ship, Battery, -1, 1, 0, "Батарея", PlayerId));
         foreach (var (x, y, z, flame) in new[] { (0, 0, 2, Dir.Backward), (1, 0, -1, Dir.Forward), (-1, 0, 0, Dir.Left), (1, 0, 0, Dir.Right), (0, -1, 0, Dir.Down), (0, 2, 0, Dir.Up) })

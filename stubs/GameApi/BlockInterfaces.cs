@@ -227,7 +227,6 @@ namespace SpaceEngineers.Game.ModAPI
         bool AutoLock { get; set; }
         bool IsLocked { get; }
         Ingame.LandingGearMode LockMode { get; }
-        void Lock();
         void Unlock();
         VRage.ModAPI.IMyEntity? GetAttachedEntity();
     }

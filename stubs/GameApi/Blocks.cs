@@ -97,9 +97,8 @@ namespace Sandbox.Game.Entities
         public float Roll { get; set; }
         public float GyroStrengthMultiplier { get; set; } = 1;
         public float MaxGyroForce { get; set; } = 3.36e7f;
-        public Vector3 Torque { get; private set; }
         // Sets the override's turn rate in the gyro's own axes; Pitch, Yaw and Roll read it back negated.
-        public void SetGyroTorque(Vector3 torque) { Torque = torque; Pitch = -torque.X; Yaw = -torque.Y; Roll = -torque.Z; }
+        public void SetGyroTorque(Vector3 torque) { Pitch = -torque.X; Yaw = -torque.Y; Roll = -torque.Z; }
     }
 
     public class MyThrust : MyFunctionalBlock, IMyThrust
@@ -205,7 +204,6 @@ namespace Sandbox.Game.Entities.Interfaces
     {
         MyControllerInfo ControllerInfo { get; }
         MyCharacter? Pilot { get; }
-        ControllerPriority Priority { get; }
     }
 }
 

@@ -102,13 +102,6 @@ namespace Sandbox.Game.Entities
 
         public bool IsConnectedTo(MyCubeGrid other, GridLinkTypeEnum type) => other == this || GetConnectedGrids(type).Contains(other);
 
-        public BoundingBoxD GetPhysicalGroupAABB()
-        {
-            var box = BoundingBoxD.CreateInvalid();
-            foreach (var grid in GetConnectedGrids(GridLinkTypeEnum.Physical)) box.Include(grid.PositionComp.WorldAABB);
-            return box;
-        }
-
         public MyObjectBuilder_CubeGrid GetObjectBuilder(bool copy = false) => new()
         {
             DisplayName = DisplayName,
@@ -117,17 +110,8 @@ namespace Sandbox.Game.Entities
 
         public void SendAbortJump() => GridSystems.JumpSystem.AbortJump();
 
-        public static float MaxThrustInDirection(MyCubeGrid grid, Vector3D direction, bool includeConnected)
-        {
-            var grids = includeConnected ? grid.GetConnectedGrids(GridLinkTypeEnum.Mechanical) : new List<MyCubeGrid> { grid };
-            return grids.SelectMany(g => g.fatBlocks.OfType<MyThrust>())
-                .Where(t => t.IsWorking && Vector3D.Dot(t.WorldMatrix.Backward, direction) > 0.99)
-                .Sum(t => t.MaxEffectiveThrust);
-        }
-
         string? IMyCubeGrid.DisplayName => DisplayName;
         MyPhysicsComponentBase? IMyCubeGrid.Physics => Physics;
-        IMySlimBlock? IMyCubeGrid.GetCubeBlock(Vector3I position) => GetCubeBlock(position);
     }
 
     public class MyCubeBlock : MyEntity, IMyCubeBlock
@@ -157,7 +141,6 @@ namespace Sandbox.Game.Entities
             return new BoundingBox((Vector3)(-s), (Vector3)s);
         }
         IMyCubeGrid IMyCubeBlock.CubeGrid => CubeGrid;
-        VRage.Game.ModAPI.Ingame.IMyCubeGrid VRage.Game.ModAPI.Ingame.IMyCubeBlock.CubeGrid => CubeGrid;
         VRage.ObjectBuilders.SerializableDefinitionId VRage.Game.ModAPI.Ingame.IMyCubeBlock.BlockDefinition => BlockDefinition.Id;
     }
 }

@@ -17,11 +17,8 @@ namespace VRage.Game.ModAPI.Ingame
     {
         bool IsWorking { get; }
         bool IsFunctional { get; }
-        IMyCubeGrid CubeGrid { get; }
         VRage.ObjectBuilders.SerializableDefinitionId BlockDefinition { get; }
     }
-
-    public interface IMyCubeGrid : IMyEntity { }
 
     public interface IMyInventory
     {
@@ -78,17 +75,14 @@ namespace VRage.Game.ModAPI
 
     public interface IMyCubeBlock : Ingame.IMyCubeBlock, VRage.ModAPI.IMyEntity
     {
-        new IMyCubeGrid CubeGrid { get; }
+        IMyCubeGrid CubeGrid { get; }
     }
 
-    public interface IMyCubeGrid : Ingame.IMyCubeGrid, VRage.ModAPI.IMyEntity
+    public interface IMyCubeGrid : VRage.ModAPI.IMyEntity
     {
         string? DisplayName { get; }
         MyCubeSize GridSizeEnum { get; }
-        bool IsStatic { get; }
         MyPhysicsComponentBase? Physics { get; }
-        IMySlimBlock? GetCubeBlock(Vector3I position);
-        Vector3I WorldToGridInteger(Vector3D position);
     }
 
     public interface IMySlimBlock
@@ -99,11 +93,6 @@ namespace VRage.Game.ModAPI
     public interface IMyCharacter : VRage.ModAPI.IMyEntity
     {
         bool IsDead { get; }
-    }
-
-    public interface IMyIdentity
-    {
-        string DisplayName { get; }
     }
 
     public interface IMyPlayer

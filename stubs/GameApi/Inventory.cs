@@ -26,8 +26,6 @@ namespace VRage
         public static bool operator >(MyFixedPoint a, MyFixedPoint b) => a.raw > b.raw;
         public static bool operator <=(MyFixedPoint a, MyFixedPoint b) => a.raw <= b.raw;
         public static bool operator >=(MyFixedPoint a, MyFixedPoint b) => a.raw >= b.raw;
-        public static bool operator ==(MyFixedPoint a, MyFixedPoint b) => a.raw == b.raw;
-        public static bool operator !=(MyFixedPoint a, MyFixedPoint b) => a.raw != b.raw;
         public int CompareTo(MyFixedPoint other) => raw.CompareTo(other.raw);
         public override bool Equals(object? o) => o is MyFixedPoint f && f.raw == raw;
         public override int GetHashCode() => raw.GetHashCode();

@@ -68,35 +68,13 @@ namespace Sandbox.Game.EntityComponents
 }
 
 namespace ParallelTasks { internal static class NamespaceMarker { } }
-namespace Sandbox.Common { internal static class NamespaceMarker { } }
-namespace Sandbox.Common.ObjectBuilders.Definitions { internal static class NamespaceMarker { } }
-namespace Sandbox.Engine { internal static class NamespaceMarker { } }
 namespace Sandbox.Game.Components { internal static class NamespaceMarker { } }
-namespace Sandbox.Game.Entities.Debris { internal static class NamespaceMarker { } }
-namespace Sandbox.Game.Entities.Planet { internal static class NamespaceMarker { } }
-namespace Sandbox.Game.GameSystems.Trading { internal static class NamespaceMarker { } }
 namespace Sandbox.Game.Lights { internal static class NamespaceMarker { } }
 namespace Sandbox.Game.Localization { internal static class NamespaceMarker { } }
-namespace Sandbox.Game.Screens { internal static class NamespaceMarker { } }
-namespace Sandbox.Game.Screens.Helpers { internal static class NamespaceMarker { } }
-namespace Sandbox.Game.Screens.Terminal.Controls { internal static class NamespaceMarker { } }
-namespace Sandbox.Game.SessionComponents { internal static class NamespaceMarker { } }
-namespace Sandbox.Game.WorldEnvironment.Modules { internal static class NamespaceMarker { } }
 namespace Sandbox.Graphics.GUI { internal static class NamespaceMarker { } }
 namespace Sandbox.ModAPI.Weapons { internal static class NamespaceMarker { } }
-namespace VRage.Audio { internal static class NamespaceMarker { } }
 namespace VRage.Collections { internal static class NamespaceMarker { } }
 namespace VRage.Game.Definitions { internal static class NamespaceMarker { } }
-namespace VRage.Game.Entity.UseObject { internal static class NamespaceMarker { } }
 namespace VRage.Game.GUI.TextPanel { internal static class NamespaceMarker { } }
 namespace VRage.Game.ModAPI.Ingame.Utilities { internal static class NamespaceMarker { } }
-namespace VRage.Game.ModAPI.Interfaces { internal static class NamespaceMarker { } }
 namespace VRage.Game.ObjectBuilders.Definitions { internal static class NamespaceMarker { } }
-namespace VRage.Game.ObjectBuilders.Definitions.SessionComponents { internal static class NamespaceMarker { } }
-namespace VRage.Game.SessionComponents { internal static class NamespaceMarker { } }
-namespace VRage.Library.Collections { internal static class NamespaceMarker { } }
-namespace VRage.Library.Utils { internal static class NamespaceMarker { } }
-namespace VRage.Network { internal static class NamespaceMarker { } }
-namespace VRage.Sync { internal static class NamespaceMarker { } }
-namespace Sandbox.Game.Entities.Inventory { internal static class NamespaceMarker { } }
-namespace Sandbox.ModAPI.Ingame.Interfaces { internal static class NamespaceMarker { } }

@@ -109,7 +109,6 @@ namespace VRage.Render.Scene
 
     public class MyActor : IMyActor
     {
-        public MyActor(uint id) { ID = id; MyIDTracker<MyActor>.Register(id, this); }
         public uint ID { get; }
         public List<IMyActor> Children { get; } = new();
         public bool IsDestroyed { get; set; }
@@ -118,11 +117,10 @@ namespace VRage.Render.Scene
         public void SetVisibility(bool visible) => IsVisible = visible;
     }
 
+    // The stand-in renders no actors, so no id is found.
     public static class MyIDTracker<T> where T : class
     {
-        static readonly Dictionary<uint, T> items = new();
-        internal static void Register(uint id, T item) => items[id] = item;
-        public static T? FindByID(uint id) => items.TryGetValue(id, out var item) ? item : null;
+        public static T? FindByID(uint id) => null;
     }
 }
 
@@ -135,10 +133,7 @@ namespace VRage.Render11.Resources
 
     public interface IRtvBindable : IResource { }
 
-    public interface IBorrowedRtvTexture : IRtvBindable
-    {
-        void Release();
-    }
+    public interface IBorrowedRtvTexture : IRtvBindable { }
 }
 
 namespace VRage.Render11.Common

@@ -117,7 +117,6 @@ public struct Vector3I : IEquatable<Vector3I>
 
 public struct Vector4
 {
-    public float X, Y, Z, W;
     public static Vector4 Zero => default;
 }
 
@@ -153,11 +152,11 @@ public struct MatrixD
     public double M11, M12, M13, M14, M21, M22, M23, M24, M31, M32, M33, M34, M41, M42, M43, M44;
     public static MatrixD Identity => new() { M11 = 1, M22 = 1, M33 = 1, M44 = 1 };
     public Vector3D Right { get => new(M11, M12, M13); set { M11 = value.X; M12 = value.Y; M13 = value.Z; } }
-    public Vector3D Left { get => -Right; set => Right = -value; }
+    public Vector3D Left => -Right;
     public Vector3D Up { get => new(M21, M22, M23); set { M21 = value.X; M22 = value.Y; M23 = value.Z; } }
-    public Vector3D Down { get => -Up; set => Up = -value; }
+    public Vector3D Down => -Up;
     public Vector3D Backward { get => new(M31, M32, M33); set { M31 = value.X; M32 = value.Y; M33 = value.Z; } }
-    public Vector3D Forward { get => -Backward; set => Backward = -value; }
+    public Vector3D Forward => -Backward;
     public Vector3D Translation { get => new(M41, M42, M43); set { M41 = value.X; M42 = value.Y; M43 = value.Z; } }
     double this[int r, int c]
     {
@@ -303,13 +302,6 @@ public struct BoundingBoxD
             result.Include(Vector3D.Transform(new Vector3D((i & 1) == 0 ? Min.X : Max.X, (i & 2) == 0 ? Min.Y : Max.Y, (i & 4) == 0 ? Min.Z : Max.Z), m));
         return result;
     }
-}
-
-public struct BoundingSphere
-{
-    public Vector3 Center;
-    public float Radius;
-    public BoundingSphere(Vector3 center, float radius) { Center = center; Radius = radius; }
 }
 
 public struct BoundingSphereD

@@ -33,7 +33,7 @@ namespace Sandbox.Game.World
         public bool CheckResearchAndNotify(long identityId, MyDefinitionId id) => true;
     }
 
-    public class MyIdentity : IMyIdentity
+    public class MyIdentity
     {
         public MyIdentity(long identityId, string displayName) { IdentityId = identityId; DisplayName = displayName; }
         public long IdentityId { get; }
