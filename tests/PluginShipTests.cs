@@ -1,4 +1,7 @@
+using System.CodeDom.Compiler;
+using System.Text.RegularExpressions;
 using LorriTor;
+using Microsoft.CSharp;
 using Sandbox.Definitions;
 using Sandbox.Engine.Voxels;
 using Sandbox.Game.Entities;
@@ -252,6 +255,80 @@ public class PluginShipJobTests
         s = w.Run(x => x.LoadedAsteroids == 0 && x.BlockHighlightStatus == "Подсветка выключена" && x.AreaWeldingStatus.StartsWith("Сварка по области выключена"), () => hud.Draw());
         Assert.Equal((0, "Подсветка выключена", false), (s.LoadedAsteroids, s.BlockHighlightStatus, w.Character.IsShooting(MyShootActionEnum.PrimaryAction)));
         Assert.InRange((DateTime.UtcNow - changed).TotalSeconds, 0, 4.5);
+    }
+
+    [Fact]
+    public void ThePrinterScriptTakesTheMovePacketThePluginSends()
+    {
+        using var w = new ShipWorld();
+        var projector = new MyProjectorBase();
+        var program = new MyProgrammableBlock();
+        var tug = w.Ship("Буксир", new(0, 0, 200), (Block("Projector"), projector), (Block("MyProgrammableBlock"), program));
+        projector.ProjectedGrid = Grid("Чертёж", projector.WorldMatrix.Translation + new Vector3D(0, 0, -5));
+        projector.ProjectedGrid.AddBlock(Block("CubeBlock"), Vector3I.Zero, null, Straight);
+        var wall = Grid("Стенка", Vector3D.Zero, station: true);
+        for (int row = 0; row < 12; row++) for (int column = 0; column < 19; column++)
+            w.Put(wall, Block("ShipWelder"), new(-2 * column, 2 * row, 0), new MyShipWelder { CustomName = row + column == 0 ? "[P3D] WELD 001" : "" });
+        MyEntities.Add(wall);
+        var s = w.Start(x => x.Printer.Walls.Count > 0);
+        Files.Write(Files.PrinterPath, new PrinterCommand { Session = w.Session, Action = PrinterAction.Align, Backend = PrinterBackend.ProgrammableBlock, ProgramId = program.EntityId,
+            RemoteId = Remote(tug).EntityId, ProjectorId = projector.EntityId, WallId = s.Printer.Walls.Single().Id });
+        w.Run(_ => program.RunArguments.Any(a => a.StartsWith("OSPR1|MOVE|")));
+        var packet = program.RunArguments.First(a => a.StartsWith("OSPR1|MOVE|")).Split('|');
+        // The script as the desktop's «Скрипт» button copies it: its MOVE branch needs and reads exactly the fields sent.
+        using var text = new StreamReader(typeof(PrinterView).Assembly.GetManifestResourceStream("LorriTor.PrinterController.txt")!);
+        var move = Regex.Match(text.ReadToEnd(), @"p\.Length >= (\d+) && p\[0\] == ""OSPR1"" && p\[1\] == ""MOVE""\)\s*\{([^}]*)\}");
+        var read = Regex.Matches(move.Groups[2].Value, @"p\[(\d+)\]").Cast<Match>().Max(m => int.Parse(m.Groups[1].Value));
+        Assert.Equal((13, 13, 12), (packet.Length, int.Parse(move.Groups[1].Value), read));
+    }
+
+    [Fact]
+    public void TheRailgunScriptLeadsTheShotAsTheBuiltInAimWithItsSpeedCap()
+    {
+        using var text = new StreamReader(typeof(RailgunAimMath).Assembly.GetManifestResourceStream("LorriTor.RailgunAim.txt")!);
+        var script = text.ReadToEnd();
+        // RailgunAimProgram sends the ammo's speed, speed cap and range as fields 11, 12 and 13.
+        Assert.Contains("speed = N(p[11]); cap = N(p[12]); range = N(p[13]);", script);
+        int from = script.IndexOf("bool Lead("), to = script.IndexOf("void Reply(");
+        var compiled = new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters(["System.dll", typeof(Vector3D).Assembly.Location]),
+            "using System; using VRageMath; public class Aim { public Vector3D velocity = new Vector3D(100, 0, 0); public double speed = 2000, cap = 2000, range = 2000; public "
+            + script.Substring(from, to - from) + "}");
+        var aim = compiled.CompiledAssembly.CreateInstance("Aim")!;
+        // Closing at 100 m/s on a target crossing at 100 m/s, a shot leaving at 2000 m/s relative to the ship would pass the 2000 m/s cap.
+        object?[] lead = [Vector3D.Zero, new Vector3D(0, 0, -100), new Vector3D(0, 0, -1000), null];
+        Assert.True((bool)aim.GetType().GetMethod("Lead")!.Invoke(aim, lead)!);
+        Assert.True(RailgunAimMath.Aim(Vector3D.Zero, new(0, 0, -100), new(0, 0, -1000), new(100, 0, 0), 2000, 2000, 2000, out var direction, out _));
+        Assert.Equal(0, Vector3D.Distance(direction, (Vector3D)lead[3]!), 9);
+    }
+
+    [Fact]
+    public void AFlightAroundAnObstacleGoesOnFromAWaypointDroppedShortOfIt()
+    {
+        using var w = new ShipWorld();
+        var ship = w.Ship("Корабль", new(26, 0, -23));
+        // The route passes beside «А»; the leg on from that waypoint just clears «Б»'s box, the leg from 4 m short of it crosses it.
+        foreach (var (name, at) in new[] { ("А", Vector3D.Zero), ("Б", new Vector3D(55, -8, -21)) })
+        { var grid = Grid(name, at, station: true); w.Put(grid, Block("CubeBlock"), Vector3I.Zero); MyEntities.Add(grid); }
+        w.Start();
+        var command = new AutopilotCommand { Mode = Coordinates, Session = w.Session, Backend = FlightBackend.Plugin, RemoteControllerId = Remote(ship).EntityId, X = 71, Z = 5, Speed = 10 };
+        Files.Write(Files.AutopilotPath, command);
+        // Eight engine steps an update, so the flight takes an eighth of its time.
+        var a = w.Run(x => x.Autopilot.CommandId == command.Id && x.Autopilot.State == "Маршрут завершён", () => { for (int i = 0; i < 8; i++) Sandbox.MySandboxGame.Step(1 / 60.0); }).Autopilot;
+        Assert.Equal(("Маршрут завершён", true), (a.State, Vector3D.Distance(Remote(ship).GetPosition(), new(71, 0, 5)) < 1.5));
+    }
+
+    [Fact]
+    public void MiningStartsFromTheHostWorldsMinerAtTheBase()
+    {
+        using var host = new PluginHost();
+        Snapshot s = new();
+        bool Read(Func<Snapshot, bool> until) { try { s = Files.Read<Snapshot>(Files.SnapshotPath); } catch (IOException) { } catch (InvalidOperationException) { } return until(s); }
+        host.Run(() => Read(x => x.Autopilot.Session != ""));
+        var command = new AutopilotCommand { Mode = Mining, Session = s.Autopilot.Session, Backend = FlightBackend.Plugin, RemoteControllerId = host.World.MinerRemote.EntityId,
+            AsteroidId = host.World.Asteroid.EntityId, AllowUncoveredMining = true };
+        Files.Write(Files.AutopilotPath, command);
+        host.Run(() => Read(x => x.Autopilot.CommandId == command.Id && x.Autopilot.State.StartsWith("Выход")));
+        Assert.Equal(("Выход из стыковочного коридора перед полётом", true), (s.Autopilot.State, s.Autopilot.Active));
     }
 }
 

@@ -132,7 +132,7 @@ public sealed partial class World
         // The miner, docked to the base's port: drills and a welder facing forward, a hold.
         Miner = Ship("Шахтёр", new Vector3D(-75, 0, 30), out MinerRemote);
         for (int x = -1; x <= 1; x++) Place<MyShipDrill>(Miner, DrillBlock, x, 0, -2, "Бур", PlayerId).Enabled = false;
-        Place<MyShipWelder>(Miner, WelderBlock, 0, 1, -2, "Сварщик шахтёра", PlayerId).Enabled = false;
+        Place<MyShipWelder>(Miner, WelderBlock, 0, 1, -1, "Сварщик шахтёра", PlayerId).Enabled = false;
         Place<MyCargoContainer>(Miner, CargoBlock, 0, 1, 1, "Трюм", PlayerId);
         MinerConnector = Place<MyShipConnector>(Miner, Connector, -2, 0, 0, "Коннектор шахтёра", PlayerId, Dir.Left);
         MinerConnector.Connect();

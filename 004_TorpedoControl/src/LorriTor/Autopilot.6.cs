@@ -134,7 +134,9 @@ partial class Autopilot : IDisposable
         // The probe point follows the velocity for braking distance plus 50 m, but no farther than
         // 2 m short of the waypoint. Below 0.1 m/s it is the ship itself.
         var aheadStatus=speed>.1?position+Vector3D.Normalize(velocity)*Math.Min(Status.BrakingDistance+50,Math.Max(0,distance-2)):position;
-        var blockedStatus = obstacles.Any(b =>
+        // A waypoint is dropped up to 4 m short of it, so the next leg may start 4 m off the route:
+        // the boxes the route was planned around are checked 4 m smaller.
+        var blockedStatus = obstacles.Select(b => { b.Inflate(-4); return b; }).Any(b =>
             DirectNavigation.Blocked(position, waypoint, b) || DirectNavigation.Blocked(position, aheadStatus, b));
         if (blockedStatus)
         {
