@@ -324,7 +324,7 @@ public class PluginShipJobTests
         Snapshot s = new();
         bool Read(Func<Snapshot, bool> until) { try { s = Files.Read<Snapshot>(Files.SnapshotPath); } catch (IOException) { } catch (InvalidOperationException) { } return until(s); }
         host.Run(() => Read(x => x.Autopilot.Session != ""));
-        var command = new AutopilotCommand { Mode = Mining, Session = s.Autopilot.Session, Backend = FlightBackend.Plugin, RemoteControllerId = host.World.MinerRemote.EntityId,
+        var command = new AutopilotCommand { Mode = Mining, Session = s.Autopilot.Session, Backend = FlightBackend.Plugin, RemoteControllerId = host.World.Miner.GetFatBlocks().OfType<MyRemoteControl>().Single().EntityId,
             AsteroidId = host.World.Asteroid.EntityId, AllowUncoveredMining = true };
         Files.Write(Files.AutopilotPath, command);
         host.Run(() => Read(x => x.Autopilot.CommandId == command.Id && x.Autopilot.State.StartsWith("Выход")));

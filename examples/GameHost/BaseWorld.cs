@@ -75,7 +75,7 @@ public sealed partial class World
         Asteroid = new MyVoxelMap(storage, "Астероид") { DisplayName = "Астероид", WorldMatrix = MatrixD.CreateWorld(new Vector3D(-250, 0, -350), Vector3D.Forward, Vector3D.Up) };
         MyEntities.Add(Asteroid);
 
-        Base = Grid("База", new Vector3D(-90, 0, 30), true);
+        Base = Grid("База", new Vector3D(-90, 0, 60), true);
         for (int x = -2; x <= 2; x++) for (int z = -2; z <= 2; z++) Armor(Base, x, 0, z, PlayerId);
         Charged(Place<MyBatteryBlock>(Base, Battery, -2, 1, 2, "Батарея базы", PlayerId));
         Cargo = Place<MyCargoContainer>(Base, CargoBlock, -2, 1, -2, "Склад", PlayerId);
@@ -126,8 +126,8 @@ public sealed partial class World
         // A damaged hull block within the held welder's reach.
         Escort.AddBlock(HullBlock, new Vector3I(-2, 0, 0), null, new MyBlockOrientation(Dir.Forward, Dir.Up), PlayerId).Integrity = HullBlock.MaxIntegrity * .3f;
 
-        // The miner, docked to the base's port: drills and a welder facing forward, a hold.
-        Miner = Ship("Шахтёр", new Vector3D(-75, 0, 30));
+        // The miner, docked to the base's port: drills, a welder behind them, a hold; its way out of the dock (+X) passes clear of the escort.
+        Miner = Ship("Шахтёр", new Vector3D(-75, 0, 60));
         for (int x = -1; x <= 1; x++) Place<MyShipDrill>(Miner, DrillBlock, x, 0, -2, "Бур", PlayerId).Enabled = false;
         Place<MyShipWelder>(Miner, WelderBlock, 0, 1, -1, "Сварщик шахтёра", PlayerId).Enabled = false;
         Place<MyCargoContainer>(Miner, CargoBlock, 0, 1, 1, "Трюм", PlayerId);
