@@ -327,13 +327,13 @@ public class PluginShipJobTests
         var command = new AutopilotCommand { Mode = Mining, Session = s.Autopilot.Session, Backend = FlightBackend.Plugin, RemoteControllerId = host.World.Miner.GetFatBlocks().OfType<MyRemoteControl>().Single().EntityId,
             AsteroidId = host.World.Asteroid.EntityId, AllowUncoveredMining = true };
         Files.Write(Files.AutopilotPath, command);
-        // Out of the dock's corridor, then on to the asteroid; eight engine steps an update.
+        // Out of the dock's corridor and on to the asteroid's ore; eight engine steps an update.
         host.Run(() =>
         {
             for (int i = 0; i < 7; i++) Sandbox.MySandboxGame.Step(1 / 60.0);
             return Read(x => x.Autopilot.CommandId == command.Id && (x.Autopilot.State.StartsWith("Автобурение") || !x.Autopilot.Active));
         }, 30);
-        Assert.StartsWith("Автобурение: подход", s.Autopilot.State);
+        Assert.Equal(("Автобурение", true), (s.Autopilot.State.Split(':')[0], s.Autopilot.Active));
     }
 }
 
