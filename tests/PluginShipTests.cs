@@ -317,23 +317,39 @@ public class PluginShipJobTests
         Assert.Equal(("Маршрут завершён", true), (a.State, Vector3D.Distance(Remote(ship).GetPosition(), new(71, 0, 5)) < 1.5));
     }
 
+    // Sends a flight of the host world's miner and runs it, eight engine steps an update, until its status starts with state or it ends.
+    static AutopilotStatus Fly(PluginHost host, AutopilotCommand command, string state)
+    {
+        Snapshot s = new();
+        bool Read(Func<Snapshot, bool> until) { try { s = Files.Read<Snapshot>(Files.SnapshotPath); } catch (IOException) { } catch (InvalidOperationException) { } return until(s); }
+        host.Run(() => Read(x => x.Autopilot.Session != ""));
+        command.Session = s.Autopilot.Session; command.Backend = FlightBackend.Plugin;
+        command.RemoteControllerId = host.World.Miner.GetFatBlocks().OfType<MyRemoteControl>().Single().EntityId;
+        Files.Write(Files.AutopilotPath, command);
+        host.Run(() =>
+        {
+            for (int i = 0; i < 7; i++) Sandbox.MySandboxGame.Step(1 / 60.0);
+            return Read(x => x.Autopilot.CommandId == command.Id && (x.Autopilot.State.StartsWith(state) || !x.Autopilot.Active));
+        }, 30);
+        return s.Autopilot;
+    }
+
     [Fact]
     public void MiningLeavesTheHostWorldsBaseForTheAsteroid()
     {
         using var host = new PluginHost();
-        Snapshot s = new();
-        bool Read(Func<Snapshot, bool> until) { try { s = Files.Read<Snapshot>(Files.SnapshotPath); } catch (IOException) { } catch (InvalidOperationException) { } return until(s); }
-        host.Run(() => Read(x => x.Autopilot.Session != ""));
-        var command = new AutopilotCommand { Mode = Mining, Session = s.Autopilot.Session, Backend = FlightBackend.Plugin, RemoteControllerId = host.World.Miner.GetFatBlocks().OfType<MyRemoteControl>().Single().EntityId,
-            AsteroidId = host.World.Asteroid.EntityId, AllowUncoveredMining = true };
-        Files.Write(Files.AutopilotPath, command);
-        // Out of the dock's corridor and on to the asteroid's ore; eight engine steps an update.
-        host.Run(() =>
-        {
-            for (int i = 0; i < 7; i++) Sandbox.MySandboxGame.Step(1 / 60.0);
-            return Read(x => x.Autopilot.CommandId == command.Id && (x.Autopilot.State.StartsWith("Автобурение") || !x.Autopilot.Active));
-        }, 30);
-        Assert.Equal(("Автобурение", true), (s.Autopilot.State.Split(':')[0], s.Autopilot.Active));
+        // Out of the dock's corridor and on to the asteroid's ore.
+        var a = Fly(host, new() { Mode = Mining, AsteroidId = host.World.Asteroid.EntityId, AllowUncoveredMining = true }, "Автобурение");
+        Assert.Equal(("Автобурение", true), (a.State.Split(':')[0], a.Active));
+    }
+
+    [Fact]
+    public void TheMinerFlownOutOfTheHostWorldsDockDocksAgainAtTheBase()
+    {
+        using var host = new PluginHost();
+        Fly(host, new() { Mode = RecordDock }, "База запомнена");
+        Assert.Equal("Маршрут завершён", Fly(host, new() { Mode = Coordinates, X = -20, Z = 120 }, "Маршрут завершён").State);
+        Assert.Equal("Возврат завершён: корабль пристыкован к базе", Fly(host, new() { Mode = ReturnBase }, "Возврат завершён").State);
     }
 }
 

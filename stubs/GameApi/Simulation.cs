@@ -1,6 +1,6 @@
 // Stand-in of the game's API for building and running the plug-in without the game; stores state, draws nothing.
 // The engine's part of a game update that the plug-in relies on: game time, a plain physics step (thrust,
-// gravity and dampeners move grids, gyro overrides turn them, grids that meet stop together) and a render frame.
+// gravity and dampeners move grids, gyro overrides turn them, grids stop together where their blocks meet) and a render frame.
 using Sandbox.Engine.Physics;
 using Sandbox.Game;
 using Sandbox.Game.Entities;
@@ -67,13 +67,22 @@ namespace Sandbox.Engine.Physics
                 }
         }
 
+        // Grids meet where their blocks do: once two grids' boxes meet, their blocks' boxes are tested.
         static bool Touch(Body a, Body b) => a.Grids.Any(x => b.Grids.Any(y =>
         {
             BoxOf(x, out var one); BoxOf(y, out var two);
-            return one.Intersects(two);
+            return one.Intersects(two) && x.CubeBlocks.Select(BoxOf).Where(p => p.Intersects(two)).Any(p => y.CubeBlocks.Any(q => p.Intersects(BoxOf(q))));
         }));
 
         static void BoxOf(MyCubeGrid grid, out BoundingBoxD box) { box = grid.PositionComp.WorldAABB; box.Inflate(-0.05); }
+
+        static BoundingBoxD BoxOf(MySlimBlock block)
+        {
+            double size = block.CubeGrid.GridSize;
+            var box = new BoundingBoxD(block.Min * size - new Vector3D(size / 2), block.Max * size + new Vector3D(size / 2)).TransformFast(block.CubeGrid.WorldMatrix);
+            box.Inflate(-0.05);
+            return box;
+        }
 
         static void Move(Body body, double dt)
         {
