@@ -317,7 +317,8 @@ public class PluginShipJobTests
         Assert.Equal(("Маршрут завершён", true), (a.State, Vector3D.Distance(Remote(ship).GetPosition(), new(71, 0, 5)) < 1.5));
     }
 
-    // Sends a flight of the host world's miner and runs it, eight engine steps an update, until its status starts with state or it ends.
+    // Sends a flight of the host world's miner and runs it, eight engine steps an update, until its status starts with state, for at most 30 s.
+    // A snapshot may be written while a flight restarts, showing it stopped for a moment, so a stop does not end the wait.
     static AutopilotStatus Fly(PluginHost host, AutopilotCommand command, string state)
     {
         Snapshot s = new();
@@ -329,7 +330,7 @@ public class PluginShipJobTests
         host.Run(() =>
         {
             for (int i = 0; i < 7; i++) Sandbox.MySandboxGame.Step(1 / 60.0);
-            return Read(x => x.Autopilot.CommandId == command.Id && (x.Autopilot.State.StartsWith(state) || !x.Autopilot.Active));
+            return Read(x => x.Autopilot.CommandId == command.Id && x.Autopilot.State.StartsWith(state));
         }, 30);
         return s.Autopilot;
     }
