@@ -427,12 +427,12 @@ namespace LorriTor
         }
         private static IEnumerable<(MyProjectorBase projector, MySlimBlock block)> ProjectionBlocks()
         {
-            foreach (MyCubeGrid grid in MyEntities.GetEntities().OfType<MyCubeGrid>().Where(g => !g.Closed && g.Physics != null))
-                foreach (MyProjectorBase projector in grid.GetFatBlocks().OfType<MyProjectorBase>())
+            foreach (MyCubeGrid grid in MyEntities.GetEntities().OfType<MyCubeGrid>().ToArray().Where(g => !g.Closed && g.Physics != null))
+                foreach (MyProjectorBase projector in grid.GetFatBlocks().OfType<MyProjectorBase>().ToArray())
                 {
                     if (projector.Closed || !projector.IsWorking || projector.ProjectedGrid == null || !Own(projector.SlimBlock) ||
                         !projector.HasPlayerAccess(MySession.Static.LocalPlayerId, MyRelationsBetweenPlayerAndBlock.NoOwnership)) continue;
-                    foreach (MySlimBlock block in projector.ProjectedGrid.GetBlocks()) yield return (projector, block);
+                    foreach (MySlimBlock block in projector.ProjectedGrid.GetBlocks().ToArray()) yield return (projector, block);
                 }
         }
         private static void UpdateProjections(Settings settings, MyCharacter character)
