@@ -345,7 +345,9 @@ internal sealed partial class Autopilot : IDisposable
             {
                 // Every detour waypoint is rechecked against terrain, since the router only sees
                 // boxes.
-                if (!TerrainClear(current, waypoint))
+                // The climb straight up from the start is exempt, since the start itself may sit on
+                // the surface.
+                if (!(terrain.Count > 1 && current == from && target == terrain[0]) && !TerrainClear(current, waypoint))
                 {
                     throw new InvalidOperationException("Обход препятствия пересекает рельеф планеты");
                 }

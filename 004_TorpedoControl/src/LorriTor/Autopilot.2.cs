@@ -224,7 +224,7 @@ internal sealed partial class Autopilot : IDisposable
     /// each is dereferenced.
     /// </summary>
     void RefreshAtmosphericThrusters() {
-        var d = thrusters.Where(t => t.BlockDefinition.TypeId.ToString().Contains("AtmosphericThrust")).ToArray();
+        var d = thrusters.Where(t => t.BlockDefinition.SubtypeName != null && t.BlockDefinition.SubtypeName.Contains("AtmosphericThrust")).ToArray();
         foreach (var t in d) {
             // The thruster must be off, functional and accessible to the local player. Its
             // effective thrust must also exceed max(1, 1% of MaxThrust). For example, MaxThrust
