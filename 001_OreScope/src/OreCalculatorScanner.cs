@@ -79,7 +79,9 @@ internal sealed class OreCalculatorScanner
             }
             if (index >= blocks.Length)
             {
-                current.Stock = stock.Values.OrderBy(s => s.Kind).ThenBy(s => s.Name).ToList(); current.Utc = DateTime.UtcNow; completed.Add(current); current = null; continue;
+                current.Stock = stock.Values.OrderBy(s => s.Kind).ThenBy(s => s.Name).ToList(); current.Utc = DateTime.UtcNow; completed.Add(current); current = null;
+                if (jobs.Count == 0) { Results = completed.ToList(); Status = "Обновлено баз: " + Results.Count; next = DateTime.UtcNow.AddSeconds(5); return; }
+                continue;
             }
             var block = blocks[index++];
             // A failing block is counted in Errors and the scan moves on to the next one.
