@@ -78,7 +78,7 @@ public sealed class CameraForm:Form
  public CameraForm(bool preview=false)
  {
   this.preview=preview;
-  Text="VELLANIA · Камера грида · независимый вид (прототип)";ClientSize=new(800,520);MinimumSize=new(200,120);TopMost=true;FormBorderStyle=FormBorderStyle.None;
+  Text="VELLANIA · Камера грида · независимый вид (прототип)";ClientSize=new(800,520);MinimumSize=new(200,120);TopMost=true;FormBorderStyle=FormBorderStyle.None;Padding=new(6);
   var panel=new TableLayoutPanel{Dock=DockStyle.Top,AutoSize=true,RowCount=2,ColumnCount=1};
   panel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));SettingsPanel=panel;
   panel.RowStyles.Add(new RowStyle());panel.RowStyles.Add(new RowStyle());
