@@ -95,6 +95,7 @@ internal sealed class FactorySettingsEditor : Form
             }
             catch (IOException) { }
             catch (JsonException) { }
+            catch (KeyNotFoundException) { }
         }
     }
 
