@@ -378,8 +378,9 @@ sealed class AutopilotView : UserControl
   {
     // In fleet modes the remote choice means the leader, so its hint is replaced.
     if(mode.SelectedIndex==8)remoteHelp.Text="Выберите главный корабль. Управляйте им сами; плагин управляет отмеченными ведомыми.";if(mode.SelectedIndex==9)remoteHelp.Text="Выберите главный корабль группы. Плагин переключает УУ и запускает прыжки по очереди.";
-    // Falls back to the plugin's ship grid only when nothing is selected in the remote list.
-    var leaderGrid=(remoteController.SelectedItem as RemoteControllerInfo)?.GridId??state.ShipGridId;
+    // Falls back to the plugin's ship grid when nothing or the current-ship placeholder (grid 0) is
+    // selected in the remote list.
+    var leaderGrid=(remoteController.SelectedItem as RemoteControllerInfo)?.GridId is {} pickedGrid&&pickedGrid!=0?pickedGrid:state.ShipGridId;
     // The leader's own grid is left out of the follower list.
     var ships=state.FleetShips.Where(s=>s.GridId!=leaderGrid).ToArray();var signature=string.Join("|",ships.Select(s=>$"{s.RemoteId}:{s.Name}:{s.ChargedDrives}:{s.JumpDrives}"));
     // The list is rebuilt only when ships or drive counts change. Checks come from the saved set
