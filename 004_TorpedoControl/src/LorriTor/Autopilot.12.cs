@@ -25,7 +25,7 @@ namespace LorriTor
 		{
 			if (dockShipConnector == null || dockShipConnector.Closed || !dockShipConnector.IsFunctional || !dockShipConnector.HasPlayerAccess(MySession.Static.LocalPlayerId)) { Stop("Вылет отменён: коннектор корабля недоступен"); return; }
 			if (grid.GetBlocks().Count != dockPlan.ShipBlocks) { Stop("Вылет отменён: конструкция корабля изменилась"); return; }
-			List<MyCubeGrid> connected=new List<MyCubeGrid>();grid.GetConnectedGrids(GridLinkTypeEnum.Physical,connected);bool attached=connected.Any(g=>g!=grid)||HasDockAttachment();
+			bool attached=HasDockAttachment();
 			if(!departureReleased)
 			{
 				foreach(IMyThrust thruster in thrusters.Where(t=>!t.Closed)) FlightActuation.Set(thruster,"ThrustOverridePercentage",0,v=>thruster.ThrustOverridePercentage=v);
