@@ -243,7 +243,7 @@ internal sealed partial class Autopilot : IDisposable
         var g = pilot.GetNaturalGravity(); var up=g.LengthSquared()>.01 ? -Vector3D.Normalize(g) : pilot.WorldMatrix.Up;
         // Lift is current thrust times its alignment with up. Sideways thrusters give about zero
         // and opposite-facing ones give a negative share. Anything at or below .001 counts as 0.
-        Status.AtmosphericLift = d.Where(t => t.IsWorking && t.Enabled).Sum(t => { double e=t.CurrentEffectiveThrust; return e<=.001 ? 0 : e * Vector3D.Dot(t.WorldMatrix.Forward, up); });
+        Status.AtmosphericLift = d.Where(t => t.IsWorking && t.Enabled).Sum(t => { double e=t.CurrentEffectiveThrust; return e<=.001 ? 0 : e * Vector3D.Dot(t.WorldMatrix.Backward, up); });
         // Physical mass times gravity magnitude. For example, 20,000 kg at 9.81 m/s² is 196,200,
         // and the result is 0 away from gravity.
         Status.Weight = pilot.CalculateShipMass().PhysicalMass * g.Length();
