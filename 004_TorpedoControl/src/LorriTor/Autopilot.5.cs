@@ -39,7 +39,7 @@ sealed partial class Autopilot : IDisposable
         double mass = pilot.CalculateShipMass().PhysicalMass;
         // A dot product below -0.7 keeps thrusters whose forward vector lies within about 45° of
         // straight down, which are the ones that lift.
-        double vertical = thrusters.Where(thruster => thruster.WorldMatrix.Forward.Dot(up) < -.7).Sum(thruster => thruster.MaxEffectiveThrust);
+        double vertical = thrusters.Where(thruster => thruster.IsWorking && thruster.WorldMatrix.Forward.Dot(up) < -.7).Sum(thruster => thruster.MaxEffectiveThrust);
         // Never rise while gravity is being cancelled.  The margin leaves room
         // for planetary gravity increase and grid mass changes during descent.
         if (mass <= 0 || vertical < mass * gravity.Length() * 1.2)
