@@ -214,7 +214,7 @@ internal sealed partial class Autopilot : IDisposable
     private double weldPendingCount;
     /// <summary>
     /// Decides from the block definition, not the type name. The thruster must need atmosphere, and
-    /// its effectiveness must rise with influence. RefreshAtmosphericThrusters picks by type name
+    /// its effectiveness must rise with influence. RefreshAtmosphericThrusters picks by subtype name
     /// instead, so the two sets can differ.
     /// </summary>
     static bool IsAtmospheric(IMyThrust t) { return t is MyThrust m && m.BlockDefinition.NeedsAtmosphereForInfluence && m.BlockDefinition.EffectivenessAtMaxInfluence > m.BlockDefinition.EffectivenessAtMinInfluence; }
@@ -224,7 +224,7 @@ internal sealed partial class Autopilot : IDisposable
     /// set, because all three are dereferenced.
     /// </summary>
     void RefreshAtmosphericThrusters() {
-        var d = thrusters.Where(t => t.BlockDefinition.TypeId.ToString().Contains("AtmosphericThrust")).ToArray();
+        var d = thrusters.Where(t => t.BlockDefinition.SubtypeName != null && t.BlockDefinition.SubtypeName.Contains("AtmosphericThrust")).ToArray();
         foreach (var t in d) {
             // Switched on only if the thruster is off, functional and reachable by the local
             // player. Its effective thrust must also beat the larger of 1 and 1% of its maximum.
@@ -244,7 +244,7 @@ internal sealed partial class Autopilot : IDisposable
         var g = pilot.GetNaturalGravity(); var up=g.LengthSquared()>.01 ? -Vector3D.Normalize(g) : pilot.WorldMatrix.Up;
         // Each thruster adds its current thrust projected onto up. Sideways thrusters add about
         // zero, and ones facing the other way subtract. Thrust at or below .001 counts as zero.
-        Status.AtmosphericLift = d.Where(t => t.IsWorking && t.Enabled).Sum(t => { double e=t.CurrentEffectiveThrust; return e<=.001 ? 0 : e * VRageMath.Vector3D.Dot(t.WorldMatrix.Forward, up); });
+        Status.AtmosphericLift = d.Where(t => t.IsWorking && t.Enabled).Sum(t => { double e=t.CurrentEffectiveThrust; return e<=.001 ? 0 : e * VRageMath.Vector3D.Dot(t.WorldMatrix.Backward, up); });
         // Mass times gravity magnitude. For example, 20,000 kg at 9.81 m/s² gives 196,200, and the
         // result is zero in space.
         Status.Weight = pilot.CalculateShipMass().PhysicalMass * g.Length();
