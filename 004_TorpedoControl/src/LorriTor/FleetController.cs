@@ -275,7 +275,10 @@ namespace LorriTor
                     || target.IsConnectedTo(leaderGrid, GridLinkTypeEnum.Physical)))
                 || members.Any(m => m.Grid == target || m.Grid.IsConnectedTo(target, GridLinkTypeEnum.Physical))))
                 throw new Exception("Цель недоступна или входит в вашу группу");
-            Member m = members.FirstOrDefault(x => x.Pilot.EntityId == remoteId);
+            MyEntity re; MyEntities.TryGetEntityById(remoteId, out re);
+            IMyCubeGrid requestedGrid = (re as IMyRemoteControl)?.CubeGrid;
+            Member m = members.FirstOrDefault(x => x.Pilot.EntityId == remoteId
+                || (requestedGrid != null && requestedGrid == x.Grid));
             // An attack can recruit a ship outside the fleet. It is validated like a constructor
             // member and restarts the magnetic departure for the whole fleet.
             if (m == null) {
@@ -492,7 +495,7 @@ namespace LorriTor
             Vector3D gravity = leaderCharacter != null
                 ? Sandbox.Game.GameSystems.MyGravityProviderSystem.CalculateNaturalGravityInPoint(
                     leaderCharacter.PositionComp.GetPosition())
-                : leader.GetTotalGravity();
+                : leader.GetNaturalGravity();
             // Natural gravity above 0.05 m/s² at the leader ends the formation with an exception.
             if (gravity.Length() > 0.05) throw new Exception("Ведущий вошёл в гравитацию: построение остановлено");
             if (DateTime.UtcNow >= worldAt)
