@@ -168,7 +168,7 @@ unfinished = settings.HighlightUnfinishedOnly;
             if (seat != cockpit.EntityId) { seat = cockpit.EntityId; next = now.AddMilliseconds(750); attempts = 0; }
             var system = leader.GridSystems?.ControlSystem;
             if (system == null) return;
-            if (system.GetController() == controller) { State = ""; return; }
+            if (system.GetController() == controller) { attempts = 0; next = now.AddMilliseconds(750); State = ""; return; }
             if (now < next) return;
             next = now.AddSeconds(1);
             var controls = system.GetControllers().ToArray();
