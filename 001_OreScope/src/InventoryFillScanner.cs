@@ -61,7 +61,11 @@ internal sealed class InventoryFillScanner {
                     var job = jobs.Dequeue(); current = job.Group; blocks = job.Blocks; index = 0;
                 }
                 // A group ends up in the results only if it yielded at least one inventory.
-                if (index >= blocks.Length) { current.Utc = DateTime.UtcNow; if (current.Inventories.Count > 0) completed.Add(current); current = null; continue; }
+                if (index >= blocks.Length) {
+                    current.Utc = DateTime.UtcNow; if (current.Inventories.Count > 0) completed.Add(current); current = null;
+                    if (jobs.Count == 0) { Results = completed.ToList(); Status = Results.Count == 0 ? "Доступные инвентари в радиусе сканирования не найдены" : "Обновлено: " + Results.Count; next = DateTime.UtcNow.AddSeconds(5); return; }
+                    continue;
+                }
                 var block = blocks[index++];
                 try {
                     if (block.Closed || !block.HasPlayerAccess(MySession.Static.LocalPlayerId, VRage.Game.MyRelationsBetweenPlayerAndBlock.NoOwnership)) { current.Errors++; continue; }
