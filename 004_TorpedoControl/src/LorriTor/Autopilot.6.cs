@@ -65,6 +65,7 @@ partial class Autopilot : IDisposable
             for (var i = 1; i <= samples; i++) points.Add(center + (f * Math.Cos(angle * i / samples) + axis * Math.Sin(angle * i / samples)) * radius);
         }
         points.Add(to);
+        climbPoint = points.Count > 1 ? points[0] : null;
 
         var previous = from;
         foreach (var point in points)
@@ -73,7 +74,9 @@ partial class Autopilot : IDisposable
             var local = obstacles.Where(b => b.Intersects(corridor)).ToArray();
             foreach (var part in DirectNavigation.Route(previous, point, local, maximumIterations: 32))
             {
-                if (!TerrainClear(previous, part)) throw new InvalidOperationException("Обход препятствия пересекает рельеф планеты");
+                // The climb straight up from the start is exempt, since the start itself may sit on
+                // the surface.
+                if (!(previous == from && point == climbPoint) && !TerrainClear(previous, part)) throw new InvalidOperationException("Обход препятствия пересекает рельеф планеты");
                 directPath.Enqueue(part); previous = part;
             }
         }
@@ -155,8 +158,9 @@ partial class Autopilot : IDisposable
                 return;
             }
         }
-        // The terrain check runs only on rescan ticks, so the last result holds between scans.
-        if (rescan) terrainThreat = !TerrainClear(position, aheadStatus);
+        // The terrain check runs only on rescan ticks, so the last result holds between scans. The
+        // climb from the start is not checked, for the same reason as in BuildDirectRoute.
+        if (rescan) terrainThreat = waypoint != climbPoint && !TerrainClear(position, aheadStatus);
         if (terrainThreat) advance = 0;
 
         if (command.Mode == AutopilotMode.Coordinates && !blockedStatus && !terrainThreat)
