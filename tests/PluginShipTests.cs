@@ -317,6 +317,26 @@ public class PluginShipJobTests
         Assert.Equal(("Маршрут завершён", true), (a.State, Vector3D.Distance(Remote(ship).GetPosition(), new(71, 0, 5)) < 1.5));
     }
 
+    [Fact]
+    public void AFlightFromAPlanetsSurfaceClimbsOutAndCountsItsAtmosphericThrusterAsLift()
+    {
+        using var w = new ShipWorld();
+        // The surface lies 10 m below the ship.
+        MyEntities.Add(new MyPlanet(new MyOctreeStorage(new Vector3I(8)), "Планета", 60000, 1) { WorldMatrix = MatrixD.CreateWorld(new Vector3D(0, -60010, 0), Vector3D.Forward, Vector3D.Up) });
+        var ship = w.Ship("Корабль", Vector3D.Zero);
+        // Atmospheric thrusters share the thruster type; the subtype names them. This one pushes the nose on, up once the ship
+        // has turned to climb, so it carries a good part of the weight.
+        var atmospheric = Def<MyThrustDefinition>("Thrust", "LargeBlockLargeAtmosphericThrust"); atmospheric.ForceMagnitude = 4e6f;
+        w.Put(ship, atmospheric, new(2, 0, 0), new MyThrust(), new(Dir.Backward, Dir.Up));
+        w.Start();
+        var command = new AutopilotCommand { Mode = Coordinates, Session = w.Session, Backend = FlightBackend.Plugin, RemoteControllerId = Remote(ship).EntityId, X = 300, Y = 200 };
+        Files.Write(Files.AutopilotPath, command);
+        // One engine step an update, as in the game, so the first in-flight terrain checks still find the ship at the surface.
+        var a = w.Run(x => x.Autopilot.CommandId == command.Id && x.Autopilot.AtmosphericLift > x.Autopilot.Weight / 4 && ship.WorldMatrix.Translation.Y > 40, () => Sandbox.MySandboxGame.Step(1 / 60.0)).Autopilot;
+        Assert.Equal((true, "Полёт к координатам", 1, true), (a.Active, a.State.Split('•')[0].Trim(), a.AtmosphericInstalled, a.AtmosphericLift > a.Weight / 4));
+        Assert.True(ship.WorldMatrix.Translation.Y > 40);
+    }
+
     // Sends a flight of the host world's miner and runs it, eight engine steps an update, until its status starts with state, for at most 30 s.
     // A snapshot may be written while a flight restarts, showing it stopped for a moment, so a stop does not end the wait.
     static AutopilotStatus Fly(PluginHost host, AutopilotCommand command, string state)

@@ -1,5 +1,6 @@
 using Microsoft.CSharp;
 using System.CodeDom.Compiler;
+using System.Text.Json.Nodes;
 using TorpedoControl;
 using Xunit;
 
@@ -55,6 +56,13 @@ public class ProgramSwitchTests
         FactorySettingsEditor.InitializePreferences();
         Assert.Equal(11, Directory.GetFiles(Files.DefaultFolder, "*.json").Length);
         Assert.Equal(5000m, data.Read<RadarViewSettings>("radar-view").Radius);
+        // An older profile without one section still gives the others.
+        var older = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, FactoryDefaults.FileName)))!.AsObject();
+        older.Remove("radar-view");
+        var profile = Path.Combine(data.Root, "older.json"); File.WriteAllText(profile, older.ToJsonString());
+        var user = Path.Combine(data.Root, "user");
+        FactorySettingsEditor.InitializePreferences(user, profile);
+        Assert.Equal(10, Directory.GetFiles(user, "*.json").Length);
     }
 
     [Fact]
