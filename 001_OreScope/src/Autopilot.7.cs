@@ -252,8 +252,7 @@ internal sealed partial class Autopilot : IDisposable
         { Stop("Вылет отменён: коннектор корабля недоступен"); return; }
         // Any added or removed block cancels the departure.
         if (grid.GetBlocks().Count != dockPlan.ShipBlocks) { Stop("Вылет отменён: конструкция корабля изменилась"); return; }
-        var linked = new List<MyCubeGrid>(); grid.GetConnectedGrids(VRage.Game.ModAPI.GridLinkTypeEnum.Physical, linked);
-        bool attached = linked.Any(g => g != grid) || HasDockAttachment();
+        bool attached = HasDockAttachment();
         if (!departureReleased)
         {
             foreach (var thrust in thrusters.Where(t => !t.Closed)) thrust.ThrustOverridePercentage = 0f;
