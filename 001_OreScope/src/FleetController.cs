@@ -112,7 +112,7 @@ internal sealed class FleetController : IDisposable
         // Formation control runs at most every 34 ms and never reports completion.
         if (DateTime.UtcNow < controlAt) return false;
         controlAt = DateTime.UtcNow.AddMilliseconds(34);
-        if (leader.GetTotalGravity().Length() > .05) throw new Exception("Ведущий вошёл в гравитацию: построение остановлено");
+        if (leader.GetNaturalGravity().Length() > .05) throw new Exception("Ведущий вошёл в гравитацию: построение остановлено");
         // Obstacles refresh once per second, so entries may close in between; Boxes skips closed
         // ones. Planets and non-root voxels are excluded.
         if (DateTime.UtcNow >= worldAt) { worldAt = DateTime.UtcNow.AddSeconds(1); obstacles = MyEntities.GetEntities().Where(e => !e.Closed && !e.MarkedForClose && ((e is MyCubeGrid gr && gr.Physics != null) || (e is MyVoxelMap vm && !(e is MyPlanet) && vm.RootVoxel == vm))).ToArray(); }
