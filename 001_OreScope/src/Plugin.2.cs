@@ -428,7 +428,7 @@ sealed class Scan : IDisposable
     public readonly VRage.Game.Voxels.IMyStorage Storage;
     public readonly int Lod;
     long dirtyAt;
-    string error, limit;
+    string error, sizeError;
     readonly VRageMath.Vector3I min, max;
     VRageMath.Vector3I cursor;
     long done, total;
@@ -462,7 +462,7 @@ sealed class Scan : IDisposable
         total = (size.X + Chunk - 1L) / Chunk * ((size.Y + Chunk - 1L) / Chunk) *
             ((size.Z + Chunk - 1L) / Chunk);
         if (size.X <= 0 || size.Y <= 0 || size.Z <= 0 || total > 2 * 1024 * 1024 / 4)
-            error = limit = "Размер хранилища превышает лимит сканера";
+            error = sizeError = "Размер хранилища превышает лимит сканера";
         foreach (var definition in MyDefinitionManager.Static.GetVoxelMaterialDefinitions())
         {
             materialNames[definition.Index] = definition.MinedOre;
@@ -495,7 +495,7 @@ sealed class Scan : IDisposable
             cursor = min;
             SamplesRead = SkippedChunks = 0;
             ScanMilliseconds = 0;
-            error = limit;
+            error = sizeError;
             // The dirty flag is cleared only if no new edit arrived during the reset. Otherwise it
             // stays set, and a later step waits and resets again.
             if (Interlocked.CompareExchange(ref dirtyAt, 0, due) != due)

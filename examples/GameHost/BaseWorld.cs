@@ -100,7 +100,7 @@ public sealed partial class World
         BuildShips();
     }
 
-    /// <summary>Input for the ship autopilot, the printer and the scanners (P8–P10).</summary>
+    /// <summary>Input for the ship autopilot, the printer and the scanners.</summary>
     void BuildShips()
     {
         Place<MyFunctionalBlock>(Base, ReactorBlock, 2, 1, 2, "Реактор", PlayerId);
