@@ -13,7 +13,7 @@ public sealed class CameraInfo
     public override string ToString()=>Grid+" / "+Name+(Available?"":" · "+Reason);
 }
 
-/// <summary>Camera selection and render parameters. Zero fps disables rendering immediately.</summary>
+/// <summary>Camera selection and render parameters. Zero fps renders without a frame limit.</summary>
 public sealed class CameraRequest
 {
     public string Session{get;set;}="";

@@ -1,6 +1,6 @@
 namespace TorpedoControl;
 
-/// <summary>Edge detection for optional voice alerts. First observation establishes a baseline.</summary>
+/// <summary>Edge detection for optional voice alerts. After a session change, every visible enemy counts as new.</summary>
 public sealed class VoiceAlertState
 {
 	HashSet<long> enemies = new();
