@@ -334,6 +334,7 @@ internal sealed partial class Autopilot : IDisposable
             }
         }
         terrain.Add(to);
+        climbPoint = terrain.Count > 1 ? terrain[0] : null;
         var current = from;
         foreach (var target in terrain)
         {
@@ -471,8 +472,8 @@ internal sealed partial class Autopilot : IDisposable
         if (rescan)
         {
             // Terrain is rechecked only on rescan ticks, every 250 ms, and terrainThreat keeps its
-            // value in between.
-            terrainThreat = !TerrainClear(position, resourceAhead);
+            // value in between. The climb from the start is not checked, as in BuildDirectRoute.
+            terrainThreat = waypoint != climbPoint && !TerrainClear(position, resourceAhead);
         }
         if (terrainThreat)
         {

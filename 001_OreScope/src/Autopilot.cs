@@ -35,6 +35,8 @@ internal sealed partial class Autopilot : IDisposable
     private long resourceGrid;
     private bool controllingGyros;
     private bool terrainThreat;
+    /// <summary>The point straight above the start that a route over a planet climbs to first.</summary>
+    private Vector3D? climbPoint;
     private DateTime nextObstacles;
     private DockProfile rememberedDock;
     private DockProfile dockPlan;
