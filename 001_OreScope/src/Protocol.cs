@@ -12,7 +12,7 @@ public sealed class Settings
 	public double MinimumBatteryPercent=15;
 	public double MinimumHydrogenPercent=85;
 	public bool MiningVeinsOnly=true;public bool MiningAllowUncovered;public bool MiningAutoDock;public List<DockConnectorChoice> DockConnectors=new();public List<long> FleetMembers=new();public string FleetWorld="";public double FleetGap=50;public FleetPattern FleetPattern;
-	public int OreCalculatorColumns;public int InventoryCategoryMask=0b1111111;
+	public int OreCalculatorColumns;public int InventoryCategoryMask=InventoryFilterRules.All;
 	public long PrinterRemoteId;public long PrinterProjectorId;public long PrinterWallId;public string PrinterWorld="";public PrinterBackend PrinterBackend;public long PrinterProgramId;public double PrinterFeed=.2;public int MaxAsteroids;public double RadiusMeters=5000;public double BudgetMilliseconds=2;public int ScanLod=2;public bool EspEnabled=true;public bool EspOreMarkers;public bool ShowResources;public bool HighlightBlocks;public bool HighlightOwn=true;public bool HighlightEnemies;public bool HighlightNeutral;public bool ShipsEnabled=true;public bool AreaWelding;public bool AreaWeldProjections;public bool AutoAreaWelding;public bool HighlightUnfinishedOnly;public string AreaWeldSupplyReset="";public bool AreaWeldSupply;public bool RefillTurrets;public long AreaWeldSupplyGrid;public List<string> HighlightTypes;public string EspFilter="";
 	public bool EspFilterOnly;
 	public long RescanToken;
@@ -327,7 +327,7 @@ public sealed class PrinterStatus
 	public int Layer;
 	public int Layers=46;
 	public int Complete;
-	public int Total=4084;
+	public int Total=PrinterRules.BlueprintBlockCount;
 	public int Remaining;
 	public int WallWelders;
 	public double Position;
@@ -396,7 +396,7 @@ public sealed class PrinterProfile
 	/// Each projector id has its own profile file.
 	/// </summary>
 	public static string PathFor(long projector)=>Path.Combine(Files.Folder,"printer-"+projector+".xml");
-	internal static bool go(double[]?v)=>v is{Length:3}&&v.All(double.IsFinite);
+	internal static bool IsFinitePoint(double[]?v)=>v is{Length:3}&&v.All(double.IsFinite);
 	/// <summary>
 	/// Layer must be in 0..45 and Skipped must be below Layer, with -1 meaning none skipped. Each
 	/// frame needs two unit vectors that are orthogonal within 0.001. Engines and gyros must be
