@@ -20,14 +20,14 @@ internal static class WeldingGeometry
 		// There are 24 candidates, 4 distances on each of 6 world axes around outer. Points more
 		// than 350 m from pose are dropped. The rest are ordered by the sum of squared legs
 		// start→p and p→outer.
-		return new[]{30d,75d,150d,250d}.SelectMany(d=>axes.Select(a=>outer+a*d)).Where(p=>Vector3D.DistanceSquared(p,pose)<=350*350).OrderBy(p=>Vector3D.DistanceSquared(start,p)+Vector3D.DistanceSquared(p,outer));
+		return new[]{30d,75d,150d,250d}.SelectMany(d=>axes.Select(a=>outer+a*d)).Where(p=>Vector3D.DistanceSquared(p,pose)<=LocalLimit*LocalLimit).OrderBy(p=>Vector3D.DistanceSquared(start,p)+Vector3D.DistanceSquared(p,outer));
 	}
 	internal static IEnumerable<Vector3D> EscapePoints(Vector3D start,BoundingBoxD forbidden)
 	{
 		forbidden.Inflate(5);
 		// Start is projected onto each face of the box (inflated by 5 m) along one axis at a time.
 		// Points are kept within 350 m of start, nearest first.
-		return new[]{new Vector3D(forbidden.Min.X,start.Y,start.Z),new Vector3D(forbidden.Max.X,start.Y,start.Z),new Vector3D(start.X,forbidden.Min.Y,start.Z),new Vector3D(start.X,forbidden.Max.Y,start.Z),new Vector3D(start.X,start.Y,forbidden.Min.Z),new Vector3D(start.X,start.Y,forbidden.Max.Z)}.Where(p=>Vector3D.DistanceSquared(start,p)<=350*350).OrderBy(p=>Vector3D.DistanceSquared(start,p));
+		return new[]{new Vector3D(forbidden.Min.X,start.Y,start.Z),new Vector3D(forbidden.Max.X,start.Y,start.Z),new Vector3D(start.X,forbidden.Min.Y,start.Z),new Vector3D(start.X,forbidden.Max.Y,start.Z),new Vector3D(start.X,start.Y,forbidden.Min.Z),new Vector3D(start.X,start.Y,forbidden.Max.Z)}.Where(p=>Vector3D.DistanceSquared(start,p)<=LocalLimit*LocalLimit).OrderBy(p=>Vector3D.DistanceSquared(start,p));
 	}
 	internal static Vector3D WorkFace(BoundingBoxD localBox,MatrixD world,Vector3D forward)
 	{
