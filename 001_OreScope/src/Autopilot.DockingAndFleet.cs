@@ -50,11 +50,10 @@ namespace OreScope
                     // Only the planned ship/base connector pair is exempt. Any other contact with
                     // a base block still stops the approach.
                     var isDockConnector = blockId == dockPlan.ShipConnectorId && item.Item1 == dockPlan.BaseConnectorId;
-                    var shipShape2 = shipShape;
                     var shape = item.Item3;
                     // The cheap box penetration test runs first, and the exact shape intersection
                     // runs only on boxes that pass it.
-                    if (!isDockConnector && DockingGeometry.Penetrates(shipSweep, item.Item2) && shipShape2.Intersects(ref shape))
+                    if (!isDockConnector && DockingGeometry.Penetrates(shipSweep, item.Item2) && shipShape.Intersects(ref shape))
                     { dockObstacle = "блок корабля «" + block.BlockDefinition.DisplayNameText + "» и блок базы «" + item.Item4 + "»"; return false; }
                 }
             }
@@ -94,26 +93,24 @@ namespace OreScope
                 // A segment test of the ship centre against the box inflated by the ship radius
                 // plus 1 m. It decides whether a per-block check is needed at all.
                 if (!DirectNavigation.Blocked(center, center + sweep, box)) continue;
-                MyCubeGrid block = entity as MyCubeGrid;
-                if (block != null)
+                MyCubeGrid otherGrid = entity as MyCubeGrid;
+                if (otherGrid != null)
                 {
                     BoundingBoxD sweptHull = new BoundingBoxD(Vector3D.Min(grid.PositionComp.WorldAABB.Min, grid.PositionComp.WorldAABB.Min + sweep), Vector3D.Max(grid.PositionComp.WorldAABB.Max, grid.PositionComp.WorldAABB.Max + sweep));
                     // Blocks of the other grid are filtered once against the whole swept hull, so
                     // the per-block loop below only visits those.
-                    var nearby = block.GetBlocks().Select(blockValue => (Block: blockValue, Box: DockBlockBox(blockValue, block))).Where(item => item.Box.Intersects(sweptHull)).ToArray();
-                    foreach (var add in grid.GetBlocks())
+                    var nearby = otherGrid.GetBlocks().Select(blockValue => (Block: blockValue, Box: DockBlockBox(blockValue, otherGrid))).Where(item => item.Box.Intersects(sweptHull)).ToArray();
+                    foreach (var shipBlock in grid.GetBlocks())
                     {
-                        // addBox holds the swept shape and addSweep the plain block box. The names
-                        // run the other way round to their contents.
-                        var addBox = DockBlockShape(add, grid, sweep);
-                        var addSweep = DockBlockBox(add, grid);
-                        var sweepBox = new BoundingBoxD(Vector3D.Min(addSweep.Min, addSweep.Min + sweep), Vector3D.Max(addSweep.Max, addSweep.Max + sweep));
+                        var shipShape = DockBlockShape(shipBlock, grid, sweep);
+                        var shipBox = DockBlockBox(shipBlock, grid);
+                        var sweepBox = new BoundingBoxD(Vector3D.Min(shipBox.Min, shipBox.Min + sweep), Vector3D.Max(shipBox.Max, shipBox.Max + sweep));
                         foreach (var nearbyBlock in nearby)
                         {
                             if (!DockingGeometry.Penetrates(sweepBox, nearbyBlock.Item2)) continue;
                             var nearbyCurrentBlock = nearbyBlock.Block;
-                            var occupied = DockBlockShape(nearbyCurrentBlock, block, Vector3D.Zero);
-                            if (addBox.Intersects(ref occupied)) { dockObstacle = "блок корабля «" + add.BlockDefinition.DisplayNameText + "» и объект «" + block.DisplayName + "», блок «" + nearbyCurrentBlock.BlockDefinition.DisplayNameText + "»"; return false; }
+                            var occupied = DockBlockShape(nearbyCurrentBlock, otherGrid, Vector3D.Zero);
+                            if (shipShape.Intersects(ref occupied)) { dockObstacle = "блок корабля «" + shipBlock.BlockDefinition.DisplayNameText + "» и объект «" + otherGrid.DisplayName + "», блок «" + nearbyCurrentBlock.BlockDefinition.DisplayNameText + "»"; return false; }
                         }
                     }
                 }
@@ -175,14 +172,14 @@ namespace OreScope
             { Stop("Потеря гироскопов при стыковке"); return; }
             var shipForward = Vector3D.Normalize(DockingGeometry.Vector(dockPlan.PilotForward));
             var shipUp = Vector3D.Normalize(DockingGeometry.Vector(dockPlan.PilotUp));
-            var curF = Vector3D.Normalize(pilot.WorldMatrix.Forward);
-            var curU = Vector3D.Normalize(pilot.WorldMatrix.Up);
-            var forwardError = DockingGeometry.AlignmentError(curF, shipForward);
-            var upError = DockingGeometry.AlignmentError(curU, shipUp);
+            var pilotForward = Vector3D.Normalize(pilot.WorldMatrix.Forward);
+            var pilotUp = Vector3D.Normalize(pilot.WorldMatrix.Up);
+            var forwardError = DockingGeometry.AlignmentError(pilotForward, shipForward);
+            var upError = DockingGeometry.AlignmentError(pilotUp, shipUp);
             var angularSpeed = pilot.GetShipVelocities().AngularVelocity.Length();
             // 0.003 rad is about 0.17°, and 0.01 rad/s is about 0.57°/s.
             var aligned = forwardError < .003 && upError < .003 && angularSpeed < .01;
-            Vector3D desired = DirectNavigation.FrameTurnRate(curF, curU, shipForward, shipUp);
+            Vector3D desired = DirectNavigation.FrameTurnRate(pilotForward, pilotUp, shipForward, shipUp);
             // Gyros are overridden in both Align and Connect stages, not only while aligning.
             controllingGyros = true;
             foreach (var gyro in gyros.Where(g => !g.Closed && g.IsWorking && g.Enabled))
