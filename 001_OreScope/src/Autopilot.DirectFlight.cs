@@ -414,11 +414,11 @@ internal sealed partial class Autopilot : IDisposable
                     + velocity.Length() * 2.5 + 1000);
                 // The non-natural part of the gravity felt now is held constant while natural
                 // gravity is sampled at points ahead.
-                VRageMath.Vector3D naturalDelta = pilot.GetTotalGravity() - pilot.GetNaturalGravity();
+                VRageMath.Vector3D artificialGravity = pilot.GetTotalGravity() - pilot.GetNaturalGravity();
                 for (int step = 1; step <= 4; step++)
                 {
                     var sample = MyGravityProviderSystem.CalculateNaturalGravityInPoint(
-                        position + brakeDirection * (brakingDistanceEstimate * step / 4)) + naturalDelta;
+                        position + brakeDirection * (brakingDistanceEstimate * step / 4)) + artificialGravity;
                     maximumAcceleration = Math.Min(maximumAcceleration, AvailableAcceleration(-brakeDirection, mass, sample));
                 }
             }
@@ -445,12 +445,12 @@ internal sealed partial class Autopilot : IDisposable
         double closeLimit = command.Mode == AutopilotMode.Coordinates && directPath.Count == 1 ? 1 : 4;
         double plannedSpeed = NavigationRules.DirectSpeed(waypointDistance, maximumAcceleration, cruiseLimit, closeLimit);
         // Do not follow a cruise plan through rock.
-        VRageMath.Vector3D resourceAhead = speed > 0.1
+        VRageMath.Vector3D aheadPoint = speed > 0.1
             ? position + Vector3D.Normalize(velocity) * Math.Min(Status.BrakingDistance + 50, Math.Max(0, waypointDistance - 2))
             : position;
         bool hitPath = obstacles.Any(bounds =>
             DirectNavigation.Blocked(position, waypoint, bounds) ||
-            DirectNavigation.Blocked(position, resourceAhead, bounds));
+            DirectNavigation.Blocked(position, aheadPoint, bounds));
         if (hitPath)
         {
             plannedSpeed = 0;
@@ -473,7 +473,7 @@ internal sealed partial class Autopilot : IDisposable
         {
             // Terrain is rechecked only on rescan ticks, every 250 ms, and terrainThreat keeps its
             // value in between. The climb from the start is not checked, as in BuildDirectRoute.
-            terrainThreat = waypoint != climbPoint && !TerrainClear(position, resourceAhead);
+            terrainThreat = waypoint != climbPoint && !TerrainClear(position, aheadPoint);
         }
         if (terrainThreat)
         {

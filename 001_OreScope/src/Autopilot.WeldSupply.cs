@@ -126,7 +126,7 @@ namespace OreScope
                 // A pending transfer counts as confirmed once stock of that type rises above the
                 // count recorded at request time, or after 10 seconds pass. Either way the search
                 // restarts from scratch.
-                if (weldPendingType != "") { stock.TryGetValue(weldPendingType, out double now); if (now > weldPendingCount || DateTime.UtcNow - weldSupplyRequestAt > TimeSpan.FromSeconds(10)) { weldPendingType = ""; weldSupplySearchComplete = false; weldSupplySearchRemaining = 0; weldSupplySearchAgain = DateTime.MinValue; } else pending = true; }
+                if (weldPendingType != "") { stock.TryGetValue(weldPendingType, out double pendingStock); if (pendingStock > weldPendingCount || DateTime.UtcNow - weldSupplyRequestAt > TimeSpan.FromSeconds(10)) { weldPendingType = ""; weldSupplySearchComplete = false; weldSupplySearchRemaining = 0; weldSupplySearchAgain = DateTime.MinValue; } else pending = true; }
                 bool requested = false; if (!pending && deficits.Count > 0 && DateTime.UtcNow >= weldSupplySearchAgain) requested = LoadWeldComponents(station, deficits, stock);
                 bool useful = WeldingSupplyRules.ReceivedUseful(weldSupplyCritical, weldSupplyBefore, stock); if (weldSupplyInitial && weldSupplyNeeds.Any(p => stock.TryGetValue(p.Key, out double have) && have >= 1)) useful = true;
                 CaptureResources(grid);

@@ -143,12 +143,12 @@ internal sealed partial class Autopilot
 
         // During local transit the attitude captured at its start is held, so the ship reaches the
         // work side without turning near the structure.
-        var hasAttitudeTarget =
+        var attitudeForward =
             weldStage == WeldStage.LocalTransit ? weldEscapeForward : weldForward;
-        var hasAttitudeUp = weldStage == WeldStage.LocalTransit ? weldEscapeUp : weldUp;
+        var attitudeUp = weldStage == WeldStage.LocalTransit ? weldEscapeUp : weldUp;
         var rotation = DirectNavigation.FrameTurnRate(
             Vector3D.Normalize(pilot.WorldMatrix.Forward), Vector3D.Normalize(pilot.WorldMatrix.Up),
-            hasAttitudeTarget, hasAttitudeUp);
+            attitudeForward, attitudeUp);
         controllingGyros = true;
         foreach (var gyro in gyros.Where(g => !g.Closed && g.Enabled && g.IsWorking))
         {
@@ -160,8 +160,8 @@ internal sealed partial class Autopilot
             gyro.Yaw = (float)-local.Y;
             gyro.Roll = (float)-local.Z;
         }
-        var aligned = DockingGeometry.AlignmentError(pilot.WorldMatrix.Forward, hasAttitudeTarget) < .003 &&
-                      DockingGeometry.AlignmentError(pilot.WorldMatrix.Up, hasAttitudeUp) < .003 &&
+        var aligned = DockingGeometry.AlignmentError(pilot.WorldMatrix.Forward, attitudeForward) < .003 &&
+                      DockingGeometry.AlignmentError(pilot.WorldMatrix.Up, attitudeUp) < .003 &&
                       pilot.GetShipVelocities().AngularVelocity.Length() < .003;
 
         if (weldStage == WeldStage.Turn)
@@ -279,7 +279,7 @@ internal sealed partial class Autopilot
         // Speed cap by remaining distance. Local transit allows 100 m/s beyond 100 m, 10 beyond 5
         // m and .5 within. Other stages allow 5 beyond 5 m and .5 within. The command speed and
         // the grid maximum also apply.
-        var stoppingDistance = weldStage == WeldStage.LocalTransit
+        var speedCap = weldStage == WeldStage.LocalTransit
             ? distance > 100 ? 100 : distance > 5 ? 10 : .5
             : distance > 5 ? 5 : .5;
         // No translation until the attitude is reached.
@@ -287,7 +287,7 @@ internal sealed partial class Autopilot
             ? NavigationRules.DirectSpeed(
                 distance, Math.Max(.01, reverseAcceleration),
                 Math.Min(Math.Min(command.Speed, MyGridPhysics.GetShipMaxLinearVelocity(grid.GridSizeEnum)),
-                    stoppingDistance),
+                    speedCap),
                 .03)
             : 0;
         ApplyDirectForce((direction * desired - velocity) * 1.5);

@@ -147,12 +147,12 @@ internal sealed partial class Autopilot : IDisposable
             if (approachingGravity)
             {
                 Vector3D planetCenter = planet.PositionComp.GetPosition();
-                double hardExitMeters = NavigationRules.GravityEntryRadius(
+                double entryDistance = NavigationRules.GravityEntryRadius(
                     landingGravity.GravityLimit,
                     planet.MaximumRadius + Math.Max(1000, grid.PositionComp.WorldVolume.Radius * 4));
                 // The entry point lies on the ray from the planet centre through the ship, so the
                 // approach is made from the side the ship is already on.
-                destination = planetCenter + Vector3D.Normalize(pilot.GetPosition() - planetCenter) * hardExitMeters;
+                destination = planetCenter + Vector3D.Normalize(pilot.GetPosition() - planetCenter) * entryDistance;
             }
             else destination=landingApproach;
             Status.Target="GPS посадки"; Status.Total=1; Fly(destination,approachingGravity?"Посадка: перелёт к гравитации планеты":"Посадка: подход над GPS"); return;
