@@ -287,8 +287,7 @@ namespace OreScope
             if (!returning) limit = Math.Min(limit, NavigationRules.DirectSpeed(Math.Max(0, miningLimit - progress), availableBrake, Math.Max(0.001, limit), 0));
             feedSpeed = Math.Sign(feedSpeed) * limit;
             Status.BrakeAcceleration = availableBrake;
-            double deceleration = 0.65;
-            Status.BrakingDistance = velocity.LengthSquared() / (2 * availableBrake * deceleration) + velocity.Length() * 2.5;
+            Status.BrakingDistance = velocity.LengthSquared() / (2 * availableBrake * 0.65) + velocity.Length() * 2.5;
             // No feed while misaligned or blocked. During a verified correction, feed is capped at
             // 0.3 m/s.
             if (!aligned || !miningClear || (safeCorrection && offset > 0.08)) feedSpeed = 0;

@@ -357,8 +357,7 @@ namespace OreScope
                 miningCyclePasses = Status.MiningPasses;
                 miningServiceActive = miningResumeAfterDock = false;
                 serviceConnector = null;
-                var next = command;
-                Start(next, true);
+                Start(command, true);
             }
             catch (Exception ex) { Stop("Обслуживание остановлено: " + ex.Message); }
         }

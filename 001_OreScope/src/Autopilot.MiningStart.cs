@@ -140,7 +140,7 @@ internal sealed partial class Autopilot : IDisposable
         if (!command.AllowUncoveredMining && hullFootprints.Any(block =>
             !MiningGeometry.Covers(block.MinX, block.MaxX, block.MinY, block.MaxY, circles)))
             throw new Exception("Рабочие зоны буров не перекрывают сечение блоков корабля: расширьте буровую решётку или включите «Не перекрытые зоны»");
-        var box = ((MyEntity)miningMap).PositionComp.WorldAABB;
+        var box = miningMap.PositionComp.WorldAABB;
         var center3d = box.Center;
         var toShip = shipPosition - center3d;
         // Within 1 m of the box centre the direction to the ship is not defined.
@@ -176,7 +176,7 @@ internal sealed partial class Autopilot : IDisposable
         // A docked ship first departs. The mission start is not reached from this path.
         if (departureDock != null)
         {
-            BeginMiningDeparture(departureDock, snapped[0], atLimit: false);
+            BeginMiningDeparture(departureDock, snapped[0], alreadyDetached: false);
             return;
         }
         BeginMiningMission(circles);

@@ -274,13 +274,13 @@ namespace OreScope
             // The list is rebuilt at most every 2 seconds.
             if (DateTime.UtcNow < nextRemoteSummary) return;
             nextRemoteSummary = DateTime.UtcNow.AddSeconds(2);
-            var character = MySession.Static?.LocalCharacter?.PositionComp.GetPosition();
+            var characterPosition = MySession.Static?.LocalCharacter?.PositionComp.GetPosition();
             // The own grid is listed whenever the autopilot is active, whatever its distance.
             // Other grids are listed only within 5 km of the character. Sorting by Id after name
             // keeps grids with the same name in a stable order.
             Status.RemoteControllers = MyEntities.GetEntities().OfType<MyCubeGrid>()
                 .Where(g => !g.Closed && !g.MarkedForClose && !g.IsStatic && g.Physics != null &&
-                    (g == grid && Status.Active || character.HasValue && Vector3D.DistanceSquared(character.Value, g.PositionComp.GetPosition()) <= 5000.0 * 5000.0))
+                    (g == grid && Status.Active || characterPosition.HasValue && Vector3D.DistanceSquared(characterPosition.Value, g.PositionComp.GetPosition()) <= 5000.0 * 5000.0))
                 .SelectMany(g => g.GetFatBlocks().OfType<IMyRemoteControl>()
                     .Where(r => r.HasPlayerAccess(MySession.Static.LocalPlayerId, MyRelationsBetweenPlayerAndBlock.NoOwnership))
                     .Select(r => new RemoteControllerInfo { Id = r.EntityId, GridId = g.EntityId,
