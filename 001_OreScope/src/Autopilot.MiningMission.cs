@@ -159,8 +159,8 @@ namespace OreScope
                 return;
             }
             missionPreviousUnits = missionUnits;
-            // This reverses the transform at line 82. The added 0.5 moves from the voxel corner to
-            // its centre.
+            // This reverses the world-to-storage transform in BeginMiningMissionScan. The added 0.5
+            // moves from the voxel corner to its centre.
             missionTarget = Vector3D.Transform((Vector3D)missionTargetVoxel + Vector3D.One * 0.5 - (Vector3D)miningMap.StorageMin - (Vector3D)miningMap.SizeInMetresHalf, miningMap.WorldMatrix);
             miningDirection = missionForward;
             miningUp = missionUp;

@@ -243,7 +243,7 @@ sealed partial class Autopilot : IDisposable
    {
     var along=Vector3D.Dot(desired,axis);
     // Caps acceleration by every axis the desired direction loads. With along=1 the cap is that
-    // axis's thrust divided by mass. Line 222 then uses only half of it.
+    // axis's thrust divided by mass. The force computation below then uses only half of it.
     if (along>1e-6) maxAcceleration=Math.Min(maxAcceleration,PrinterCapacity(axis)/(Printer.Mass*along));
    }
    // Full feed only when nearly on axis (under 4 cm and 0.23°) and not printing; otherwise the tug

@@ -44,7 +44,7 @@ internal sealed class OreCalculatorScanner
             // Throttles rescans to one every 5 seconds after a finished pass, an empty pass or an
             // error.
             if (DateTime.UtcNow < next) return;
-            // Results keeps the previous pass until line 197 swaps in the new one.
+            // Results keeps the previous pass until the end of the pass swaps in the new one.
             completed.Clear();
             var seen = new HashSet<long>();
             foreach (MyCubeGrid grid in MyEntities.GetEntities().OfType<MyCubeGrid>()
