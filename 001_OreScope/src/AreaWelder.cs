@@ -268,10 +268,10 @@ namespace LorriTor
             foreach (MyCubeGrid grid in MyEntities.GetEntities().OfType<MyCubeGrid>()
                 .Where(g => !g.Closed && g.Physics != null && g.PositionComp.WorldAABB.DistanceSquared(p) <= 200 * 200))
             {
-                MyCubeBlock[] found = grid.GetFatBlocks().Where(b => b is IMyCargoContainer && Own(b.SlimBlock) &&
+                MyCubeBlock[] containers = grid.GetFatBlocks().Where(b => b is IMyCargoContainer && Own(b.SlimBlock) &&
                     ((IMyTerminalBlock)b).HasPlayerAccess(MySession.Static.LocalPlayerId, MyRelationsBetweenPlayerAndBlock.NoOwnership)).ToArray();
-                if (found.Length == 0) continue;
-                cargo.AddRange(found);
+                if (containers.Length == 0) continue;
+                cargo.AddRange(containers);
                 Sources.Add(new BlockSupplyShipInfo { Id = grid.EntityId, Name = grid.DisplayName });
             }
         }

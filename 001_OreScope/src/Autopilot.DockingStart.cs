@@ -70,10 +70,10 @@ var shipConnectors=c.CubeGrid
 if(shipConnectors.Length!=1)
     throw new Exception("Для запоминания базы корабль должен быть пристыкован ровно одним коннектором");
 
-var sc=shipConnectors[0];
-var bc=sc.OtherConnector;
-var baseGrid=(bc.CubeGrid) as MyCubeGrid;
-if(selectedConnectorId!=0&&sc.EntityId!=selectedConnectorId)
+var shipConnector=shipConnectors[0];
+var baseConnector=shipConnector.OtherConnector;
+var baseGrid=(baseConnector.CubeGrid) as MyCubeGrid;
+if(selectedConnectorId!=0&&shipConnector.EntityId!=selectedConnectorId)
     throw new Exception("С базой соединён другой коннектор: подключите выбранный коннектор корабля");
 // Leaving the connector unselected is allowed only when the ship has a single connector.
 if(selectedConnectorId==0&&c.CubeGrid.GetFatBlocks().OfType<IMyShipConnector>().Count()>1)
@@ -82,12 +82,12 @@ if(selectedConnectorId==0&&c.CubeGrid.GetFatBlocks().OfType<IMyShipConnector>().
 if(baseGrid==null||!baseGrid.IsStatic)
     throw new Exception("Поддерживается стыковка со стационарной базой");
 
-if(!sc.HasPlayerAccess(MySession.Static.LocalPlayerId)||
-!bc.HasPlayerAccess(MySession.Static.LocalPlayerId))
+if(!shipConnector.HasPlayerAccess(MySession.Static.LocalPlayerId)||
+!baseConnector.HasPlayerAccess(MySession.Static.LocalPlayerId))
     throw new Exception("Нет доступа к одному из коннекторов");
 
 var outward=DockingGeometry.DepartureDirection(
-    sc.WorldMatrix.Forward);
+    shipConnector.WorldMatrix.Forward);
 
 var shipEntity=c.CubeGrid;
 
@@ -111,7 +111,7 @@ var approach=
 var p=new DockProfile
 {
     Name=
-        baseGrid.DisplayName+" / "+bc.CustomName,
+        baseGrid.DisplayName+" / "+baseConnector.CustomName,
 
     World=
         MySession.Static.Name,
@@ -123,10 +123,10 @@ var p=new DockProfile
         pilot.EntityId,
 
     ShipConnectorId=
-        sc.EntityId,
+        shipConnector.EntityId,
 
     BaseConnectorId=
-        bc.EntityId,
+        baseConnector.EntityId,
 
     ShipBlocks=
         shipEntity.GetBlocks().Count,
@@ -154,15 +154,15 @@ var p=new DockProfile
 
     BasePosition=
         DockingGeometry.Array(
-            bc.GetPosition()),
+            baseConnector.GetPosition()),
 
     BaseForward=
         DockingGeometry.Array(
-            bc.WorldMatrix.Forward),
+            baseConnector.WorldMatrix.Forward),
 
     BaseUp=
         DockingGeometry.Array(
-            bc.WorldMatrix.Up)
+            baseConnector.WorldMatrix.Up)
 };
 
 if(!p.Valid())

@@ -51,10 +51,10 @@ internal sealed class FleetController : IDisposable
         }
         if (selected.Count == 0) throw new Exception("Отметьте хотя бы один корабль, кроме ведущего");
         if (c.Mode == AutopilotMode.GroupJump) { remoteJump = new RemoteFleetJump(c, leader, selected); return; }
-        var lb = leaderGrid.GetPhysicalGroupAABB();
+        var leaderBox = leaderGrid.GetPhysicalGroupAABB();
         // Slot spacing is twice the largest radius of leader or members plus FleetGap, e.g. radius
         // 30 and gap 10 give 70 m.
-        double gap = Math.Max(lb.HalfExtents.Length() + Vector3D.Distance(leader.GetPosition(), lb.Center),
+        double gap = Math.Max(leaderBox.HalfExtents.Length() + Vector3D.Distance(leader.GetPosition(), leaderBox.Center),
             members.Max(m => m.Radius)) * 2 + c.FleetGap;
         // Planning is staggered by 120 ms per member, so the fourth member first plans at 360 ms.
         for (int i = 0; i < members.Count; i++) { members[i].Slot = FleetGeometry.Slot(i, members.Count, gap, c.FleetPattern); members[i].PlanAt = DateTime.UtcNow.AddMilliseconds(i * 120); }

@@ -212,16 +212,16 @@ internal sealed class HudOverlay : IDisposable
             .OrderBy(r => r.distance).GroupBy(r => r.position).Take(64))
         {
             var first = nearby.First();
-            if (!Projection.TryScreen(first.Item2, camera.ViewMatrix, camera.ProjectionMatrix, camera.ViewportOffset, camera.ViewportSize, out var center)) continue;
-            double distance = Math.Sqrt(first.Item3);
+            if (!Projection.TryScreen(first.position, camera.ViewMatrix, camera.ProjectionMatrix, camera.ViewportOffset, camera.ViewportSize, out var center)) continue;
+            double distance = Math.Sqrt(first.distance);
             double radius = ResourceRules.RingRadius(distance);
-            ModColor color = ResourceColor(first.Item1.Ore);
+            ModColor color = ResourceColor(first.r.Ore);
             // Right and Up of the inverse view matrix keep the 32-segment ring facing the camera.
-            Vector3D previous = first.Item2 + inverse.Right * radius;
+            Vector3D previous = first.position + inverse.Right * radius;
             for (int step = 1; step <= 32; step++)
             {
                 double angle = step * Math.PI * 2 / 32;
-                Vector3D point = first.Item2 + (inverse.Right * Math.Cos(angle) + inverse.Up * Math.Sin(angle)) * radius;
+                Vector3D point = first.position + (inverse.Right * Math.Cos(angle) + inverse.Up * Math.Sin(angle)) * radius;
                 // A segment is drawn only when both of its ends project onto the screen.
                 if (Projection.TryScreen(previous, camera.ViewMatrix, camera.ProjectionMatrix, camera.ViewportOffset, camera.ViewportSize, out var a)
                     && Projection.TryScreen(point, camera.ViewMatrix, camera.ProjectionMatrix, camera.ViewportOffset, camera.ViewportSize, out var b))

@@ -53,8 +53,8 @@ namespace LorriTor
             if (lateControls.Count > 0) throw new Exception("Ожидается завершение предыдущего запроса УУ после остановки; повторите запуск через несколько секунд");
             user = MySession.Static.LocalPlayerId;
             IMyControllableEntity controlled = MySession.Static.ControlledEntity;
-            MyRemoteControl r0 = controlled as MyRemoteControl;
-            home = r0 != null ? r0.PreviousControlledEntity : controlled;
+            MyRemoteControl controlledRemote = controlled as MyRemoteControl;
+            home = controlledRemote != null ? controlledRemote.PreviousControlledEntity : controlled;
             if (!(home is MyCharacter) && !(home is MyCockpit))
                 throw new Exception("Для удалённых прыжков нужен персонаж или кабина с доступом к антеннам");
             MyCubeGrid[] grids = selected.Concat(new[] { (MyCubeGrid)leader.CubeGrid }).Distinct().ToArray();
