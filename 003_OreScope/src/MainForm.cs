@@ -376,15 +376,15 @@ internal sealed class MainForm : Form
                 // Nodes are reused by asteroid id so that the selected node, the top node and
                 // their expansion survive a refresh. Existing nodes keep their position; only new
                 // ones are appended, in distance order.
-                var fresh = !asteroidNodes.TryGetValue(a.Id, out var atn); if (fresh) { atn = new(); groups.Nodes.Add(atn); asteroidNodes.Add(a.Id, atn); }
+                var fresh = !asteroidNodes.TryGetValue(a.Id, out var asteroidNode); if (fresh) { asteroidNode = new(); groups.Nodes.Add(asteroidNode); asteroidNodes.Add(a.Id, asteroidNode); }
                 var name = a.Name + "  ·  " + (a.DistanceMeters / 1000).ToString("F1") + " км  ·  " + a.Progress.ToString("F0") + "%";
                 // Text is assigned only when it differs, so unchanged nodes are not redrawn.
-                if (atn.Text != name) atn.Text = name;
-                atn.Tag = a; atn.ToolTipText = a.Status;
+                if (asteroidNode.Text != name) asteroidNode.Text = name;
+                asteroidNode.Tag = a; asteroidNode.ToolTipText = a.Status;
                 foreach (var ore in oresForAsteroid)
                 {
                     var key = (ore.AsteroidId, ore.Ore); visibleOres.Add(key);
-                    if (!oreNodes.TryGetValue(key, out var n)) { n = atn.Nodes.Add(""); oreNodes.Add(key, n); }
+                    if (!oreNodes.TryGetValue(key, out var n)) { n = asteroidNode.Nodes.Add(""); oreNodes.Add(key, n); }
                     var text = OreRules.Name(ore.Ore) + "  " + (ore.ScanLod > 0 ? "≈" : "") + ore.VolumeM3.ToString("N0") + " м³";
                     if (n.Text != text) n.Text = text;
                     n.Tag = ore;
@@ -392,11 +392,11 @@ internal sealed class MainForm : Form
                 // The placeholder is found by its key "empty". It is present only while the
                 // asteroid has no matching ores. Its text reads "not found" once progress reaches
                 // 100 and "searching" before that.
-                var empty = atn.Nodes["empty"];
-                if (oresForAsteroid.Length == 0) { empty ??= atn.Nodes.Add("empty", ""); var text = a.Progress >= 100 ? "Руда не обнаружена" : "Поиск руды…"; if (empty.Text != text) empty.Text = text; } else empty?.Remove();
+                var empty = asteroidNode.Nodes["empty"];
+                if (oresForAsteroid.Length == 0) { empty ??= asteroidNode.Nodes.Add("empty", ""); var text = a.Progress >= 100 ? "Руда не обнаружена" : "Поиск руды…"; if (empty.Text != text) empty.Text = text; } else empty?.Remove();
                 // Only newly created nodes are touched. They start expanded unless the user
                 // collapsed that asteroid earlier. Existing nodes keep whatever state they have.
-                if (fresh && (!expanded.TryGetValue(a.Id, out var wasExpanded) || wasExpanded)) atn.Expand();
+                if (fresh && (!expanded.TryGetValue(a.Id, out var wasExpanded) || wasExpanded)) asteroidNode.Expand();
             }
             // Anything not seen in this pass is removed, including the ores of asteroids hidden by
             // the filter. A node that has been removed has a null TreeView, which is what the
