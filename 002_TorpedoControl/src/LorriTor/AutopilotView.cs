@@ -362,7 +362,7 @@ sealed class AutopilotView : UserControl
     /// <summary>
     /// Builds fleet controls: tiles, bulk selection, blueprint export and formation settings.
     /// </summary>
-    void BuildFleetUi(FlowLayoutPanel stack, FlowLayoutPanel settings)
+    void BuildFleetUi(FlowLayoutPanel targets, FlowLayoutPanel settings)
     {
         var selectionBar = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new(0) };
         selectionBar.Controls.AddRange([fleetSelectAll, fleetClearAll, fleetBlueprints]);
@@ -381,12 +381,12 @@ sealed class AutopilotView : UserControl
         fleetSelectAll.Click += (_, _) => SelectFleet(true);
         fleetClearAll.Click += (_, _) => SelectFleet(false);
         fleetPanel.Controls.Add(fleetTiles);
-        stack.Controls.Add(fleetPanel);
+        targets.Controls.Add(fleetPanel);
         // Put the fleet panel right below the target label.
-        stack.Controls.SetChildIndex(fleetPanel, stack.Controls.IndexOf(targetLabel) + 1);
+        targets.Controls.SetChildIndex(fleetPanel, targets.Controls.IndexOf(targetLabel) + 1);
         Disposed += (_, _) => fleetShips.Dispose();
-        stack.Controls.Add(jumpCoordinatesLabel);
-        stack.Controls.SetChildIndex(jumpCoordinatesLabel, stack.Controls.IndexOf(coordinateInput));
+        targets.Controls.Add(jumpCoordinatesLabel);
+        targets.Controls.SetChildIndex(jumpCoordinatesLabel, targets.Controls.IndexOf(coordinateInput));
         // ItemCheck fires before the checked list changes, so the new state is applied by hand
         // from e.NewValue.
         fleetShips.ItemCheck += (_, e) =>
@@ -419,9 +419,9 @@ sealed class AutopilotView : UserControl
         void LayoutFleetList()
         {
             // Jump mode reserves 100 px for the coordinate input, other modes 40; at least 120 px.
-            fleetTiles.Height = Math.Max(120, stack.ClientSize.Height - (mode.SelectedIndex == 9 ? 100 : 40) - selectionBar.Height - selectionBar.Margin.Vertical - (fleetBlueprintStatus.Visible ? fleetBlueprintStatus.Height + 6 : 0));
+            fleetTiles.Height = Math.Max(120, targets.ClientSize.Height - (mode.SelectedIndex == 9 ? 100 : 40) - selectionBar.Height - selectionBar.Margin.Vertical - (fleetBlueprintStatus.Visible ? fleetBlueprintStatus.Height + 6 : 0));
         }
-        stack.SizeChanged += (_, _) => { fleetTiles.Width = Math.Max(260, stack.ClientSize.Width - 24); fleetBlueprintStatus.MaximumSize = new(fleetTiles.Width, 0); LayoutFleetList(); UpdateTiles(); };
+        targets.SizeChanged += (_, _) => { fleetTiles.Width = Math.Max(260, targets.ClientSize.Width - 24); fleetBlueprintStatus.MaximumSize = new(fleetTiles.Width, 0); LayoutFleetList(); UpdateTiles(); };
         fleetBlueprintStatus.SizeChanged += (_, _) => LayoutFleetList();
         fleetBlueprintStatus.VisibleChanged += (_, _) => LayoutFleetList();
         remoteController.SelectedIndexChanged += (_, _) => { if (!renderingRemotes && latest != null) RenderFleet(latest.Autopilot, false); };
@@ -923,66 +923,66 @@ sealed class AutopilotView : UserControl
     public void Render(Snapshot snapshot, bool stale, string filter = "")
     {
         latest = snapshot; navigationOreFilter = filter ?? "";
-        var autostart = snapshot.Autopilot ?? new AutopilotStatus();
-        flightBackend.Enabled = !stale && !autostart.Active && !autostart.TargetDroneActive && !autostart.ShipWeaponsActive;
-        targetDrone.Enabled = !stale && autostart.TargetDroneSupported;
-        targetDrone.Text = autostart.TargetDroneActive ? "Остановить мишень" : "Взять цель-мишень";
-        targetDrone.BackColor = autostart.TargetDroneActive ? Color.FromArgb(125, 42, 48) : Color.FromArgb(43, 60, 76);
-        RenderRemotes(autostart, stale);
-        RenderFleet(autostart, stale);
-        string tag = string.Join("|", autostart.WeldingProjectors.Select(p => p.Id + ":" + p.Name + ":" + p.Remaining + ":" + p.Total));
+        var state = snapshot.Autopilot ?? new AutopilotStatus();
+        flightBackend.Enabled = !stale && !state.Active && !state.TargetDroneActive && !state.ShipWeaponsActive;
+        targetDrone.Enabled = !stale && state.TargetDroneSupported;
+        targetDrone.Text = state.TargetDroneActive ? "Остановить мишень" : "Взять цель-мишень";
+        targetDrone.BackColor = state.TargetDroneActive ? Color.FromArgb(125, 42, 48) : Color.FromArgb(43, 60, 76);
+        RenderRemotes(state, stale);
+        RenderFleet(state, stale);
+        string tag = string.Join("|", state.WeldingProjectors.Select(p => p.Id + ":" + p.Name + ":" + p.Remaining + ":" + p.Total));
         if (!weldProjector.DroppedDown && !Equals(weldProjector.Tag, tag))
         {
             var selected = weldProjector.SelectedItem as WeldingProjectorInfo;
-            weldProjector.Items.Clear(); foreach (var p in autostart.WeldingProjectors) weldProjector.Items.Add(p);
+            weldProjector.Items.Clear(); foreach (var p in state.WeldingProjectors) weldProjector.Items.Add(p);
             // Keep a vanished selected projector so the choice is not changed silently.
-            if (selected != null && !autostart.WeldingProjectors.Any(p => p.Id == selected.Id)) weldProjector.Items.Add(selected);
+            if (selected != null && !state.WeldingProjectors.Any(p => p.Id == selected.Id)) weldProjector.Items.Add(selected);
             if (weldProjector.Items.Count > 0) weldProjector.SelectedIndex = 0;
             for (int i = 0; i < weldProjector.Items.Count; i++) if (((WeldingProjectorInfo)weldProjector.Items[i]).Id == selected?.Id) weldProjector.SelectedIndex = i;
             weldProjector.Tag = tag;
         }
-        weldProjector.Enabled = !stale && !autostart.Active;
-        RenderDockConnectors(autostart, stale);
-        rememberDock.Enabled = !stale && autostart.DockingSupported && !autostart.Active;
-        dockInfo.Text = autostart.DockSaved ? "Сохранённая база: " + autostart.DockName : autostart.AutomaticDockSaveSupported ? "База сохранится автоматически при запуске автобурения или автосварки из стыковки." : "База не сохранена. Пристыкуйтесь вручную и нажмите «Запомнить базу».";
+        weldProjector.Enabled = !stale && !state.Active;
+        RenderDockConnectors(state, stale);
+        rememberDock.Enabled = !stale && state.DockingSupported && !state.Active;
+        dockInfo.Text = state.DockSaved ? "Сохранённая база: " + state.DockName : state.AutomaticDockSaveSupported ? "База сохранится автоматически при запуске автобурения или автосварки из стыковки." : "База не сохранена. Пристыкуйтесь вручную и нажмите «Запомнить базу».";
         // Only the acknowledgement of our own dock save turns on auto-dock.
-        if (pendingDockSave != "" && autostart.CommandId == pendingDockSave)
+        if (pendingDockSave != "" && state.CommandId == pendingDockSave)
         {
-            if (autostart.DockSaved && autostart.DockRecordId == pendingDockSave) autoDock.Checked = true;
+            if (state.DockSaved && state.DockRecordId == pendingDockSave) autoDock.Checked = true;
             pendingDockSave = "";
         }
         // Launch blocked while active, except formation to group jump on a plugin that supports
         // it.
-        start.Enabled = !stale && autostart.Supported
-            && (!autostart.Active || mode.SelectedIndex == 9 && autostart.Target == "Боевое построение" && autostart.RemoteFleetJumpSupported)
-            && !string.IsNullOrEmpty(autostart.Session);
+        start.Enabled = !stale && state.Supported
+            && (!state.Active || mode.SelectedIndex == 9 && state.Target == "Боевое построение" && state.RemoteFleetJumpSupported)
+            && !string.IsNullOrEmpty(state.Session);
         var matchingOres = snapshot.Ores.Where(o => OreRules.Matches(o, filter)).Select(o => o.AsteroidId).ToHashSet();
         var navigationAsteroids = snapshot.Asteroids.Where(a => string.IsNullOrWhiteSpace(filter)
             || matchingOres.Contains(a.Id)
             || a.Name.Contains(filter.Trim(), StringComparison.OrdinalIgnoreCase)).ToArray();
         asteroid.Render(navigationAsteroids, snapshot, filter);
         route.Render(navigationAsteroids, snapshot, "");
-        string et = "";
+        string pendingNotice = "";
         // The pending notice clears on a matching CommandId; after 5 s it reports no confirmation
         // without resending.
         if (pendingId != "")
         {
-            if (autostart.CommandId == pendingId) pendingId = "";
-            else et = DateTime.UtcNow - pendingAt < TimeSpan.FromSeconds(5) ? "\nКоманда отправлена, ожидание подтверждения…" : "\nКоманда не подтверждена. Проверьте плагин; запуск автоматически не повторяется.";
+            if (state.CommandId == pendingId) pendingId = "";
+            else pendingNotice = DateTime.UtcNow - pendingAt < TimeSpan.FromSeconds(5) ? "\nКоманда отправлена, ожидание подтверждения…" : "\nКоманда не подтверждена. Проверьте плагин; запуск автоматически не повторяется.";
         }
-        status.Text = (stale ? "Нет свежих данных — запуск недоступен.\n" : "") + autostart.State + (string.IsNullOrEmpty(autostart.TargetDroneState) ? "" : "\n" + autostart.TargetDroneState) + "\nКорабль: " + autostart.Ship + " • Цель: " + autostart.Target + "\nРасстояние: " + autostart.Distance.ToString("N0") + " м • Скорость: " + autostart.Speed.ToString("N1") + " м/с • Пройдено: " + autostart.Visited + "/" + autostart.Total + "\nУскорение: " + autostart.Acceleration.ToString("N2") + " м/с² • Доступный разгон: " + autostart.ForwardAcceleration.ToString("N2") + " • Торможение: " + autostart.BrakeAcceleration.ToString("N2") + " м/с²\nТормозной путь с запасом: " + (autostart.BrakingDistance < 0 ? "нет тормозной тяги" : autostart.BrakingDistance.ToString("N0") + " м") + " • Предел скорости: " + autostart.PlannedSpeed.ToString("N1") + " м/с\nЛимит скорости мира: " + autostart.WorldSpeedLimit.ToString("N0") + " м/с\nВысота до корпуса: " + autostart.Height.ToString("N1") + " м • Гравитация: " + autostart.Gravity.ToString("N2") + " м/с² • Скорость вниз: " + autostart.VerticalSpeed.ToString("N1") + " м/с\nАвтобурение: " + autostart.Drills + " буров • Сечение: " + autostart.TunnelWidth.ToString("N1") + " × " + autostart.TunnelHeight.ToString("N1") + " м • Пройдено: " + autostart.MiningProgress.ToString("N1") + " м • Груз: " + autostart.CargoPercent.ToString("N0") + "%\nАтмосферники: установлено " + autostart.AtmosphericInstalled + " • готовы " + autostart.AtmosphericAvailable + " • дают тягу " + autostart.AtmosphericFiring + "\nДоступная атмосферная тяга: " + (autostart.AtmosphericThrust / 1000).ToString("N1") + " кН • Вверх: " + (autostart.AtmosphericLift / 1000).ToString("N1") + " кН • Вес: " + (autostart.Weight / 1000).ToString("N1") + " кН" + et;
+        status.Text = (stale ? "Нет свежих данных — запуск недоступен.\n" : "") + state.State + (string.IsNullOrEmpty(state.TargetDroneState) ? "" : "\n" + state.TargetDroneState) + "\nКорабль: " + state.Ship + " • Цель: " + state.Target + "\nРасстояние: " + state.Distance.ToString("N0") + " м • Скорость: " + state.Speed.ToString("N1") + " м/с • Пройдено: " + state.Visited + "/" + state.Total + "\nУскорение: " + state.Acceleration.ToString("N2") + " м/с² • Доступный разгон: " + state.ForwardAcceleration.ToString("N2") + " • Торможение: " + state.BrakeAcceleration.ToString("N2") + " м/с²\nТормозной путь с запасом: " + (state.BrakingDistance < 0 ? "нет тормозной тяги" : state.BrakingDistance.ToString("N0") + " м") + " • Предел скорости: " + state.PlannedSpeed.ToString("N1") + " м/с\nЛимит скорости мира: " + state.WorldSpeedLimit.ToString("N0") + " м/с\nВысота до корпуса: " + state.Height.ToString("N1") + " м • Гравитация: " + state.Gravity.ToString("N2") + " м/с² • Скорость вниз: " + state.VerticalSpeed.ToString("N1") + " м/с\nАвтобурение: " + state.Drills + " буров • Сечение: " + state.TunnelWidth.ToString("N1") + " × " + state.TunnelHeight.ToString("N1") + " м • Пройдено: " + state.MiningProgress.ToString("N1") + " м • Груз: " + state.CargoPercent.ToString("N0") + "%\nАтмосферники: установлено " + state.AtmosphericInstalled + " • готовы " + state.AtmosphericAvailable + " • дают тягу " + state.AtmosphericFiring + "\nДоступная атмосферная тяга: " + (state.AtmosphericThrust / 1000).ToString("N1") + " кН • Вверх: " + (state.AtmosphericLift / 1000).ToString("N1") + " кН • Вес: " + (state.Weight / 1000).ToString("N1") + " кН" + pendingNotice;
         telemetry.Text = status.Text;
-        if (!string.IsNullOrEmpty(autostart.FleetState)) telemetry.Text += "\n" + autostart.FleetState;
-        string eta = autostart.CoordinatesEtaSupported && autostart.Active ? "\nДо прибытия: " + (stale ? "расчёт недоступен" : EtaText(autostart.EstimatedArrivalSeconds)) : "";
+        if (!string.IsNullOrEmpty(state.FleetState)) telemetry.Text += "\n" + state.FleetState;
+        string eta = state.CoordinatesEtaSupported && state.Active ? "\nДо прибытия: " + (stale ? "расчёт недоступен" : EtaText(state.EstimatedArrivalSeconds)) : "";
         telemetry.Text += eta;
-        if (!string.IsNullOrEmpty(autostart.MiningMissionState)) telemetry.Text += "\n" + autostart.MiningMissionState + "\nПроходов: " + autostart.MiningPasses + " • Остаток по сканированию: " + autostart.MiningRemainingVolume.ToString("N1") + " м³";
-        telemetry.Text += "\nБатареи: " + (autostart.Batteries > 0 ? autostart.BatteryPercent.ToString("N1") + "% (" + autostart.Batteries + ")" : "не установлены") +
-            "\nВодород: " + (autostart.HydrogenTanks > 0 ? autostart.HydrogenPercent.ToString("N1") + "% (баков: " + autostart.HydrogenTanks + ")" : "баки не установлены");
-        if (autostart.FlightBackendSupported) telemetry.Text += "\nИсполнитель: " + autostart.FlightBackendState;
+        if (!string.IsNullOrEmpty(state.MiningMissionState)) telemetry.Text += "\n" + state.MiningMissionState + "\nПроходов: " + state.MiningPasses + " • Остаток по сканированию: " + state.MiningRemainingVolume.ToString("N1") + " м³";
+        telemetry.Text += "\nБатареи: " + (state.Batteries > 0 ? state.BatteryPercent.ToString("N1") + "% (" + state.Batteries + ")" : "не установлены") +
+            "\nВодород: " + (state.HydrogenTanks > 0 ? state.HydrogenPercent.ToString("N1") + "% (баков: " + state.HydrogenTanks + ")" : "баки не установлены");
+        if (state.FlightBackendSupported) telemetry.Text += "\nИсполнитель: " + state.FlightBackendState;
         start.Text = "ЗАПУСК";
         // Status is rebuilt in compact form after the full text was copied to telemetry.
-        status.Text = (stale ? "Нет свежих данных — запуск недоступен.\n" : "") + autostart.State + "\nРасстояние: " + autostart.Distance.ToString("N0") + " м • Скорость: " + autostart.Speed.ToString("N1") + " м/с" + eta + et;
-        RenderShipControl(autostart, stale);
+        status.Text = (stale ? "Нет свежих данных — запуск недоступен.\n" : "") + state.State + "\nРасстояние: " + state.Distance.ToString("N0") + " м • Скорость: " + state.Speed.ToString("N1") + " м/с" + eta + pendingNotice;
+        RenderShipControl(state, stale);
     }
     /// <summary>
     /// Formats a duration, rounded up to a whole second; e.g. 45751 s gives 12 h 42 min.
@@ -1241,8 +1241,8 @@ sealed class AutopilotView : UserControl
             new DockConnectorInfo { Id = 22 }
         ];
         Render(snapshot, false);
-        var otherShip = dockConnector.SelectedItem as DockConnectorInfo;
-        if (otherShip?.Id != 0)
+        var selectedConnector = dockConnector.SelectedItem as DockConnectorInfo;
+        if (selectedConnector?.Id != 0)
             throw new Exception("Connector from another ship was selected automatically");
         snapshot.Autopilot.ShipGridId = 0;
         snapshot.Autopilot.ShipConnectors.Clear();

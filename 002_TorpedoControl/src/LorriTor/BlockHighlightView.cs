@@ -52,7 +52,7 @@ namespace LorriTor
             var options=new FlowLayoutPanel{Dock=DockStyle.Top,AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink};
             options.Controls.AddRange(new Control[]{enabled,own,enemy,neutral});
             // Replaces the whole selection with the reactor type and turns highlighting on.
-            var cargoOnly=new Button{Text="Только реакторы",AutoSize=true};cargoOnly.Click+=delegate{settings.HighlightTypes=new(){"MyObjectBuilder_Reactor"};enabled.Checked=true;Rebuild();Save();};options.Controls.Add(cargoOnly);
+            var reactorsOnly=new Button{Text="Только реакторы",AutoSize=true};reactorsOnly.Click+=delegate{settings.HighlightTypes=new(){"MyObjectBuilder_Reactor"};enabled.Checked=true;Rebuild();Save();};options.Controls.Add(reactorsOnly);
             options.Controls.Add(selectAll);options.Controls.Add(clearAll);selectAll.Click+=delegate{
                 // Merges with the current selection, so selected types the game no longer reports,
                 // or that the search hides, stay selected.

@@ -114,11 +114,9 @@ internal sealed class MainForm : Form
             // Both game buttons stay disabled until the launch finishes, so a start and a restart
             // cannot overlap. Each button is re-enabled only if it still exists.
             startGame.Enabled = restartGame.Enabled = false;
-            Label? target = null;
             try
             {
-                target = footer;
-                target.Text = await TorpedoControl.GameLauncher.RunAsync(false, message => { if (!IsDisposed) footer.Text = message; });
+                footer.Text = await TorpedoControl.GameLauncher.RunAsync(false, message => { if (!IsDisposed) footer.Text = message; });
             }
             catch (Exception ex) { if (!IsDisposed) footer.Text = "Запуск не выполнен: " + ex.Message; }
             finally { if (!startGame.IsDisposed) startGame.Enabled = true; if (!restartGame.IsDisposed) restartGame.Enabled = true; }
@@ -221,11 +219,11 @@ internal sealed class MainForm : Form
         var asteroidTab = new TabPage("Астероиды"); asteroidTab.Controls.Add(content); tabs.TabPages.Add(asteroidTab);
         var shipTab = new TabPage("Корабли / Tech"); shipTab.Controls.Add(shipView); tabs.TabPages.Add(shipTab);
         var highlightTab = new TabPage("Подсветка блоков"); highlightTab.Controls.Add(blockHighlightView); tabs.TabPages.Add(highlightTab);
-        var miningTab = new TabPage("Автопилот"); miningTab.Controls.Add(autopilotView); tabs.TabPages.Add(miningTab);
+        var autopilotTab = new TabPage("Автопилот"); autopilotTab.Controls.Add(autopilotView); tabs.TabPages.Add(autopilotTab);
         var calculatorTab = new TabPage("Калькулятор руд"); calculatorTab.Controls.Add(oreCalculatorView); tabs.TabPages.Add(calculatorTab);
         var printerTab = new TabPage("Принтер"); printerTab.Controls.Add(printerView); tabs.TabPages.Add(printerTab);
         var inventoryTab = new TabPage("Заполненность инвентарей"); inventoryTab.Controls.Add(inventoryFillView); tabs.TabPages.Add(inventoryTab);
-        if (showAutopilot) tabs.SelectedTab = miningTab;
+        if (showAutopilot) tabs.SelectedTab = autopilotTab;
         // Exact caption match. It runs after showAutopilot, so a matching showTab wins.
         if (!string.IsNullOrEmpty(showTab))
             foreach (TabPage page in tabs.TabPages) if (page.Text == showTab) tabs.SelectedTab = page;
@@ -474,9 +472,9 @@ internal sealed class MainForm : Form
                 }
                 // Example: DistanceMeters 12345 and Progress 47.6 give "Name · 12.3 км · 48%",
                 // with the separator from the current culture.
-                var oreText = asteroid.Name + "  ·  " + (asteroid.DistanceMeters / 1000).ToString("F1") + " км  ·  " + asteroid.Progress.ToString("F0") + "%";
+                var asteroidText = asteroid.Name + "  ·  " + (asteroid.DistanceMeters / 1000).ToString("F1") + " км  ·  " + asteroid.Progress.ToString("F0") + "%";
                 // Text is assigned only when it differs, so unchanged nodes are not touched.
-                if (parent!.Text != oreText) parent.Text = oreText;
+                if (parent!.Text != asteroidText) parent.Text = asteroidText;
                 parent.Tag = asteroid;
                 parent.ToolTipText = asteroid.Status;
                 foreach (var ore in ores)
@@ -724,10 +722,10 @@ internal sealed class MainForm : Form
         var tabs = FindAutopilotTabs(form);
         var root = form.Controls.OfType<TableLayoutPanel>().First();
         var actions = root.GetControlFromPosition(0, 2) as TableLayoutPanel;
-        var settings = FindSettingsTab(form.autopilotView);
+        var settingsTab = FindSettingsTab(form.autopilotView);
         if (actions is not null)
         {
-            var content = settings?.Controls.OfType<FlowLayoutPanel>().FirstOrDefault();
+            var content = settingsTab?.Controls.OfType<FlowLayoutPanel>().FirstOrDefault();
             if (content is not null)
             {
                 content.Controls.Add(new Label { Text = "Сканирование и отображение", AutoSize = true, Margin = new(3, 18, 3, 8), Font = new(form.Font, FontStyle.Bold) });

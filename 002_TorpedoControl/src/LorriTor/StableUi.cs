@@ -120,8 +120,8 @@ public static class FleetRules {
   /// </summary>
   public static bool AllAttackEnabled(IEnumerable<long> candidates, IEnumerable<long> enabled) {
     var formation = candidates.Distinct().ToArray();
-    var gold = enabled.ToHashSet();
-    return formation.Length != 0 && formation.All(gold.Contains);
+    var enabledIds = enabled.ToHashSet();
+    return formation.Length != 0 && formation.All(enabledIds.Contains);
   }
   public static FleetRole Role(int railguns, int welders, int weapons) => welders > 0 ? FleetRole.TorpedoBuilder : railguns > 0 ? FleetRole.Railgun : weapons > 0 ? FleetRole.Frigate : FleetRole.Unknown;
   public static bool Valid(AutopilotCommand c) {
