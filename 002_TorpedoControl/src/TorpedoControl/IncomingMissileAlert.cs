@@ -30,7 +30,7 @@ public sealed class IncomingMissileAlert
 			if (!grid.IsEnemy || grid.Static || grid.WarheadCount <= 0 ||
 				!RadarVisibility.IsWithinRange(snapshot, grid, radius))
 			{ previous.Remove(grid.Id); threats.Remove(grid.Id); continue; }
-			var now = new Observation(snapshot.Utc, grid.X, grid.Y, grid.Z,
+			var current = new Observation(snapshot.Utc, grid.X, grid.Y, grid.Z,
 				snapshot.PlayerX, snapshot.PlayerY, snapshot.PlayerZ);
 			if (previous.TryGetValue(grid.Id, out var old))
 			{
@@ -75,7 +75,7 @@ public sealed class IncomingMissileAlert
 				}
 				else threats.Remove(grid.Id);
 			}
-			previous[grid.Id] = now;
+			previous[grid.Id] = current;
 		}
 		// Expire threats from missiles that were destroyed, detonated, or left the cached grid set. A bounded
 		// per-grid age catches edge cases where a warhead stops updating near the ship.

@@ -446,11 +446,11 @@ public sealed class MainForm : Form
                 catch (Exception ex) { state.Text = "Не удалось отправить команду залпа: " + ex.Message; }
                 return;
             }
-            var builder = PickMissile(targetId);
-            if (builder == null) return;
+            var missile = PickMissile(targetId);
+            if (missile == null) return;
             SelectRadarTarget(targetId);
-            SelectMissile(builder);
-            SendAutomatic(builder, scheduled: false);
+            SelectMissile(missile);
+            SendAutomatic(missile, scheduled: false);
             launch.Enabled = false; radar?.SetLaunchEnabled(false); stop.Enabled = true;
             return;
         }

@@ -7,8 +7,8 @@ sealed partial class QuickLaunchHotkey
     {
         var window = GetForegroundWindow();
         if (window == IntPtr.Zero) return false;
-        GetWindowThreadProcessId(window, out uint process);
+        GetWindowThreadProcessId(window, out uint processId);
         using var current = System.Diagnostics.Process.GetCurrentProcess();
-        return process == (uint)current.Id;
+        return processId == (uint)current.Id;
     }
 }

@@ -261,11 +261,11 @@ public sealed class RadarControls : UserControl
         targetLayout.RowCount = 7;
         for (var row = 0; row < 7; row++) targetLayout.RowStyles.Add(new(SizeType.AutoSize));
         aimMode.Items.AddRange(new object[] { "Корпус (центр)", "Оружие", "Персонаж", "Энергия" });
-        var aimPreferences = TargetAimMode.Hull;
-        try { aimPreferences = Files.Read<AimPreferences>("aim-mode").Mode; } catch { }
+        var savedAimMode = TargetAimMode.Hull;
+        try { savedAimMode = Files.Read<AimPreferences>("aim-mode").Mode; } catch { }
         // Enum.IsDefined rejects a stored value outside the enum. The combo item order must match
         // the enum numbering, because the index is cast directly to the enum.
-        aimMode.SelectedIndex = Enum.IsDefined(aimPreferences) ? (int)aimPreferences : 0;
+        aimMode.SelectedIndex = Enum.IsDefined(savedAimMode) ? (int)savedAimMode : 0;
         targetLayout.Controls.Add(new Label { Text = "Целиться в", AutoSize = true, ForeColor = Color.White,
             Margin = new(3, 6, 3, 3) }, 0, 1); targetLayout.Controls.Add(aimMode, 1, 1);
         aimMode.SelectedIndexChanged += (_, _) => { if (!liveAlerts) return;
@@ -273,9 +273,9 @@ public sealed class RadarControls : UserControl
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
             { gameStatus.Text = "Не удалось сохранить режим прицеливания: " + exception.Message; }};
         flightMode.Items.AddRange(new object[] { "Прямой перехват", "Спираль" });
-        var preference = FlightMode.Direct;
-        try { preference = Files.Read<FlightPreferences>("flight-mode").Mode; } catch { }
-        flightMode.SelectedIndex = Enum.IsDefined(preference) ? (int)preference : 0;
+        var savedFlightMode = FlightMode.Direct;
+        try { savedFlightMode = Files.Read<FlightPreferences>("flight-mode").Mode; } catch { }
+        flightMode.SelectedIndex = Enum.IsDefined(savedFlightMode) ? (int)savedFlightMode : 0;
         targetLayout.Controls.Add(new Label { Text = "Режим полёта", AutoSize = true, ForeColor = Color.White,
             Margin = new(3, 6, 3, 3) }, 0, 2);
         targetLayout.Controls.Add(flightMode, 1, 2);
@@ -689,12 +689,12 @@ public sealed class RadarControls : UserControl
         if (enemyAlert.Checked)
             state += siren.Error.Length > 0 ? " · Ошибка звука: " + siren.Error : $" · врагов на карте: {visibleEnemies}";
         status.Text = state;
-        var current2 = snapshot.Grids.FirstOrDefault(g => g.Id == selected);
-        var selectedText = current2 != null
-            ? $"Цель следующего запуска: {current2.Name} · {current2.Distance:N0} м · блоков: {current2.BlockCount}" +
-              (current2.HasPilot ? " · пилот на борту" : "")
+        var selectedGrid = snapshot.Grids.FirstOrDefault(g => g.Id == selected);
+        var selectedText = selectedGrid != null
+            ? $"Цель следующего запуска: {selectedGrid.Name} · {selectedGrid.Distance:N0} м · блоков: {selectedGrid.BlockCount}" +
+              (selectedGrid.HasPilot ? " · пилот на борту" : "")
             : autoTarget.Checked ? "Подходящих вражеских целей в радиусе нет" : "Щёлкните по метке или строке, чтобы выбрать цель";
-        if (current2?.PowerSources > 0) selectedText += $" · питание: {current2.EnabledPowerSources}/{current2.PowerSources}";
+        if (selectedGrid?.PowerSources > 0) selectedText += $" · питание: {selectedGrid.EnabledPowerSources}/{selectedGrid.PowerSources}";
         selection.Text = selectedText;
 
         // The scroll position is remembered so a refresh does not jump the list to the top. It is

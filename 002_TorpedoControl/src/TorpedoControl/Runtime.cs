@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 namespace TorpedoControl;
 sealed partial class QuickLaunchHotkey:NativeWindow,IDisposable
 {
- const int HotkeyId=0x5443,Repeat=0x4000;
+ const int HotkeyId=0x5443,NoRepeat=0x4000;
  [DllImport("user32.dll",SetLastError=true)]static extern bool RegisterHotKey(IntPtr window,int id,uint modifiers,uint key);
  [DllImport("user32.dll")]static extern bool UnregisterHotKey(IntPtr window,int id);
  [DllImport("user32.dll")]static extern IntPtr GetForegroundWindow();
@@ -17,9 +17,8 @@ sealed partial class QuickLaunchHotkey:NativeWindow,IDisposable
  public bool Bind(QuickLaunchBinding binding)
  {
   Suspend();
-  // Repeat is the no-repeat modifier flag, so holding the shortcut raises one hotkey message
-  // instead of a stream.
-  registered=binding.Valid&&RegisterHotKey(Handle,HotkeyId,(uint)(binding.Modifiers|Repeat),(uint)binding.Key);
+  // NoRepeat makes holding the shortcut raise one hotkey message instead of a stream.
+  registered=binding.Valid&&RegisterHotKey(Handle,HotkeyId,(uint)(binding.Modifiers|NoRepeat),(uint)binding.Key);
   return registered;
  }
  public void Suspend(){if(registered)UnregisterHotKey(Handle,HotkeyId);registered=false;}
