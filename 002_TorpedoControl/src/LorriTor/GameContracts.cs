@@ -246,7 +246,7 @@ public sealed class PrinterStatus {
   public long ProgramId, RemoteId, ProjectorId, WallId;
   public PrinterSupplyStatus Supply;
   public string State = "Для принтера нужен обновлённый плагин", Stage = "", CommandId = "", Session = "", World = "";
-  public int Layers = 46, Total = 4084, Layer, Complete, Remaining, WallWelders;
+  public int Layers = 46, Total = PrinterRules.BlueprintBlockCount, Layer, Complete, Remaining, WallWelders;
   public double Position, Lateral, Angle, Speed, Mass, ToPoint, AngularSpeed;
   public double Feed = .2;
   public string TargetGps = "";

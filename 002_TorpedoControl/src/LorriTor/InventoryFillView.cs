@@ -18,7 +18,7 @@ sealed class InventoryFillView : UserControl
     Snapshot? latest;
     bool updating, stale;
     string rendered = "";
-    int categoryMask = 127;
+    int categoryMask = InventoryFilterRules.All;
     bool changingFilters;
     Action<int>? saveCategories;
     readonly CheckBox allTypes = new() { Text = "Все", AutoSize = true };
@@ -64,14 +64,14 @@ sealed class InventoryFillView : UserControl
         allTypes.CheckedChanged += (_, _) =>
         {
             if (!changingFilters)
-                SetCategories(allTypes.Checked ? 127 : 0, persist: true);
+                SetCategories(allTypes.Checked ? InventoryFilterRules.All : 0, persist: true);
         };
         panel.Controls.Add(groups, 0, 0);
         panel.Controls.Add(filters, 0, 1);
         panel.Controls.Add(summary, 0, 2);
         panel.Controls.Add(table, 0, 3);
         Controls.Add(panel);
-        SetCategories(127, persist: false);
+        SetCategories(InventoryFilterRules.All, persist: false);
         foreach (string header in new[] { "Инвентарь", "Грид", "Занято, м³", "Свободно, м³", "Всего, м³", "Заполнено" })
             table.Columns.Add(header, header);
         table.Columns[0].FillWeight = 190;
@@ -103,11 +103,11 @@ sealed class InventoryFillView : UserControl
     {
         // Seven category bits give 127 as "all types"; higher bits are dropped so a saved mask
         // from elsewhere cannot leave the "All" box unchecked forever.
-        categoryMask = mask & 127;
+        categoryMask = mask & InventoryFilterRules.All;
         // The flag stops the checkbox handlers from re-entering SetCategories while the boxes are
         // synced to the mask below.
         changingFilters = true;
-        allTypes.Checked = categoryMask == 127;
+        allTypes.Checked = categoryMask == InventoryFilterRules.All;
         foreach ((InventoryCategory category, CheckBox box) in categories)
             box.Checked = (categoryMask & InventoryFilterRules.Bit(category)) != 0;
         changingFilters = false;
@@ -165,7 +165,7 @@ sealed class InventoryFillView : UserControl
         // shown, so an old plugin never hides inventories.
         InventoryFill[] visible = group.Inventories
             .Where(i => InventoryFilterRules.Includes(i,
-                latest.InventoryCategoriesSupported ? categoryMask : 127))
+                latest.InventoryCategoriesSupported ? categoryMask : InventoryFilterRules.All))
             .ToArray();
         double used = visible.Sum(i => i.UsedM3), capacity = visible.Sum(i => i.CapacityM3);
         // Zero total capacity yields 0% rather than a division by zero, as in the drill group with
@@ -260,7 +260,7 @@ sealed class InventoryFillView : UserControl
         if (!summary.Text.Contains("устарели")) throw new Exception("Stale inventory data not marked");
         groups.SelectedIndex = 0;
         int savedMask = -1;
-        ConfigureCategories(127, mask => savedMask = mask);
+        ConfigureCategories(InventoryFilterRules.All, mask => savedMask = mask);
         foreach (InventoryCategory category in new[] { InventoryCategory.Generator, InventoryCategory.Assembler, InventoryCategory.Tank, InventoryCategory.Reactor, InventoryCategory.Other })
             snapshot.InventoryGroups[0].Inventories.Add(new InventoryFill { BlockId = 100 + (int)category, Category = category, Name = "Тест " + category, GridName = "Главная база", UsedM3 = 1, CapacityM3 = 10 });
         snapshot.InventoryGroups[0].Utc = DateTime.UtcNow;
@@ -280,7 +280,7 @@ sealed class InventoryFillView : UserControl
         // Expects the decimal comma, so this check depends on a culture that formats 0 as "0,00".
         if (table.Rows.Count != 0 || !summary.Text.Contains("0,00"))
             throw new Exception("Empty category selection failed");
-        SetCategories(127, persist: true);
+        SetCategories(InventoryFilterRules.All, persist: true);
         if (table.Rows.Count != 8 || !allTypes.Checked)
             throw new Exception("All categories failed");
         using (Bitmap image = new(Width, Height))

@@ -25,7 +25,7 @@ internal sealed class PrinterView : UserControl
     };
     private readonly ProgressBar progress = new()
     {
-        Dock = DockStyle.Fill, Minimum = 0, Maximum = 4084, Height = 20
+        Dock = DockStyle.Fill, Minimum = 0, Maximum = PrinterRules.BlueprintBlockCount, Height = 20
     };
     private readonly Label supplySummary = new()
     {
@@ -812,7 +812,7 @@ internal sealed class PrinterView : UserControl
         });
         fixture.Printer.Projectors.Add(new()
         {
-            Id = 21, GridId = 12, Name = "Буксир / Проектор", Total = 4084
+            Id = 21, GridId = 12, Name = "Буксир / Проектор", Total = PrinterRules.BlueprintBlockCount
         });
         fixture.Printer.Walls.Add(new()
         {

@@ -34,7 +34,7 @@ internal sealed class FactorySettingsEditor : Form
     private readonly PropertyGrid grid = new() { Dock = DockStyle.Fill, ToolbarVisible = false };
     private readonly Label status = new() { Dock = DockStyle.Bottom, Height = 55 };
 
-    public FactorySettingsEditor() : this(Path.Combine(AppContext.BaseDirectory, "factory-defaults.json")) { }
+    public FactorySettingsEditor() : this(Path.Combine(AppContext.BaseDirectory, FactoryDefaults.FileName)) { }
     private FactorySettingsEditor(string file)
     {
         this.file = file;
@@ -86,7 +86,7 @@ internal sealed class FactorySettingsEditor : Form
             if (File.Exists(path)) continue;
             try
             {
-                var value = Read(section, profile ?? Path.Combine(AppContext.BaseDirectory, "factory-defaults.json"));
+                var value = Read(section, profile ?? Path.Combine(AppContext.BaseDirectory, FactoryDefaults.FileName));
                 Directory.CreateDirectory(Path.GetDirectoryName(path)!);
                 // CreateNew fails if the file appeared after the Exists check; that IOException is
                 // swallowed and the existing file kept.
@@ -112,7 +112,7 @@ internal sealed class FactorySettingsEditor : Form
         if(values["camera-window"] is CameraWindowSettings c && (c.Width<200||c.Height<120||c.Fps is<1 or>240)) throw new ArgumentException("Камера: минимум 200×120, частота 1–240");
         if(values["radar-window"] is RadarWindowSettings rw && (rw.Width<480||rw.Height<320)) throw new ArgumentException("Радар: минимум 480×320");
         if(values["launch-departure"] is DeparturePreferences d && !Enum.IsDefined(d.Direction)) throw new ArgumentException("Некорректная сторона отлёта");
-        if(values["quick-launch"] is QuickLaunchBinding q && (!q.Valid || q.Key is 45 or 98)) throw new ArgumentException("Недопустимая клавиша пуска");
+        if(values["quick-launch"] is QuickLaunchBinding q && (!q.Valid || q.Key is (int)Keys.Insert or (int)Keys.NumPad2)) throw new ArgumentException("Недопустимая клавиша пуска");
         // The profile always stores this section with Enabled false, whatever the editor shows.
         if(values["orescope-settings"] is LorriTor.Settings r) { r.Validate(); r.Enabled=false; }
         var text = JsonSerializer.Serialize(values, FactoryDefaults.Options);
