@@ -65,7 +65,7 @@ internal sealed class FactorySettingsEditor : Form
                 // When a Source\Viewer folder exists two levels above the build output, the
                 // profile is also written there; otherwise only the copy next to the executable is
                 // updated.
-                var tracked=Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,"..","Source","Viewer","factory-defaults.json"));
+                var tracked=Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,"..","Source","Viewer",FactoryDefaults.FileName));
                 if(Directory.Exists(Path.GetDirectoryName(tracked))) Save(tracked,values);
                 status.Text="Профиль сохранён. Для распространения изменений обновите пакет VELLANIA в каталоге лаунчера.";
             }
@@ -133,7 +133,7 @@ internal sealed class FactorySettingsEditor : Form
     internal static void Verify(string folder)
     {
         Directory.CreateDirectory(folder);
-        var file = Path.Combine(folder,"factory-defaults.json");
+        var file = Path.Combine(folder,FactoryDefaults.FileName);
         var values = Sections.ToDictionary(s=>s.Key,s=>Activator.CreateInstance(s.Type)!);
         ((DeparturePreferences)values["launch-departure"]).CenterOnCarrier=true;
         ((RadarViewSettings)values["radar-view"]).Radius=7500m;
