@@ -152,10 +152,9 @@ namespace TorpedoControl
             prefab.OwnerSteamId = MyGameService.UserId;
             prefab.CubeGrids[0].DisplayName = name;
             // Список DLC по определениям блоков, где они и объявлены.
-            var dlcs = grids.SelectMany(g => g.CubeBlocks)
+            prefab.DLCs = grids.SelectMany(g => g.CubeBlocks)
                 .Select(b => MyDefinitionManager.Static.GetCubeBlockDefinition(b))
                 .Where(d => d?.DLCs != null).SelectMany(d => d.DLCs).Distinct().ToArray();
-            prefab.DLCs = dlcs;
             var container = MyObjectBuilderSerializerKeen.CreateNewObject<MyObjectBuilder_Definitions>();
             container.ShipBlueprints = new[] { prefab };
             return container;

@@ -64,7 +64,7 @@ static void BeforeScene()=>instance?.Render();
  /// </summary>
  CameraFrame ReadPixels(object? texture,View current)
  {var resource=(Texture2D)api.Resource.GetValue(texture)!;var desc=resource.Description;var device=(SharpDX.Direct3D11.Device1)api.Device.GetValue(null)!;using var staging=new Texture2D(device,new(){Width=desc.Width,Height=desc.Height,MipLevels=1,ArraySize=1,Format=desc.Format,Usage=ResourceUsage.Staging,SampleDescription=new(1,0),BindFlags=BindFlags.None,CpuAccessFlags=CpuAccessFlags.Read,OptionFlags=ResourceOptionFlags.None});var context=device.ImmediateContext;context.CopyResource(resource,staging);var map=context.MapSubresource(staging,0,MapMode.Read,SharpDX.Direct3D11.MapFlags.None);try
- {double scale=Math.Min(1,Math.Min(640.0/desc.Width,640.0/desc.Height));int outWidth=Math.Max(1,(int)(desc.Width*scale)),outHeight=Math.Max(1,(int)(desc.Height*scale));byte[] data=new byte[outWidth*outHeight*4],row=new byte[desc.Width*4];
+ {double scale=Math.Min(1,Math.Min((double)CameraFrame.MaxWidth/desc.Width,(double)CameraFrame.MaxHeight/desc.Height));int outWidth=Math.Max(1,(int)(desc.Width*scale)),outHeight=Math.Max(1,(int)(desc.Height*scale));byte[] data=new byte[outWidth*outHeight*4],row=new byte[desc.Width*4];
   // Nearest-neighbour sampling. Rows are addressed through RowPitch because mapped rows can be
   // padded. Bytes 0 and 2 are swapped and alpha is forced to 255.
   for(int y=0;y<outHeight;y++){int source=y*desc.Height/outHeight;System.Runtime.InteropServices.Marshal.Copy(IntPtr.Add(map.DataPointer,source*map.RowPitch),row,0,row.Length);for(int x=0;x<outWidth;x++){int s=x*desc.Width/outWidth*4,target=(y*outWidth+x)*4;data[target]=row[s+2];data[target+1]=row[s+1];data[target+2]=row[s];data[target+3]=255;}}

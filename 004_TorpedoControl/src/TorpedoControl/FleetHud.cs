@@ -21,8 +21,8 @@ internal sealed class FleetHud{readonly TorpedoBuildCatalog catalog;readonly Dic
         item.Refresh=now.AddSeconds(2);
         VRage.Game.Entity.MyEntity entity;Sandbox.Game.Entities.MyEntities.TryGetEntityById(m.RemoteId,out entity,false);
         // A ship without a remote-control grid gets no row at all in this sample.
-        var program=entity as Sandbox.ModAPI.IMyRemoteControl;var grid=program?.CubeGrid as Sandbox.Game.Entities.MyCubeGrid;if(grid==null)continue;
-        var carrier=LorriTor.FleetHardware.Carrier(program);
+        var remote=entity as Sandbox.ModAPI.IMyRemoteControl;var grid=remote?.CubeGrid as Sandbox.Game.Entities.MyCubeGrid;if(grid==null)continue;
+        var carrier=LorriTor.FleetHardware.Carrier(remote);
         item.Guns=m.Railguns>0?LorriTor.RailgunWeapons.Guns(grid):carrier.OfType<Sandbox.ModAPI.IMyUserControllableGun>().ToArray();
         item.Projectors=carrier.OfType<Sandbox.Game.Entities.Blocks.MyProjectorBase>().ToArray();
         item.Welders=carrier.OfType<Sandbox.ModAPI.IMyShipWelder>().ToArray();

@@ -13,7 +13,7 @@ sealed class Flight{
  public FlightInfo Presentation=>new FlightInfo{RemoteId=RemoteId,GridId=CameraGridId,FlightId=LaunchId,LaunchOrder=LaunchOrder,Name=flightGrid?.DisplayName??"Ракета",InitialDistance=initialDistance,Distance=distance};
  long Player=>Sandbox.Game.World.MySession.Static?.LocalPlayerId??0;
  public bool Active=>active;public long RemoteId=>remote?.EntityId??0;public string State=>state;public double Distance=>distance;public double Speed=>speed;
- static MyCubeGrid Grid(IMyRemoteControl r){return r as MyRemoteControl is MyRemoteControl b?b.CubeGrid:null;}
+ static MyCubeGrid Grid(IMyRemoteControl r){return r is MyRemoteControl b?b.CubeGrid:null;}
  static bool Live(MyCubeGrid g){return g!=null&&!g.Closed&&!g.MarkedForClose&&!g.IsPreview&&g.Physics!=null;}
  bool Allowed(IMyFunctionalBlock b){return!b.Closed&&b.IsWorking&&b.Enabled&&ControlAccess.Allowed(b,Player);}
  bool Allowed(IMyRemoteControl b){return b!=null&&!b.Closed&&b.IsWorking&&ControlAccess.Allowed(b,Player);}
@@ -79,12 +79,12 @@ sealed class Flight{
    var grid=Grid(remote);
    // True only when the merge block is off and unpaired, still on the remote's grid, and the
    // partner sits on a different, unlinked grid.
-   bool connected=Live(grid)&&Sandbox.Game.Entities.MyEntities.GetEntities().Contains(grid)&&!merge.Enabled&&merge.Other==null&&ReferenceEquals(merge.CubeGrid,grid)&&!ReferenceEquals(partner.CubeGrid,grid)&&!grid.IsConnectedTo(partner.CubeGrid,VRage.Game.ModAPI.GridLinkTypeEnum.Physical);
-   bool separationReady=connected&&Allowed(remote)&&remote.CalculateShipMass().PhysicalMass>0&&RocketHardware.Check(grid.GetFatBlocks(),remote,Player).Length==0;
-   switch(separation.Update((DateTime.UtcNow-began).TotalSeconds,connected,separationReady)){
+   bool separated=Live(grid)&&Sandbox.Game.Entities.MyEntities.GetEntities().Contains(grid)&&!merge.Enabled&&merge.Other==null&&ReferenceEquals(merge.CubeGrid,grid)&&!ReferenceEquals(partner.CubeGrid,grid)&&!grid.IsConnectedTo(partner.CubeGrid,VRage.Game.ModAPI.GridLinkTypeEnum.Physical);
+   bool separationReady=separated&&Allowed(remote)&&remote.CalculateShipMass().PhysicalMass>0&&RocketHardware.Check(grid.GetFatBlocks(),remote,Player).Length==0;
+   switch(separation.Update((DateTime.UtcNow-began).TotalSeconds,separated,separationReady)){
     case SeparationStatus.Ready:PrepareFlight();state="Отделение подтверждено; начинается отлёт на полной тяге";return;
-    case SeparationStatus.TimedOut:Stop(connected?"После отделения не восстановилась готовность питания, RC, гироскопа или тяги (8 с)":"Отделение не подтверждено; тяга не включалась. Проверьте сервер и крепления");return;
-    default:state=connected?"Отделение подтверждено; ожидается готовность питания и управления":"Ожидается разделение гридов; наведение включится автоматически (до 8 с)";return;
+    case SeparationStatus.TimedOut:Stop(separated?"После отделения не восстановилась готовность питания, RC, гироскопа или тяги (8 с)":"Отделение не подтверждено; тяга не включалась. Проверьте сервер и крепления");return;
+    default:state=separated?"Отделение подтверждено; ожидается готовность питания и управления":"Ожидается разделение гридов; наведение включится автоматически (до 8 с)";return;
    }
   }
   if(!Allowed(remote)||!Live(Grid(remote))||!Sandbox.Game.Entities.MyEntities.GetEntities().Contains(Grid(remote))){Stop("Remote Control потерян, выгружен или недоступен");return;}
@@ -94,12 +94,12 @@ sealed class Flight{
   if(!ReferenceEquals(body,flightGrid)||body.IsStatic||remote.IsUnderControl||remote.IsAutoPilotEnabled||body.GetFatBlocks().OfType<IMyShipController>().Any(p=>p.IsUnderControl)||(partner!=null&&!partner.Closed&&body.IsConnectedTo(partner.CubeGrid,VRage.Game.ModAPI.GridLinkTypeEnum.Physical))||ReferenceEquals(body,target)||body.IsConnectedTo(target,VRage.Game.ModAPI.GridLinkTypeEnum.Physical)){Stop("Изменилось соединение или управление торпедой");return;}
   Vector3D position=remote.CenterOfMass,velocity=remote.GetShipVelocities().LinearVelocity,gravity=remote.GetTotalGravity();
   // Game time rather than wall clock, so a paused game does not use up the departure window.
-  double pressureTime=MySandboxGame.TotalGamePlayTimeInMilliseconds/1000.0;
+  double gameTime=MySandboxGame.TotalGamePlayTimeInMilliseconds/1000.0;
   if(!departureComplete){
    if(thrusters.Any(t=>t.Closed||!ReferenceEquals(t.CubeGrid,body)||!ControlAccess.Allowed(t,Player))||gyros.Any(g=>!Allowed(g)||!ReferenceEquals(g.CubeGrid,body))){Stop("Потеря блока или доступа");return;}
    // NaN marks "not started"; the window begins on the first flying tick.
-   if(double.IsNaN(departureStarted))departureStarted=pressureTime;
-   if(LaunchClearance.Active(pressureTime-departureStarted)){
+   if(double.IsNaN(departureStarted))departureStarted=gameTime;
+   if(LaunchClearance.Active(gameTime-departureStarted)){
     touched=true;remote.DampenersOverride=false;
     // Only engines facing the departure direction fire at 100%; all others are zeroed so nothing
     // pushes against them.
@@ -108,18 +108,18 @@ sealed class Flight{
     // Holds the orientation captured at separation while the torpedo clears the carrier.
     foreach(var g in gyros){var local=-Vector3D.TransformNormal(axis,MatrixD.Transpose(g.WorldMatrix));g.GyroOverride=true;g.Pitch=(float)local.X;g.Yaw=(float)local.Y;g.Roll=(float)local.Z;}
     // The remaining-time label counts down from 1.5 s.
-    speed=velocity.Length();distance=Vector3D.Distance(position,target.PositionComp.WorldAABB.Center);if(initialDistance<=0)initialDistance=distance;state="Отлёт "+LaunchClearance.Label(departureDirection)+" ("+(centerDepartureOnCarrier?"носитель":"RC торпеды")+"): полная тяга · осталось "+Math.Max(0,1.5-(pressureTime-departureStarted)).ToString("0.0")+" с";return;
+    speed=velocity.Length();distance=Vector3D.Distance(position,target.PositionComp.WorldAABB.Center);if(initialDistance<=0)initialDistance=distance;state="Отлёт "+LaunchClearance.Label(departureDirection)+" ("+(centerDepartureOnCarrier?"носитель":"RC торпеды")+"): полная тяга · осталось "+Math.Max(0,1.5-(gameTime-departureStarted)).ToString("0.0")+" с";return;
    }
    // Spiral time and fuse restart here, so both measure from the end of departure rather than from
    // launch.
-   departureComplete=true;flightStarted=pressureTime;spiral.Reset();impactFuse.Reset();
+   departureComplete=true;flightStarted=gameTime;spiral.Reset();impactFuse.Reset();
    // Only warheads still on the torpedo grid get their old state back; the rest stay disarmed.
    foreach(var warhead in protectedWarheads.Keys){if(!warhead.Closed&&ReferenceEquals(warhead.CubeGrid,body)&&ControlAccess.Allowed(warhead,Player))warhead.IsArmed=protectedWarheads[warhead];}
   }
   // impactAcceleration comes from the previous tick (set further down) and is 0 on the first tick
   // after departure. The fuse runs before the block-loss check, so an impact that breaks thrusters
   // can still detonate.
-  if(impactFuse.Update(pressureTime,new NavVector(position.X,position.Y,position.Z),new NavVector(velocity.X,velocity.Y,velocity.Z),impactAcceleration,gravity.Length())){DetonateOnImpact(body);return;}
+  if(impactFuse.Update(gameTime,new NavVector(position.X,position.Y,position.Z),new NavVector(velocity.X,velocity.Y,velocity.Z),impactAcceleration,gravity.Length())){DetonateOnImpact(body);return;}
   if(thrusters.Any(t=>t.Closed||!ReferenceEquals(t.CubeGrid,body)||!ControlAccess.Allowed(t,Player))||gyros.Any(g=>!Allowed(g)||!ReferenceEquals(g.CubeGrid,body))){Stop("Потеря блока или доступа");return;}
   var aim=targetAim.Resolve(target,aimMode,position);var toTarget=aim-position;
   distance=toTarget.Length();speed=velocity.Length();if(initialDistance<=0)initialDistance=distance;
@@ -147,12 +147,12 @@ sealed class Flight{
   // One sum is enough to catch a NaN or infinity in any component.
   if(!double.IsFinite(ideal.X+ideal.Y+ideal.Z)){Stop("Некорректная телеметрия");return;}
   touched=true;remote.DampenersOverride=false;
-  foreach(var (axis,set3) in axes){var capacity=set3.Sum(t=>(double)t.MaxEffectiveThrust);var value=ThrustAllocation.Fraction(Vector3D.Dot(ideal,axis),capacity);foreach(var t in set3)t.ThrustOverridePercentage=value;}
+  foreach(var (axis,axisThrusters) in axes){var capacity=axisThrusters.Sum(t=>(double)t.MaxEffectiveThrust);var value=ThrustAllocation.Fraction(Vector3D.Dot(ideal,axis),capacity);foreach(var t in axisThrusters)t.ThrustOverridePercentage=value;}
   var forward=remote.WorldMatrix.Forward;var cross=Vector3D.Cross(forward,heading);double cos=Math.Clamp(Vector3D.Dot(forward,heading),-1,1);
   // Turn rate is 1.5 × the angle, capped at 0.6 rad/s (0.2 rad gives 0.3). When facing exactly
   // away, it spins at 0.6 about any perpendicular.
-  var axis2=cross.LengthSquared()>1e-10?Vector3D.Normalize(cross)*Math.Min(0.6,Math.Atan2(cross.Length(),cos)*1.5):(cos>=0?Vector3D.Zero:Vector3D.CalculatePerpendicularVector(forward)*0.6);
-  foreach(var g in gyros){var local=Vector3D.TransformNormal(axis2,MatrixD.Transpose(g.WorldMatrix));g.GyroOverride=true;g.Pitch=(float)-local.X;g.Yaw=(float)-local.Y;g.Roll=(float)-local.Z;}
+  var turnRate=cross.LengthSquared()>1e-10?Vector3D.Normalize(cross)*Math.Min(0.6,Math.Atan2(cross.Length(),cos)*1.5):(cos>=0?Vector3D.Zero:Vector3D.CalculatePerpendicularVector(forward)*0.6);
+  foreach(var g in gyros){var local=Vector3D.TransformNormal(turnRate,MatrixD.Transpose(g.WorldMatrix));g.GyroOverride=true;g.Pitch=(float)-local.X;g.Yaw=(float)-local.Y;g.Roll=(float)-local.Z;}
   state=(flightMode==FlightMode.Spiral?"Спираль · ":"Перехват · ")+targetAim.Label+": команды отправляются; попадание и серверное применение не подтверждены";
   if(motion.Failed((DateTime.UtcNow-separatedAt).TotalSeconds,speed)){Stop("Нет движения после запуска; проверьте сервер, питание и тягу");return;}
  }

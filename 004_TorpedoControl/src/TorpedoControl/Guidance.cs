@@ -26,9 +26,9 @@ namespace TorpedoControl
             // r=(100,0,0), v=0, speed 50 give roots 2 and -2, so the lead time is 2 s.
             double q=-0.5*(b+Math.CopySign(Math.Sqrt(discriminant),b));
             // -1 marks a missing second root when q is zero.
-            double min=q/a,max=Math.Abs(q)>1e-12?c/q:-1;
+            double root1=q/a,root2=Math.Abs(q)>1e-12?c/q:-1;
             // Prefer the earliest positive intercept root.
-            double clock=min>0&&max>0?Math.Min(min,max):min>0?min:max>0?max:0;
+            double clock=root1>0&&root2>0?Math.Min(root1,root2):root1>0?root1:root2>0?root2:0;
             return Math.Clamp(clock,0,15);
         }
     }

@@ -52,8 +52,8 @@ public sealed class LaunchScheduler {
     var dx = launch.X - target.X; var dy = launch.Y - target.Y; var dz = launch.Z - target.Z;
     // Compares squared lengths to avoid a square root. An offset of (3,4,0) gives 25, which fits a
     // maximum of 5.
-    var range = dx*dx + dy*dy + dz*dz;
-    return double.IsFinite(range) && range <= maximum * maximum;
+    var distanceSquared = dx*dx + dy*dy + dz*dz;
+    return double.IsFinite(distanceSquared) && distanceSquared <= maximum * maximum;
   }
 
   private readonly Dictionary<long, DateTime> attempted = [];

@@ -73,8 +73,8 @@ public static class TargetHudProjection
             horizontal = 1;
             vertical = 0;
         }
-        var direction = Math.Sqrt(horizontal * horizontal + vertical * vertical);
-        if (!double.IsFinite(direction) || direction < 1e-9)
+        var length = Math.Sqrt(horizontal * horizontal + vertical * vertical);
+        if (!double.IsFinite(length) || length < 1e-9)
             return null;
 
         // Scales the direction until it touches the inset rectangle, keeping its angle. On
@@ -82,6 +82,6 @@ public static class TargetHudProjection
         var scale = Math.Min(Math.Abs(horizontal) > 1e-9 ? maximumX / Math.Abs(horizontal) : double.PositiveInfinity,
             Math.Abs(vertical) > 1e-9 ? maximumY / Math.Abs(vertical) : double.PositiveInfinity);
         return new(width * .5 + horizontal * scale, height * .5 + vertical * scale,
-            horizontal / direction, vertical / direction);
+            horizontal / length, vertical / length);
     }
 }

@@ -22,11 +22,10 @@ public sealed class VoiceAlertState
         session = currentSession;
         var current = visibleEnemies.ToHashSet();
         var newEnemy = current.Any(id => !enemies.Contains(id));
-        // This local shadows the field until the assignment below.
-        var locked = selected != 0 && selected != this.locked;
+        var lockChanged = selected != 0 && selected != this.locked;
         enemies = current;
         this.locked = selected;
-        return (newEnemy, locked);
+        return (newEnemy, lockChanged);
     }
 
     public void Reset()
