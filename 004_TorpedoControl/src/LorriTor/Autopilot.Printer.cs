@@ -79,11 +79,11 @@ internal sealed partial class Autopilot
     double PrinterRotationRadius()
     {
         BoundingBox box = grid.PositionComp.LocalAABB;
-        Vector3D drillWorld = printerProjector.PositionComp.GetPosition();
-        Vector3D drillInGrid = Vector3D.Transform(drillWorld, MatrixD.Invert(grid.WorldMatrix));
+        Vector3D projectorWorld = printerProjector.PositionComp.GetPosition();
+        Vector3D projectorInGrid = Vector3D.Transform(projectorWorld, MatrixD.Invert(grid.WorldMatrix));
         // For example, half extents (5,3,10) have length 11.6. With the projector 4 m from the box
         // centre, the radius is 11.6 + 4 + 1 = 16.6 m.
-        return box.HalfExtents.Length() + Vector3D.Distance(box.Center, drillInGrid) + 1;
+        return box.HalfExtents.Length() + Vector3D.Distance(box.Center, projectorInGrid) + 1;
     }
 
     bool PrinterTurnClear(Vector3D center)

@@ -36,11 +36,11 @@ namespace LorriTor
                 // Component of velocity along the line from target to projector, so a positive
                 // value means the projector is moving away from the target. Example: velocity
                 // (0,0,1) with projector-target (0,0,10) at distance 10 gives 1 m/s away.
-                double closing = distance > 0.000001 ? Vector3D.Dot(velocity.LinearVelocity, projector - printerTarget) / distance : 0.0;
+                double receding = distance > 0.000001 ? Vector3D.Dot(velocity.LinearVelocity, projector - printerTarget) / distance : 0.0;
                 // Receding only counts more than 3 m past the best distance reached and faster
                 // than 0.3 m/s. It must then last 1.5 s before the approach is aborted, and any
                 // tick outside these bounds resets the timer.
-                if (distance > printerBest + 3.0 && closing > 0.3)
+                if (distance > printerBest + 3.0 && receding > 0.3)
                 {
                     if (printerRecedingAt == DateTime.MinValue) printerRecedingAt = DateTime.UtcNow;
                     if (DateTime.UtcNow - printerRecedingAt > TimeSpan.FromSeconds(1.5)) throw new Exception("Буксир удаляется от цели: до точки " + distance.ToString("N1") + " м; торможение");
@@ -137,7 +137,7 @@ namespace LorriTor
             return true;
         }
 
-        static double[] Norm(Vector3D v) => new[] { v.X, v.Y, v.Z };
+        static double[] Components(Vector3D v) => new[] { v.X, v.Y, v.Z };
         void PrinterTrace(Vector3D error, Vector3D velocity, Vector3D force)
         {
             // At most one row every 500 ms and 2000 rows in total, about 1000 s of trace.
@@ -146,7 +146,7 @@ namespace LorriTor
             printerTraceRows++;
             try
             {
-                var line = new { time = DateTime.UtcNow, stage = printerStage, target = Norm(printerTarget), projector = Norm(printerProjector.PositionComp.GetPosition()), error = Norm(error), velocity = Norm(velocity), angular = Norm(pilot.GetShipVelocities().AngularVelocity), angle = Printer.Angle, forward = Norm(pilot.WorldMatrix.Forward), up = Norm(pilot.WorldMatrix.Up), homeForward = Norm(printerHome.Forward), homeUp = Norm(printerHome.Up), native = grid.GridSystems.GyroSystem.AutopilotEnabled, gyros = gyros.Select(g => new { id = g.EntityId, overrideActive = g.GyroOverride, power = g.GyroPower, working = g.IsWorking, pyr = new[] { g.Pitch, g.Yaw, g.Roll }, command = printerGyroCommands.TryGetValue(g.EntityId, out var c) ? Norm(c.Item1) : null, force = (g as MyGyro)?.MaxGyroForce ?? 0f }).ToArray(), accel = Norm(force / Printer.Mass), mass = Printer.Mass, brake = printerNativeBraking, dampeners = pilot.DampenersOverride, thrusters = thrusters.Select(t => new { id = t.EntityId, ratio = t.ThrustOverridePercentage, current = t.CurrentThrust, maximum = t.MaxEffectiveThrust, working = t.IsWorking }).ToArray() };
+                var line = new { time = DateTime.UtcNow, stage = printerStage, target = Components(printerTarget), projector = Components(printerProjector.PositionComp.GetPosition()), error = Components(error), velocity = Components(velocity), angular = Components(pilot.GetShipVelocities().AngularVelocity), angle = Printer.Angle, forward = Components(pilot.WorldMatrix.Forward), up = Components(pilot.WorldMatrix.Up), homeForward = Components(printerHome.Forward), homeUp = Components(printerHome.Up), native = grid.GridSystems.GyroSystem.AutopilotEnabled, gyros = gyros.Select(g => new { id = g.EntityId, overrideActive = g.GyroOverride, power = g.GyroPower, working = g.IsWorking, pyr = new[] { g.Pitch, g.Yaw, g.Roll }, command = printerGyroCommands.TryGetValue(g.EntityId, out var c) ? Components(c.Item1) : null, force = (g as MyGyro)?.MaxGyroForce ?? 0f }).ToArray(), accel = Components(force / Printer.Mass), mass = Printer.Mass, brake = printerNativeBraking, dampeners = pilot.DampenersOverride, thrusters = thrusters.Select(t => new { id = t.EntityId, ratio = t.ThrustOverridePercentage, current = t.CurrentThrust, maximum = t.MaxEffectiveThrust, working = t.IsWorking }).ToArray() };
                 File.AppendAllText(Path.Combine(Files.Folder, "printer-flight-trace.jsonl"), JsonSerializer.Serialize(line) + Environment.NewLine);
             }
             catch { }
@@ -208,16 +208,16 @@ namespace LorriTor
                 // Static grids with fewer than 228 accessible welders are not treated as walls.
                 // Each listed wall reports exactly 228.
                 if (welders.Length < 228) continue;
-                MyShipWelder[] names = welders.Where(w => ((Sandbox.ModAPI.Ingame.IMyTerminalBlock)w).CustomName == "[P3D] WELD 001").ToArray();
+                MyShipWelder[] anchors = welders.Where(w => ((Sandbox.ModAPI.Ingame.IMyTerminalBlock)w).CustomName == "[P3D] WELD 001").ToArray();
                 // With no welder carrying the fixed name, one welder stands for the wall: the
                 // lowest along the wall's Up axis, then the lowest along Right.
-                if (names.Length == 0)
+                if (anchors.Length == 0)
                 {
                     MyShipWelder origin = welders[0];
                     MatrixD frame = PrinterWallMatrix(origin);
-                    names = new[] { welders.OrderBy(w => Vector3D.Dot(w.PositionComp.GetPosition(), frame.Up)).ThenBy(w => Vector3D.Dot(w.PositionComp.GetPosition(), frame.Right)).First() };
+                    anchors = new[] { welders.OrderBy(w => Vector3D.Dot(w.PositionComp.GetPosition(), frame.Up)).ThenBy(w => Vector3D.Dot(w.PositionComp.GetPosition(), frame.Right)).First() };
                 }
-                foreach (MyShipWelder welder in names) walls.Add(new PrinterWallInfo { Id = welder.EntityId, GridId = grid.EntityId, Name = grid.DisplayName + " / " + welder.CustomName, Welders = 228 });
+                foreach (MyShipWelder welder in anchors) walls.Add(new PrinterWallInfo { Id = welder.EntityId, GridId = grid.EntityId, Name = grid.DisplayName + " / " + welder.CustomName, Welders = 228 });
             }
             Printer.Walls = walls;
         }

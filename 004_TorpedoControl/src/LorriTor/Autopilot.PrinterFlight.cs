@@ -83,11 +83,11 @@ if(printerStage=="LOCAL_TURN")turn=PrinterGeometry.LocalTurnRate(pilot.WorldMatr
 // A gyro is rewritten when its command changes by more than 1E-4, when override is off, when its
 // readback differs, or when 0.1 s has passed. This keeps override refreshed even while the command
 // holds steady.
-foreach(var gyro in gyros){var command=-Vector3D.TransformNormal(turn,MatrixD.Transpose(gyro.WorldMatrix));var old=new Vector3D(gyro.Pitch,gyro.Yaw,gyro.Roll);if(!printerGyroCommands.TryGetValue(gyro.EntityId,out var last)||Vector3D.Distance(command,last.Value)>1E-4||!gyro.GyroOverride||Vector3D.Distance(command,old)>1E-4||DateTime.UtcNow-last.At>TimeSpan.FromSeconds(.1)){PrinterWriteGyro(gyro,command);printerGyroCommands[gyro.EntityId]=(command,DateTime.UtcNow);}}
+foreach(var gyro in gyros){var gyroCommand=-Vector3D.TransformNormal(turn,MatrixD.Transpose(gyro.WorldMatrix));var old=new Vector3D(gyro.Pitch,gyro.Yaw,gyro.Roll);if(!printerGyroCommands.TryGetValue(gyro.EntityId,out var last)||Vector3D.Distance(gyroCommand,last.Value)>1E-4||!gyro.GyroOverride||Vector3D.Distance(gyroCommand,old)>1E-4||DateTime.UtcNow-last.At>TimeSpan.FromSeconds(.1)){PrinterWriteGyro(gyro,gyroCommand);printerGyroCommands[gyro.EntityId]=(gyroCommand,DateTime.UtcNow);}}
 // Capacity is the weakest acceleration available for entering the wall: for each axis, thrust
 // divided by mass times that axis's share of the direction. A zero error along the axis counts as
 // positive.
-var along=Vector3D.Dot(positionError,printerAxis);var enterDirection=-printerAxis*Math.Sign(along==0?1:along);double capacity=double.MaxValue;foreach(var direction in PrinterAxes()){double accel=Vector3D.Dot(enterDirection,direction);if(accel>1E-6)capacity=Math.Min(capacity,PrinterCapacity(direction)/(Printer.Mass*accel));}
+var along=Vector3D.Dot(positionError,printerAxis);var enterDirection=-printerAxis*Math.Sign(along==0?1:along);double capacity=double.MaxValue;foreach(var direction in PrinterAxes()){double share=Vector3D.Dot(enterDirection,direction);if(share>1E-6)capacity=Math.Min(capacity,PrinterCapacity(direction)/(Printer.Mass*share));}
 // The full feed speed is allowed only within 0.04 m laterally and 0.23° of home. PRINT always
 // moves at 0.03.
 double target=Printer.Lateral<.04&&Printer.Angle<.23&&printerStage!="PRINT"?printerProfile.Feed:.03;
@@ -119,11 +119,11 @@ if(printerProgramOwnsHardware){modifiedThrust=controllingGyros=true;printerProgr
 PrinterStopProgram();
 // This is read before the fields are cleared, because it decides whether the reason replaces the
 // printer state.
-bool filing=printerRunning||printerPending!=null||printerWallOwned;
+bool wasActive=printerRunning||printerPending!=null||printerWallOwned;
 printerRunning=false;printerPending=null;Printer.Active=Printer.Inspecting=false;printerApproachPath?.Clear();
 if(printerWallOwned)foreach(var welder in printerWall){try{if(!welder.Closed)welder.Enabled=false;}catch{}}
 // Gyro power goes back to the values saved in printerGyroPower.
-printerWallOwned=printerWallEnabled=false;if(printerGyroPower!=null){foreach(var kv in printerGyroPower){try{if(!kv.Key.Closed)kv.Key.GyroPower=kv.Value;}catch{}}printerGyroPower.Clear();}if(filing||reason.StartsWith("Принтер"))Printer.State=reason;}
+printerWallOwned=printerWallEnabled=false;if(printerGyroPower!=null){foreach(var kv in printerGyroPower){try{if(!kv.Key.Closed)kv.Key.GyroPower=kv.Value;}catch{}}printerGyroPower.Clear();}if(wasActive||reason.StartsWith("Принтер"))Printer.State=reason;}
 /// <summary>
 /// Each axis is clamped to the game's angular velocity limit for the grid size. The sign is flipped
 /// again when the torque is set.

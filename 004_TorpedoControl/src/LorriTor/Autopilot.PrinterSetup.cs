@@ -88,8 +88,7 @@ internal sealed partial class Autopilot : IDisposable
         // Large-grid blocks are 2.5 m and small-grid blocks are 0.5 m.
         if (grid == null || grid.GridSize < 2f) throw new Exception("Для этого принтера нужен буксир большой сетки");
         PrinterResolveProgram(c);
-        Sandbox.ModAPI.Ingame.IMyProjector p = MyEntities.TryGetEntityById(c.ProjectorId, out MyEntity a) ? a as Sandbox.ModAPI.Ingame.IMyProjector : null;
-        printerProjector = p as Sandbox.Game.Entities.Blocks.MyProjectorBase;
+        printerProjector = MyEntities.TryGetEntityById(c.ProjectorId, out MyEntity a) ? a as Sandbox.Game.Entities.Blocks.MyProjectorBase : null;
         printerReference = MyEntities.TryGetEntityById(c.WallId, out MyEntity w) ? w as MyShipWelder : null;
         if (printerProjector == null || printerProjector.Closed || printerProjector.CubeGrid != grid || !printerProjector.HasPlayerAccess(MySession.Static.LocalPlayerId, VRage.Game.MyRelationsBetweenPlayerAndBlock.Owner)) throw new Exception("Проектор должен быть на основной сетке выбранного буксира");
         if (printerReference == null || printerReference.Closed || !printerReference.CubeGrid.IsStatic || !printerReference.HasPlayerAccess(MySession.Static.LocalPlayerId, VRage.Game.MyRelationsBetweenPlayerAndBlock.Owner)) throw new Exception("Выбранная сварочная стенка недоступна");
