@@ -132,16 +132,16 @@ partial class Autopilot : IDisposable
         if (requested < 1 || acceleration < .01) { Stop("Недостаточная тормозная тяга или ограничение скорости мира"); return; }
         // The final coordinate leg must end within 1 m. Other waypoints use 4 m, the same radius
         // used for dequeuing.
-        double nextDistanceStatus = command.Mode == AutopilotMode.Coordinates && directPath.Count == 1 ? 1 : 4;
-        var advance=NavigationRules.DirectSpeed(distance,acceleration,requested,nextDistanceStatus);
+        double arrivalRadius = command.Mode == AutopilotMode.Coordinates && directPath.Count == 1 ? 1 : 4;
+        var advance=NavigationRules.DirectSpeed(distance,acceleration,requested,arrivalRadius);
         // The probe point follows the velocity for braking distance plus 50 m, but no farther than
         // 2 m short of the waypoint. Below 0.1 m/s it is the ship itself.
-        var aheadStatus=speed>.1?position+Vector3D.Normalize(velocity)*Math.Min(Status.BrakingDistance+50,Math.Max(0,distance-2)):position;
+        var probePoint=speed>.1?position+Vector3D.Normalize(velocity)*Math.Min(Status.BrakingDistance+50,Math.Max(0,distance-2)):position;
         // A waypoint is dropped up to 4 m short of it, so the next leg may start 4 m off the route:
         // the boxes the route was planned around are checked 4 m smaller.
-        var blockedStatus = obstacles.Select(b => { b.Inflate(-4); return b; }).Any(b =>
-            DirectNavigation.Blocked(position, waypoint, b) || DirectNavigation.Blocked(position, aheadStatus, b));
-        if (blockedStatus)
+        var blocked = obstacles.Select(b => { b.Inflate(-4); return b; }).Any(b =>
+            DirectNavigation.Blocked(position, waypoint, b) || DirectNavigation.Blocked(position, probePoint, b));
+        if (blocked)
         {
             advance = 0;
             // The route is rebuilt only once the ship has almost stopped. Until then the target
@@ -160,10 +160,10 @@ partial class Autopilot : IDisposable
         }
         // The terrain check runs only on rescan ticks, so the last result holds between scans. The
         // climb from the start is not checked, for the same reason as in BuildDirectRoute.
-        if (rescan) terrainThreat = waypoint != climbPoint && !TerrainClear(position, aheadStatus);
+        if (rescan) terrainThreat = waypoint != climbPoint && !TerrainClear(position, probePoint);
         if (terrainThreat) advance = 0;
 
-        if (command.Mode == AutopilotMode.Coordinates && !blockedStatus && !terrainThreat)
+        if (command.Mode == AutopilotMode.Coordinates && !blocked && !terrainThreat)
         {
             double eta = 0; var legStart = position; var firstLeg = true;
             foreach (var point in directPath)
@@ -187,7 +187,7 @@ partial class Autopilot : IDisposable
 
         Status.PlannedSpeed = advance;
         Status.State =
-            blockedStatus || terrainThreat ? "Торможение перед препятствием" :
+            blocked || terrainThreat ? "Торможение перед препятствием" :
             directPath.Count > 1 ? "Обход препятствия / промежуточная точка" :
             advance < speed - 1 ? "Торможение к цели" : "Самостоятельный перелёт";
         if (command.Mode == AutopilotMode.Landing)
@@ -197,7 +197,7 @@ partial class Autopilot : IDisposable
         }
         if (command.Mode == AutopilotMode.Coordinates) Status.State = "Полёт к координатам • " + Status.State;
         // Applied after status is set, so the display still shows the planned speed.
-        if (distance < nextDistanceStatus) advance = 0;
+        if (distance < arrivalRadius) advance = 0;
         var targetVelocity = forward * advance;
         ApplyDirectForce((targetVelocity - velocity) * 1.2);
         // Stop may have run inside ApplyDirectForce; gyros must not be overridden afterwards.
@@ -256,35 +256,35 @@ partial class Autopilot : IDisposable
     void RecordDock(long selectedConnectorId = 0)
     {
         if (Status.Active) throw new Exception("Сначала остановите автопилот");
-        var controller = ResolveController(selectedRemoteId) as MyShipController; IMyShipController beacon = controller;
-        if (controller == null || beacon == null || controller.CubeGrid.IsStatic) throw new Exception("Сядьте в кабину пристыкованного корабля");
-        if (!beacon.HasPlayerAccess(MySession.Static.LocalPlayerId, VRage.Game.MyRelationsBetweenPlayerAndBlock.NoOwnership)) throw new Exception("Нет доступа к кабине");
+        var controller = ResolveController(selectedRemoteId) as MyShipController; IMyShipController cockpit = controller;
+        if (controller == null || cockpit == null || controller.CubeGrid.IsStatic) throw new Exception("Сядьте в кабину пристыкованного корабля");
+        if (!cockpit.HasPlayerAccess(MySession.Static.LocalPlayerId, VRage.Game.MyRelationsBetweenPlayerAndBlock.NoOwnership)) throw new Exception("Нет доступа к кабине");
         var shipConnectors = controller.CubeGrid.GetFatBlocks().OfType<IMyShipConnector>()
             .Where(c => c.Status == Sandbox.ModAPI.Ingame.MyShipConnectorStatus.Connected && c.OtherConnector != null).ToArray();
         // More than one docked connector makes the base ambiguous.
         if (shipConnectors.Length != 1) throw new Exception("Для запоминания базы корабль должен быть пристыкован ровно одним коннектором");
         var connector = shipConnectors[0];
-        var remote = connector.OtherConnector;
-        var baseGrid = remote.CubeGrid as MyCubeGrid;
+        var baseConnector = connector.OtherConnector;
+        var baseGrid = baseConnector.CubeGrid as MyCubeGrid;
         if (selectedConnectorId != 0 && connector.EntityId != selectedConnectorId) throw new Exception("С базой соединён другой коннектор: подключите выбранный коннектор корабля");
         if (selectedConnectorId == 0 && controller.CubeGrid.GetFatBlocks().OfType<IMyShipConnector>().Count() > 1)
             throw new Exception("Выберите коннектор корабля в настройках стыковки");
         if (baseGrid == null || !baseGrid.IsStatic) throw new Exception("Поддерживается стыковка со стационарной базой");
         if (!connector.HasPlayerAccess(MySession.Static.LocalPlayerId, VRage.Game.MyRelationsBetweenPlayerAndBlock.NoOwnership) ||
-            !remote.HasPlayerAccess(MySession.Static.LocalPlayerId, VRage.Game.MyRelationsBetweenPlayerAndBlock.NoOwnership)) throw new Exception("Нет доступа к одному из коннекторов");
+            !baseConnector.HasPlayerAccess(MySession.Static.LocalPlayerId, VRage.Game.MyRelationsBetweenPlayerAndBlock.NoOwnership)) throw new Exception("Нет доступа к одному из коннекторов");
         var outward = DockingGeometry.DepartureDirection(connector.WorldMatrix.Forward);
         // Conservative approach boundary: distance to grid center plus the
         // bounding radius contains every pilot on/outside the hull.
         var shipCloseDistance = controller.CubeGrid.PositionComp.WorldVolume.Radius + Vector3D.Distance(
-            beacon.GetPosition(), controller.CubeGrid.PositionComp.WorldVolume.Center);
-        var approach = DockingGeometry.DepartureApproach(beacon.GetPosition(), outward,
+            cockpit.GetPosition(), controller.CubeGrid.PositionComp.WorldVolume.Center);
+        var approach = DockingGeometry.DepartureApproach(cockpit.GetPosition(), outward,
             baseGrid.PositionComp.WorldAABB, shipCloseDistance);
-        var profile = new DockProfile { Name = baseGrid.DisplayName + " / " + remote.CustomName, World = MySession.Static.Name,
-            ShipGridId = controller.CubeGrid.EntityId, CabinId = beacon.EntityId, ShipConnectorId = connector.EntityId, BaseConnectorId = remote.EntityId,
+        var profile = new DockProfile { Name = baseGrid.DisplayName + " / " + baseConnector.CustomName, World = MySession.Static.Name,
+            ShipGridId = controller.CubeGrid.EntityId, CabinId = cockpit.EntityId, ShipConnectorId = connector.EntityId, BaseConnectorId = baseConnector.EntityId,
             ShipBlocks = controller.CubeGrid.GetBlocks().Count, BaseBlocks = baseGrid.GetBlocks().Count,
-            PilotPosition = DockingGeometry.Array(beacon.GetPosition()), PilotForward = DockingGeometry.Array(beacon.WorldMatrix.Forward), PilotUp = DockingGeometry.Array(beacon.WorldMatrix.Up),
+            PilotPosition = DockingGeometry.Array(cockpit.GetPosition()), PilotForward = DockingGeometry.Array(cockpit.WorldMatrix.Forward), PilotUp = DockingGeometry.Array(cockpit.WorldMatrix.Up),
             Outward = DockingGeometry.Array(outward), Approach = DockingGeometry.Array(approach),
-            BasePosition = DockingGeometry.Array(remote.GetPosition()), BaseForward = DockingGeometry.Array(remote.WorldMatrix.Forward), BaseUp = DockingGeometry.Array(remote.WorldMatrix.Up) };
+            BasePosition = DockingGeometry.Array(baseConnector.GetPosition()), BaseForward = DockingGeometry.Array(baseConnector.WorldMatrix.Forward), BaseUp = DockingGeometry.Array(baseConnector.WorldMatrix.Up) };
         if (!profile.Valid()) throw new Exception("Не удалось проверить положение стыковки");
         Files.Write(DockProfile.PathFor(controller.CubeGrid.EntityId), profile);
         rememberedDock = profile; dockSummaryGrid = controller.CubeGrid.EntityId;

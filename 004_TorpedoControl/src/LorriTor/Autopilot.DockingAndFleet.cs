@@ -167,8 +167,8 @@ namespace LorriTor
                     }
                 }
                 var alignmentOffset = DockingGeometry.Vector(dockPlan.Approach) - position;
-                var alignmentForce = DockingGeometry.AlignmentAcceleration(alignmentOffset, velocity);
-                ApplyDirectForce(alignmentForce);
+                var alignmentAcceleration = DockingGeometry.AlignmentAcceleration(alignmentOffset, velocity);
+                ApplyDirectForce(alignmentAcceleration);
                 Status.Distance = alignmentOffset.Length();
                 Status.PlannedSpeed = 0;
                 Status.State = "Автостыковка: выравнивание • угол " +
@@ -306,12 +306,12 @@ namespace LorriTor
                     forwardAcceleration),
                     Math.Min(command.Speed, MyGridPhysics.GetShipMaxLinearVelocity(grid.GridSizeEnum)))
                 : 0;
-            var currentStation = Vector3D.Dot(velocity, outward);
-            var lateralVelocity = velocity - outward * currentStation;
+            var axialVelocity = Vector3D.Dot(velocity, outward);
+            var lateralVelocity = velocity - outward * axialVelocity;
             // Axial target velocity is -plannedSpeed, i.e. inward, with gain 1.5. With
             // plannedSpeed 2 and an axial velocity of -1 (moving in at 1 m/s), the term is (-2 +
             // 1) * 1.5 = -1.5 m/s² along outward, so the ship speeds up inward.
-            var force = outward * ((-plannedSpeed - currentStation) * 1.5) +
+            var force = outward * ((-plannedSpeed - axialVelocity) * 1.5) +
                 DockingGeometry.AlignmentAcceleration(-lateral, lateralVelocity);
             ApplyDirectForce(force);
             if (!Status.Active) return;

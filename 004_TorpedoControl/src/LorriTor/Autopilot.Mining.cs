@@ -66,22 +66,22 @@ sealed partial class Autopilot
             }
         Vector3D pilotForward = Vector3D.Normalize(pilot.WorldMatrix.Forward);
         Vector3D pilotUp = Vector3D.Normalize(pilot.WorldMatrix.Up);
-        double pitchError = DockingGeometry.AlignmentError(pilotForward, miningDirection);
-        double rotation = DockingGeometry.AlignmentError(pilotUp, miningUp);
-        double angleError = System.Math.Max(pitchError, rotation);
+        double forwardError = DockingGeometry.AlignmentError(pilotForward, miningDirection);
+        double upError = DockingGeometry.AlignmentError(pilotUp, miningUp);
+        double angleError = System.Math.Max(forwardError, upError);
         double angular = pilot.GetShipVelocities().AngularVelocity.Length();
-        Vector3D torque = DirectNavigation.TurnRate(pilotForward, miningDirection);
+        Vector3D turnRate = DirectNavigation.TurnRate(pilotForward, miningDirection);
         // Signed roll comes from atan2(sin, cos). The cosine is clamped because rounding can push
         // the dot product just outside [-1, 1].
         double roll = System.Math.Atan2(Vector3D.Dot(Vector3D.Cross(pilotUp, miningUp), miningDirection), System.Math.Clamp(Vector3D.Dot(pilotUp, miningUp), -1, 1));
-        torque += miningDirection * roll * 1.2;
-        if (torque.Length() > .4) torque = Vector3D.Normalize(torque) * .4;
+        turnRate += miningDirection * roll * 1.2;
+        if (turnRate.Length() > .4) turnRate = Vector3D.Normalize(turnRate) * .4;
         controllingGyros = true;
         foreach (IMyGyro gyro in gyros.Where(g => !g.Closed && g.IsWorking && g.Enabled))
             {
-            // The transpose of the gyro's orthonormal rotation maps the world torque into
+            // The transpose of the gyro's orthonormal rotation maps the world turn rate into
             // gyro-local axes.
-            Vector3D local = Vector3D.TransformNormal(torque, MatrixD.Transpose(gyro.WorldMatrix));
+            Vector3D local = Vector3D.TransformNormal(turnRate, MatrixD.Transpose(gyro.WorldMatrix));
             FlightActuation.Set(gyro, "GyroOverride", true, value => gyro.GyroOverride = value);
             FlightActuation.Set(gyro, "Pitch", (float)-local.X, value => gyro.Pitch = value);
             FlightActuation.Set(gyro, "Yaw", (float)-local.Y, value => gyro.Yaw = value);
@@ -124,8 +124,8 @@ sealed partial class Autopilot
             {
             // A pass also ends within 0.1 m of the limit once speed is under 0.2 m/s, because
             // braking toward the limit can stall just short of it.
-            bool length = progress >= miningLimit || (progress >= miningLimit - .1 && velocity.Length() < .2);
-            if (length) { BeginMiningReturn("Проход завершён"); miningNextPass = true; Status.MiningMissionState = "Проход завершён; после выхода будет проверен остаток породы"; }
+            bool passComplete = progress >= miningLimit || (progress >= miningLimit - .1 && velocity.Length() < .2);
+            if (passComplete) { BeginMiningReturn("Проход завершён"); miningNextPass = true; Status.MiningMissionState = "Проход завершён; после выхода будет проверен остаток породы"; }
             }
         if (miningStage == MiningStage.Cutting && miningDrills.Any(d => !d.Block.IsWorking || !d.Block.Enabled)) BeginMiningReturn("Буры не работают или нет питания");
         if (System.DateTime.UtcNow >= miningProbeAt)

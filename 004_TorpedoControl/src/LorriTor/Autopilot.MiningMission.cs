@@ -54,18 +54,18 @@ namespace LorriTor
 			var forward=DockingGeometry.Vector(dockPlan.PilotForward);var up=DockingGeometry.Vector(dockPlan.PilotUp);
 			double error=Math.Max(DockingGeometry.AlignmentError(pilot.WorldMatrix.Forward,forward),DockingGeometry.AlignmentError(pilot.WorldMatrix.Up,up));
 			if(error>.01||!gyros.Any(g=>!g.Closed&&g.IsWorking&&g.Enabled)){Stop("Ориентация потеряна при вылете с базы");return;}
-			var gyro=DirectNavigation.FrameTurnRate(Vector3D.Normalize(pilot.WorldMatrix.Forward),Vector3D.Normalize(pilot.WorldMatrix.Up),forward,up);controllingGyros=true;
+			var turnRate=DirectNavigation.FrameTurnRate(Vector3D.Normalize(pilot.WorldMatrix.Forward),Vector3D.Normalize(pilot.WorldMatrix.Up),forward,up);controllingGyros=true;
 			// The turn rate is in world axes, so it is moved into each gyro's own frame before the
 			// pitch, yaw and roll overrides are set.
-			foreach(IMyGyro g in gyros.Where(g=>!g.Closed&&g.IsWorking&&g.Enabled)){var local=Vector3D.TransformNormal(gyro,MatrixD.Transpose(g.WorldMatrix));FlightActuation.Set(g,"GyroOverride",true,v=>g.GyroOverride=v);FlightActuation.Set(g,"Pitch",(float)-local.X,v=>g.Pitch=v);FlightActuation.Set(g,"Yaw",(float)-local.Y,v=>g.Yaw=v);FlightActuation.Set(g,"Roll",(float)-local.Z,v=>g.Roll=v);}
-			var outward=DockingGeometry.Vector(dockPlan.Outward);var lateral=position-DockingGeometry.Vector(dockPlan.PilotPosition);double outside=Vector3D.Dot(lateral,outward);var transverse=lateral-outward*outside;
+			foreach(IMyGyro g in gyros.Where(g=>!g.Closed&&g.IsWorking&&g.Enabled)){var local=Vector3D.TransformNormal(turnRate,MatrixD.Transpose(g.WorldMatrix));FlightActuation.Set(g,"GyroOverride",true,v=>g.GyroOverride=v);FlightActuation.Set(g,"Pitch",(float)-local.X,v=>g.Pitch=v);FlightActuation.Set(g,"Yaw",(float)-local.Y,v=>g.Yaw=v);FlightActuation.Set(g,"Roll",(float)-local.Z,v=>g.Roll=v);}
+			var outward=DockingGeometry.Vector(dockPlan.Outward);var relative=position-DockingGeometry.Vector(dockPlan.PilotPosition);double station=Vector3D.Dot(relative,outward);var transverse=relative-outward*station;
 			// The ship may drift at most 0.3 m behind the docked pilot position and 0.5 m sideways
 			// from the corridor axis.
-			if(outside<-.3||transverse.Length()>.5){Stop("Отклонение от коридора вылета");return;}
+			if(station<-.3||transverse.Length()>.5){Stop("Отклонение от коридора вылета");return;}
 			double distance=Vector3D.Dot(destination-position,outward);double brake=AvailableAcceleration(-outward,pilot.CalculateShipMass().PhysicalMass);if(brake<.01){Stop("Недостаточно тормозной тяги при вылете");return;}
 			// Forward speed is commanded only when the alignment and sideways error are both
 			// small. Otherwise the target speed is 0 and the ship holds in place.
-			double cruise=error<.003&&transverse.Length()<.1?Math.Min(DockingGeometry.DepartureSpeed(outside,distance,brake),Math.Min(command.Speed,MyGridPhysics.GetShipMaxLinearVelocity(grid.GridSizeEnum))):0;
+			double cruise=error<.003&&transverse.Length()<.1?Math.Min(DockingGeometry.DepartureSpeed(station,distance,brake),Math.Min(command.Speed,MyGridPhysics.GetShipMaxLinearVelocity(grid.GridSizeEnum))):0;
 			// ApplyDirectForce can end the autopilot, so nothing more is updated once Status is
 			// inactive.
 			double along=Vector3D.Dot(velocity,outward);ApplyDirectForce(outward*((cruise-along)*1.5)+DockingGeometry.AlignmentAcceleration(-transverse,velocity-outward*along));if(!Status.Active)return;

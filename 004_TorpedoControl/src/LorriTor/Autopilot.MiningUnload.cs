@@ -40,7 +40,7 @@ internal sealed partial class Autopilot
                 .Where(b => b.HasInventory && b.HasPlayerAccess(MySession.Static.LocalPlayerId) && (b is IMyCargoContainer || b is IMyRefinery || b is IMyShipConnector))
                 .Select(b => b.GetInventory(0)).ToArray();
             int batches = 0; bool movedOre = false;
-            var ships = new List<(IMyInventory ship, VRage.Game.ModAPI.Ingame.MyInventoryItem item)>();
+            var oreStacks = new List<(IMyInventory inventory, VRage.Game.ModAPI.Ingame.MyInventoryItem item)>();
             foreach (var b in grid.GetFatBlocks().OfType<IMyTerminalBlock>().Where(b => b.HasInventory))
             {
                 if (!b.HasPlayerAccess(MySession.Static.LocalPlayerId)) throw new Exception($"Нет доступа к инвентарю «{b.CustomName}»");
@@ -48,19 +48,19 @@ internal sealed partial class Autopilot
                 {
                     var inventory = b.GetInventory(i);
                     var items = new List<VRage.Game.ModAPI.Ingame.MyInventoryItem>(); inventory.GetItems(items);
-                    for (int j = items.Count - 1; j >= 0; j--) if (items[j].Type.TypeId == "MyObjectBuilder_Ore") ships.Add((inventory, items[j]));
+                    for (int j = items.Count - 1; j >= 0; j--) if (items[j].Type.TypeId == "MyObjectBuilder_Ore") oreStacks.Add((inventory, items[j]));
                 }
             }
-            if (ships.Count > 0)
+            if (oreStacks.Count > 0)
             {
                 // The cursor is taken modulo the current count because the stack list can shrink
                 // between passes.
-                int index = serviceUnloadCursor % ships.Count;
-                var selected = ships[index];
+                int index = serviceUnloadCursor % oreStacks.Count;
+                var selected = oreStacks[index];
                 foreach (var destination in destinations)
                 {
                     if (++batches > 64) break;
-                    if (selected.ship is not MyInventory source || destination is not MyInventory destinationInventory || !selected.ship.CanTransferItemTo(destination, selected.item.Type)) continue;
+                    if (selected.inventory is not MyInventory source || destination is not MyInventory destinationInventory || !selected.inventory.CanTransferItemTo(destination, selected.item.Type)) continue;
                     // The stack is looked up again by its ID, and the pass ends if it has already
                     // gone.
                     var current = source.GetItemByID(selected.item.ItemId);
@@ -76,7 +76,7 @@ internal sealed partial class Autopilot
                 }
                 // The cursor advances even when nothing moved, so a stack that fits nowhere does
                 // not block the others.
-                serviceUnloadCursor = (index + 1) % ships.Count;
+                serviceUnloadCursor = (index + 1) % oreStacks.Count;
             }
             double cargoOre = grid.GetFatBlocks().OfType<IMyTerminalBlock>().Where(b => b.HasInventory).SelectMany(b => Enumerable.Range(0, b.InventoryCount).Select(i => { var items = new List<VRage.Game.ModAPI.Ingame.MyInventoryItem>(); b.GetInventory(i).GetItems(items); return items; })).SelectMany(items => items).Where(item => item.Type.TypeId == "MyObjectBuilder_Ore").Sum(item => (double)item.Amount);
             CaptureResources(grid);
@@ -99,7 +99,7 @@ internal sealed partial class Autopilot
             foreach (var battery in batteries) FlightActuation.Set(battery, nameof(IMyBatteryBlock.ChargeMode), Sandbox.ModAPI.Ingame.ChargeMode.Auto, v => battery.ChargeMode = v);
             foreach (var tank in tanks) FlightActuation.Set(tank, nameof(IMyGasTank.Stockpile), false, v => tank.Stockpile = v);
             miningCyclePasses = Status.MiningPasses; miningServiceActive = miningResumeAfterDock = false; serviceConnector = null;
-            var resume = command; Start(resume, true);
+            Start(command, true);
         }
         catch (Exception e) { Stop($"Обслуживание остановлено: {e.Message}", false); }
     }

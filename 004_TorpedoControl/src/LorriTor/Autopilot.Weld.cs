@@ -64,7 +64,7 @@ namespace LorriTor
                 if (current != null && current.IsFullIntegrity && !current.HasDeformation) return;
                 // Saved so a block with no turning room leaves the previous side's geometry
                 // intact.
-                var oldStart = weldOuter; var oldForward = weldForward; var oldUp = weldUp; var oldPose = weldPose;
+                var oldOuter = weldOuter; var oldForward = weldForward; var oldUp = weldUp; var oldPose = weldPose;
                 weldGhost = next.Item1; weldForward = Vector3D.Normalize(next.Item2);
                 // Keeps the pilot's current up, projected square to weldForward. If up is within
                 // about 5.7° of forward (projected length ≤ 0.1), any perpendicular is used
@@ -83,13 +83,13 @@ namespace LorriTor
                 foreach (var approach in WeldingGeometry.Approaches(weldPose, weldForward, safe))
                 { if (!WeldRotationClear(approach)) continue; weldOuter = approach; foundRotation = true; break; }
                 if (!foundRotation)
-                { weldFailureReason = "Нет места для разворота рядом с блоком: " + weldClearanceReason; weldOuter = oldStart; weldForward = oldForward; weldUp = oldUp; weldPose = oldPose; WeldNextCandidate(); return; }
+                { weldFailureReason = "Нет места для разворота рядом с блоком: " + weldClearanceReason; weldOuter = oldOuter; weldForward = oldForward; weldUp = oldUp; weldPose = oldPose; WeldNextCandidate(); return; }
                 if (DockingGeometry.AlignmentError(pilot.WorldMatrix.Forward, weldForward) < 0.003 &&
                     DockingGeometry.AlignmentError(pilot.WorldMatrix.Up, weldUp) < 0.003 &&
                     Vector3D.Distance(position, weldPose) < 10 && WeldSweepClear(position, weldPose))
                 { weldStage = WeldStage.Approach; weldStageAt = DateTime.UtcNow; }
                 else if (weldAtSite)
-                { weldCandidates.Enqueue(next); weldOuter = oldStart; weldForward = oldForward; weldUp = oldUp; weldAtSite = false; weldStage = WeldStage.Retreat; weldStageAt = DateTime.UtcNow; }
+                { weldCandidates.Enqueue(next); weldOuter = oldOuter; weldForward = oldForward; weldUp = oldUp; weldAtSite = false; weldStage = WeldStage.Retreat; weldStageAt = DateTime.UtcNow; }
                 else if (!BeginWeldLocalTransit(position)) WeldNextCandidate();
                 return;
             }
@@ -178,8 +178,8 @@ namespace LorriTor
             var accel = AvailableAcceleration(brakeDir, mass);
             // Look-ahead point: 1.5 s of travel plus the stopping distance at 65% of available
             // thrust. At 2 m/s with 1 m/s² that is 3 + 4/1.3 ≈ 6.1 m ahead.
-            var brake = position + velocity * (1.5 + speed / (2 * Math.Max(0.01, accel) * 0.65));
-            if (!WeldSweepClear(position, brake)) { Stop("Препятствие на пути сварщика: торможение", false); return; }
+            var stopPoint = position + velocity * (1.5 + speed / (2 * Math.Max(0.01, accel) * 0.65));
+            if (!WeldSweepClear(position, stopPoint)) { Stop("Препятствие на пути сварщика: торможение", false); return; }
             // An Approach that is blocked falls back to Retreat once slowed below 0.1 m/s. Retreat
             // and transit have no other way out, so they stop.
             if (!WeldSweepClear(position, destinationPoint))
