@@ -224,26 +224,26 @@ internal sealed partial class Autopilot : IDisposable
     /// each is dereferenced.
     /// </summary>
     void RefreshAtmosphericThrusters() {
-        var d = thrusters.Where(t => t.BlockDefinition.SubtypeName != null && t.BlockDefinition.SubtypeName.Contains("AtmosphericThrust")).ToArray();
-        foreach (var t in d) {
+        var atmospheric = thrusters.Where(t => t.BlockDefinition.SubtypeName != null && t.BlockDefinition.SubtypeName.Contains("AtmosphericThrust")).ToArray();
+        foreach (var t in atmospheric) {
             // The thruster must be off, functional and accessible to the local player. Its
             // effective thrust must also exceed max(1, 1% of MaxThrust). For example, MaxThrust
             // 600,000 needs more than 6,000, and MaxThrust 50 needs more than 1.
             if (command.UseAtmospheric && !t.Enabled && t.IsFunctional && t.MaxEffectiveThrust > Math.Max(1, t.MaxThrust * .01) && t.HasPlayerAccess(MySession.Static.LocalPlayerId, MyRelationsBetweenPlayerAndBlock.NoOwnership)) { engineWarmupUntil = DateTime.UtcNow.AddMilliseconds(500); FlightActuation.Set(t,nameof(t.Enabled),true,v=>t.Enabled=v); }
         }
-        Status.AtmosphericInstalled = d.Length;
+        Status.AtmosphericInstalled = atmospheric.Length;
         // Only blocks that are both working and enabled count here and in Thrust. Installed also
         // holds broken or switched-off ones.
-        Status.AtmosphericAvailable = d.Count(t => t.IsWorking && t.Enabled);
+        Status.AtmosphericAvailable = atmospheric.Count(t => t.IsWorking && t.Enabled);
         // Override runs 0..1, so .05 means above 5%.
-        Status.AtmosphericFiring = d.Count(t => t.ThrustOverridePercentage > .05);
-        Status.AtmosphericThrust = d.Where(t => t.IsWorking && t.Enabled).Sum(t => t.MaxEffectiveThrust);
+        Status.AtmosphericFiring = atmospheric.Count(t => t.ThrustOverridePercentage > .05);
+        Status.AtmosphericThrust = atmospheric.Where(t => t.IsWorking && t.Enabled).Sum(t => t.MaxEffectiveThrust);
         // Up is opposite to gravity when gravity is above 0.1 m/s² (squared length over .01).
         // Otherwise the ship's own up stands in.
         var g = pilot.GetNaturalGravity(); var up=g.LengthSquared()>.01 ? -Vector3D.Normalize(g) : pilot.WorldMatrix.Up;
         // Lift is current thrust times its alignment with up. Sideways thrusters give about zero
         // and opposite-facing ones give a negative share. Anything at or below .001 counts as 0.
-        Status.AtmosphericLift = d.Where(t => t.IsWorking && t.Enabled).Sum(t => { double e=t.CurrentEffectiveThrust; return e<=.001 ? 0 : e * Vector3D.Dot(t.WorldMatrix.Backward, up); });
+        Status.AtmosphericLift = atmospheric.Where(t => t.IsWorking && t.Enabled).Sum(t => { double e=t.CurrentEffectiveThrust; return e<=.001 ? 0 : e * Vector3D.Dot(t.WorldMatrix.Backward, up); });
         // Physical mass times gravity magnitude. For example, 20,000 kg at 9.81 m/s² is 196,200,
         // and the result is 0 away from gravity.
         Status.Weight = pilot.CalculateShipMass().PhysicalMass * g.Length();

@@ -226,27 +226,27 @@ internal sealed partial class Autopilot : IDisposable
     /// set, because all three are dereferenced.
     /// </summary>
     void RefreshAtmosphericThrusters() {
-        var d = thrusters.Where(t => t.BlockDefinition.SubtypeName != null && t.BlockDefinition.SubtypeName.Contains("AtmosphericThrust")).ToArray();
-        foreach (var t in d) {
+        var atmospheric = thrusters.Where(t => t.BlockDefinition.SubtypeName != null && t.BlockDefinition.SubtypeName.Contains("AtmosphericThrust")).ToArray();
+        foreach (var t in atmospheric) {
             // Switched on only if the thruster is off, functional and reachable by the local
             // player. Its effective thrust must also beat the larger of 1 and 1% of its maximum.
             // For example, MaxThrust 600,000 gives a floor of 6,000, and MaxThrust 50 gives a
             // floor of 1.
             if (command.UseAtmospheric && !t.Enabled && t.IsFunctional && t.MaxEffectiveThrust > Math.Max(1, t.MaxThrust * .01) && t.HasPlayerAccess(MySession.Static.LocalPlayerId, MyRelationsBetweenPlayerAndBlock.NoOwnership)) { engineWarmupUntil = DateTime.UtcNow.AddMilliseconds(500); FlightActuation.Set(t,nameof(t.Enabled),true,v=>t.Enabled=v); }
         }
-        Status.AtmosphericInstalled = d.Length;
+        Status.AtmosphericInstalled = atmospheric.Length;
         // Available and Thrust count only blocks that are working and enabled. A damaged or
         // disabled thruster still appears in Installed.
-        Status.AtmosphericAvailable = d.Count(t => t.IsWorking && t.Enabled);
+        Status.AtmosphericAvailable = atmospheric.Count(t => t.IsWorking && t.Enabled);
         // The override is a 0..1 fraction, so this counts thrusters held above 5%.
-        Status.AtmosphericFiring = d.Count(t => t.ThrustOverridePercentage > .05);
-        Status.AtmosphericThrust = d.Where(t => t.IsWorking && t.Enabled).Sum(t => t.MaxEffectiveThrust);
+        Status.AtmosphericFiring = atmospheric.Count(t => t.ThrustOverridePercentage > .05);
+        Status.AtmosphericThrust = atmospheric.Where(t => t.IsWorking && t.Enabled).Sum(t => t.MaxEffectiveThrust);
         // Up points against gravity once gravity exceeds 0.1 m/s² (squared length above .01). In
         // weaker or no gravity the ship's own up is used.
         var g = pilot.GetNaturalGravity(); var up=g.LengthSquared()>.01 ? -Vector3D.Normalize(g) : pilot.WorldMatrix.Up;
         // Each thruster adds its current thrust projected onto up. Sideways thrusters add about
         // zero, and ones facing the other way subtract. Thrust at or below .001 counts as zero.
-        Status.AtmosphericLift = d.Where(t => t.IsWorking && t.Enabled).Sum(t => { double e=t.CurrentEffectiveThrust; return e<=.001 ? 0 : e * VRageMath.Vector3D.Dot(t.WorldMatrix.Backward, up); });
+        Status.AtmosphericLift = atmospheric.Where(t => t.IsWorking && t.Enabled).Sum(t => { double e=t.CurrentEffectiveThrust; return e<=.001 ? 0 : e * VRageMath.Vector3D.Dot(t.WorldMatrix.Backward, up); });
         // Mass times gravity magnitude. For example, 20,000 kg at 9.81 m/s² gives 196,200, and the
         // result is zero in space.
         Status.Weight = pilot.CalculateShipMass().PhysicalMass * g.Length();

@@ -98,7 +98,7 @@ unfinished = settings.HighlightUnfinishedOnly;
                 catch (System.InvalidOperationException) { cursor.Dispose();cursor=null;continue; }
                 // Every type met is recorded before any filter, so Types also offers types that
                 // are disabled or not yet selected.
-                var ob=b.BlockDefinition.Id.TypeId;string name=ob.ToString();types.Add(name);
+                string name=b.BlockDefinition.Id.TypeId.ToString();types.Add(name);
                 if (!enabled||!selected.Contains(name)||b.CubeGrid.Closed) continue;
                 if (unfinished && b.IsFullIntegrity) continue;
                 // An unowned block takes the grid's first big owner.
@@ -177,8 +177,8 @@ unfinished = settings.HighlightUnfinishedOnly;
             bool ambiguous = owned.Any(c => c != cockpit && Live(c));
             // A controller counts as an autopilot by its priority name or by an enabled
             // remote-control autopilot.
-            bool pilot = owned.Any(c => c.Priority.ToString() == "AutoPilot" || c is IMyRemoteControl remote && remote.IsAutoPilotEnabled);
-            bool normal=CockpitRecoveryRules.CanRestore(cockpit.EnableShipControl,cockpit.IsWorking,cockpit.HasPlayerAccess(session.LocalPlayerId),!leader.HasMainCockpit()||cockpit.IsMainCockpit,ambiguous,pilot);
+            bool autopilot = owned.Any(c => c.Priority.ToString() == "AutoPilot" || c is IMyRemoteControl remote && remote.IsAutoPilotEnabled);
+            bool normal=CockpitRecoveryRules.CanRestore(cockpit.EnableShipControl,cockpit.IsWorking,cockpit.HasPlayerAccess(session.LocalPlayerId),!leader.HasMainCockpit()||cockpit.IsMainCockpit,ambiguous,autopilot);
             string state = !normal?"Кабина: проверьте главную кабину, управление кораблём и другие контроллеры":attempts>=3?"Кабина: игра не подтвердила восстановление управления":"Кабина: восстановление управления после посадки";
             State=state;
             var diagnostic=new CockpitRecoveryDiagnostic{Utc=now,GridId=leader.EntityId,CockpitId=cockpit.EntityId,CurrentControllerId=(main as MyShipController)?.EntityId??0,ControllingPlayer=main?.ControllerInfo.Controller?.Player?.Identity?.IdentityId??0,Attempt=attempts,State=state};

@@ -24,18 +24,18 @@ internal sealed class RailgunTargetPoint
             pruneAt = now.AddSeconds(2);
             // The cache is shared by every instance. Every 2 seconds, drop entries whose grid has
             // closed or that were not read in the last 5 seconds.
-            foreach (var key in inventories.Where(p => p.Value.Grid.Closed || (now - p.Value.Touched).TotalSeconds > 5).Select(p => p.Key).ToArray()) inventories.Remove(key);
+            foreach (var key in blockCache.Where(p => p.Value.Grid.Closed || (now - p.Value.Touched).TotalSeconds > 5).Select(p => p.Key).ToArray()) blockCache.Remove(key);
         }
         // Rebuild if the entry is missing, older than 0.5 s, or holds a different grid object
         // under the same entity id.
-        if (!inventories.TryGetValue(grid.EntityId, out var entry) || entry.Grid != grid || now >= entry.Expires)
+        if (!blockCache.TryGetValue(grid.EntityId, out var entry) || entry.Grid != grid || now >= entry.Expires)
         {
             var list = new System.Collections.Generic.List<MyCubeGrid>();
             grid.GetConnectedGrids(VRage.Game.ModAPI.GridLinkTypeEnum.Physical, list);
             // Add the grid itself in case the connected list leaves it out.
             if (!list.Contains(grid)) list.Add(grid);
-            entry = new Inventory { Grid = grid, Blocks = list.Where(g => !g.Closed).SelectMany(g => g.GetFatBlocks()).Where(b => !b.Closed).ToArray(), Expires = now.AddSeconds(.5) };
-            inventories[grid.EntityId] = entry;
+            entry = new BlockCache { Grid = grid, Blocks = list.Where(g => !g.Closed).SelectMany(g => g.GetFatBlocks()).Where(b => !b.Closed).ToArray(), Expires = now.AddSeconds(.5) };
+            blockCache[grid.EntityId] = entry;
         }
         entry.Touched = now;
         return entry.Blocks;
@@ -94,9 +94,9 @@ internal sealed class RailgunTargetPoint
     }
 
     public string Label { get; private set; } = "Корпус";
-    private static readonly System.Collections.Generic.Dictionary<long, Inventory> inventories = new();
+    private static readonly System.Collections.Generic.Dictionary<long, BlockCache> blockCache = new();
 
-    private sealed class Inventory { public MyCubeGrid Grid = null!; public MyCubeBlock[] Blocks = null!; public DateTime Expires, Touched; }
+    private sealed class BlockCache { public MyCubeGrid Grid = null!; public MyCubeBlock[] Blocks = null!; public DateTime Expires, Touched; }
 }
 
 internal static class RailgunWeapons
