@@ -186,17 +186,17 @@ namespace LorriTor
           ReadPrinterCommands();
           if (printerPending != null || printerRunning) { PrinterUpdate(); return; }
           if (fleetController != null) { UpdateFleet(); return; }
-          MyShipController mission = null;
+          MyShipController controller = null;
           // When idle, the selected remote is resolved only to show speed and dock data. A failure
-          // leaves mission null.
-          try { mission = (Status.Active || pendingDockLaunch != null || miningServiceActive ? pilot : ResolveController(selectedRemoteId)) as MyShipController; } catch { }
-          if (mission != null) Status.WorldSpeedLimit = MyGridPhysics.GetShipMaxLinearVelocity(mission.CubeGrid.GridSizeEnum);
-          UpdateDockSummary(mission);
-          UpdateResourceSummary(mission?.CubeGrid);
+          // leaves controller null.
+          try { controller = (Status.Active || pendingDockLaunch != null || miningServiceActive ? pilot : ResolveController(selectedRemoteId)) as MyShipController; } catch { }
+          if (controller != null) Status.WorldSpeedLimit = MyGridPhysics.GetShipMaxLinearVelocity(controller.CubeGrid.GridSizeEnum);
+          UpdateDockSummary(controller);
+          UpdateResourceSummary(controller?.CubeGrid);
           if (pendingDockLaunch != null) { MagneticDockReleaseUpdate(); return; }
           if (miningServiceActive) { MiningServiceUpdate(); return; }
           if (weldSupplyActive) { WeldSupplyUpdate(); return; }
-          if (!Status.Active) { if (mission != null) Status.Speed = ((IMyShipController)mission).GetShipVelocities().LinearVelocity.Length(); return; }
+          if (!Status.Active) { if (controller != null) Status.Speed = ((IMyShipController)controller).GetShipVelocities().LinearVelocity.Length(); return; }
           try
           {
             if (!ControlIsValid()) { Stop("Автопилот остановлен: ручное управление, потеря доступа или недоступен корабль", false); return; }
@@ -206,11 +206,11 @@ namespace LorriTor
             // dampeners until the warmup time passes.
             if (velocityAt == 0 && DateTime.UtcNow < engineWarmupUntil)
             {
-              FlightActuation.Set(pilot, "DampenersOverride", true, value => ((IMyShipController)pilot).DampenersOverride = value);
+              FlightActuation.Set(pilot, "DampenersOverride", true, value => pilot.DampenersOverride = value);
               Status.State = "Ожидание включения атмосферных двигателей";
               return;
             }
-            var velocity = ((IMyShipController)pilot).GetShipVelocities().LinearVelocity;
+            var velocity = pilot.GetShipVelocities().LinearVelocity;
             var velocityNow = Stopwatch.GetTimestamp();
             if (velocityAt != 0)
             {
@@ -258,7 +258,7 @@ namespace LorriTor
             {
               // Dampeners are turned off so the descent is not held in place.
               descending = true; modifiedThrust = true;
-              FlightActuation.Set(pilot, "DampenersOverride", false, value => ((IMyShipController)pilot).DampenersOverride = value);
+              FlightActuation.Set(pilot, "DampenersOverride", false, value => pilot.DampenersOverride = value);
               Status.State = "Посадка: снижение к GPS";
             }
             else { Status.Visited++; if (route.Count == 0) Stop("Маршрут завершён", false); else NextAsteroid(); }

@@ -268,22 +268,21 @@ namespace LorriTor
         }
         public void AssignAttack(long remoteId, long targetId, double range) {
             if (remoteJump != null) throw new Exception("Сначала остановите общий прыжок");
-            MyEntity te; MyEntities.TryGetEntityById(targetId, out te);
-            var target = te as MyCubeGrid;
+            MyEntity targetEntity; MyEntities.TryGetEntityById(targetId, out targetEntity);
+            var target = targetEntity as MyCubeGrid;
             if (targetId != 0 && (target == null || target.Closed || target.MarkedForClose || target.Physics == null
                 || (!TorpedoControl.ControlAccess.LocalTest && leaderGrid != null && (target == leaderGrid
                     || target.IsConnectedTo(leaderGrid, GridLinkTypeEnum.Physical)))
                 || members.Any(m => m.Grid == target || m.Grid.IsConnectedTo(target, GridLinkTypeEnum.Physical))))
                 throw new Exception("Цель недоступна или входит в вашу группу");
-            MyEntity re; MyEntities.TryGetEntityById(remoteId, out re);
-            IMyCubeGrid requestedGrid = (re as IMyRemoteControl)?.CubeGrid;
+            MyEntity remoteEntity; MyEntities.TryGetEntityById(remoteId, out remoteEntity);
+            IMyCubeGrid requestedGrid = (remoteEntity as IMyRemoteControl)?.CubeGrid;
             Member m = members.FirstOrDefault(x => x.Pilot.EntityId == remoteId
                 || (requestedGrid != null && requestedGrid == x.Grid));
             // An attack can recruit a ship outside the fleet. It is validated like a constructor
             // member and restarts the magnetic departure for the whole fleet.
             if (m == null) {
-                MyEntity pe; MyEntities.TryGetEntityById(remoteId, out pe);
-                IMyRemoteControl pilot = pe as IMyRemoteControl;
+                IMyRemoteControl pilot = remoteEntity as IMyRemoteControl;
                 MyCubeGrid grid = pilot?.CubeGrid as MyCubeGrid;
                 if (pilot == null || grid == null || grid == leaderGrid || grid == target
                     || grid.Closed || grid.IsStatic || grid.Physics == null) throw new Exception("Корабль атаки недоступен");
@@ -639,7 +638,7 @@ namespace LorriTor
                             v.RouteIssue = "";
                             // The pilot's own frame means no turn is asked for. The 10 m/s cap
                             // also keeps the aim program off.
-                            Fly(v, exit.Value, Vector3D.Zero, v.Pilot.WorldMatrix, 10);
+                            Fly(v, exit.Value, Vector3D.Zero, v.Pilot.WorldMatrix, FleetGeometry.SeparationSpeed);
                             continue;
                         }
                         v.RouteIssue = "нет свободного направления для расхождения";
@@ -658,8 +657,8 @@ namespace LorriTor
                             v.PlanGoal = routeGoal;
                             v.RouteIssue = "";
                         } else v.PlanAt = DateTime.MinValue;
-                    } catch (InvalidOperationException api) {
-                        v.RouteIssue = trapped.Length > 0 ? trapped : api.Message;
+                    } catch (InvalidOperationException error) {
+                        v.RouteIssue = trapped.Length > 0 ? trapped : error.Message;
                     } catch (OperationCanceledException) {
                         v.PlanAt = DateTime.MinValue;
                     } finally { routeTask = null; routeOwner = null; }
@@ -730,8 +729,8 @@ namespace LorriTor
             string aimSource = members.Select(m => m.AimProgram?.Source)
                 .FirstOrDefault(s => !string.IsNullOrEmpty(s));
             if (aimSource != null) status.FleetState += " • Наведение ПБ: " + aimSource;
-            Member route = members.FirstOrDefault(m => m.Holding && m.RouteIssue.Length > 0);
-            if (route != null) status.FleetState += " • " + route.Grid.DisplayName + ": " + route.RouteIssue;
+            Member stuck = members.FirstOrDefault(m => m.Holding && m.RouteIssue.Length > 0);
+            if (stuck != null) status.FleetState += " • " + stuck.Grid.DisplayName + ": " + stuck.RouteIssue;
             status.State = "Боевое построение • Ведущий: " + LeaderName + " • " + status.FleetState;
             return false;
         }
@@ -834,7 +833,7 @@ namespace LorriTor
             double shipLimit = Sandbox.Game.Entities.Cube.MyGridPhysics.GetShipMaxLinearVelocity(m.Grid.GridSizeEnum);
             // Speed is the smallest of the cap, the commanded speed and the game's limit for the
             // grid size.
-            double speed = Math.Min(speedCap, Math.Min(command.Speed, (double)shipLimit));
+            double speed = Math.Min(speedCap, Math.Min(command.Speed, shipLimit));
             Vector3D velocity = m.Pilot.GetShipVelocities().LinearVelocity;
             Vector3D desired = FleetGeometry.FollowVelocity(waypoint - m.Pilot.GetPosition(), feed, speed, accel);
             // Force is 1.5 × the velocity error minus gravity, times mass. Example: 10,000 kg and
