@@ -29,12 +29,12 @@ sealed partial class Autopilot : IDisposable
         // The seated pilot sits above the assembly reference point.  Measure
         // the lowest physical volume, not the controller's vertical offset.
         Vector3D groundPoint = planet.GetClosestSurfacePointGlobal(ref position);
-        BoundingBoxD local = grid.PositionComp.WorldAABB;
+        BoundingBoxD worldBox = grid.PositionComp.WorldAABB;
         // This is the controller's height above the bottom face of the grid's world box, measured
         // along up. With the controller 1 m above the box centre and a vertical half extent of 3
         // m, the offset is 4 m, so a 10 m surface distance gives 6 m of altitude.
-        double lowestOffset = Vector3D.Dot(position - local.Center, up) + Math.Abs(up.X) * local.HalfExtents.X
-            + Math.Abs(up.Y) * local.HalfExtents.Y + Math.Abs(up.Z) * local.HalfExtents.Z;
+        double lowestOffset = Vector3D.Dot(position - worldBox.Center, up) + Math.Abs(up.X) * worldBox.HalfExtents.X
+            + Math.Abs(up.Y) * worldBox.HalfExtents.Y + Math.Abs(up.Z) * worldBox.HalfExtents.Z;
         double altitude = Vector3D.Distance(position, groundPoint) - lowestOffset;
         double mass = pilot.CalculateShipMass().PhysicalMass;
         // A dot product below -0.7 keeps thrusters whose forward vector lies within about 45° of
@@ -276,14 +276,13 @@ sealed partial class Autopilot : IDisposable
                 if (other.Physics == null || grid.IsConnectedTo(other, VRage.Game.ModAPI.GridLinkTypeEnum.Physical)) continue;
                 var box = other.PositionComp.WorldAABB;
                 // The margin allows for 3 s of the other grid's travel.
-                double clearance = shipRadius, margin = (other.Physics?.LinearVelocity.Length() ?? 0) * 3;
-                BoundingBoxD clipped = DirectNavigation.ClearanceBounds(box, clearance, margin, origin, destination); obstacles.Add(clipped);
+                double margin = (other.Physics?.LinearVelocity.Length() ?? 0) * 3;
+                obstacles.Add(DirectNavigation.ClearanceBounds(box, shipRadius, margin, origin, destination));
                 obstacleNames.Add("корабль/база «" + other.DisplayName + "»");
             }
             else if (entity is MyVoxelMap voxel && voxel.RootVoxel == voxel)
             {
-                double clearance = shipRadius;
-                BoundingBoxD clipped = DirectNavigation.ClearanceBounds(voxel.PositionComp.WorldAABB, clearance, 0, origin, destination); obstacles.Add(clipped);
+                obstacles.Add(DirectNavigation.ClearanceBounds(voxel.PositionComp.WorldAABB, shipRadius, 0, origin, destination));
                 obstacleNames.Add("астероид «" + voxel.StorageName + "»");
             }
         }

@@ -68,8 +68,8 @@ namespace LorriTor
                 .ThenBy(p => p.EntityId).FirstOrDefault();
             if (pb == null) throw new Exception(
                 $"«{source.DisplayName}»: нужен рабочий доступный программируемый блок");
-            var existingChannel = channels.FirstOrDefault(c => c.Program == pb);
-            if (existingChannel == null)
+            var channel = channels.FirstOrDefault(c => c.Program == pb);
+            if (channel == null)
             {
                 using var stream = typeof(FlightActuation).Assembly
                     .GetManifestResourceStream("LorriTor.FlightExecutor.txt");
@@ -91,11 +91,11 @@ namespace LorriTor
                             Program = target.ProgramData, CustomData = pb.CustomData, Storage = target.StorageData });
                     target.ProgramData = script;
                 }
-                existingChannel = new Channel { Program = pb };
-                channels.Add(existingChannel);
+                channel = new Channel { Program = pb };
+                channels.Add(channel);
             }
-            owners[block.EntityId] = existingChannel;
-            return existingChannel;
+            owners[block.EntityId] = channel;
+            return channel;
         }
 
         public static T Read<T>(object target, string property, Func<T> native)

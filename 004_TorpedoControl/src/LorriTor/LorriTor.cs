@@ -257,7 +257,7 @@ namespace LorriTor
         }
         public static MatrixD PilotFrame(MatrixD projector, MatrixD pilot, MatrixD desiredProjector)
         {
-            var zero = Vector3D.Zero; pilot.Translation = desiredProjector.Translation = projector.Translation = zero;
+            pilot.Translation = desiredProjector.Translation = projector.Translation = Vector3D.Zero;
             // Pilot orientation that brings the projector to the desired orientation, translations
             // ignored.
             return MatrixD.Transpose(projector * MatrixD.Transpose(pilot)) * desiredProjector;

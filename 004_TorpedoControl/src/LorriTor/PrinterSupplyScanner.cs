@@ -128,8 +128,7 @@ namespace LorriTor
                             readInventories++;
                             foreach (VRage.Game.ModAPI.Ingame.MyInventoryItem item in items)
                             {
-                                VRage.Game.ModAPI.Ingame.MyItemType type = item.Type;
-                                if (type.TypeId == "MyObjectBuilder_Component") Add(stock, item.Type.SubtypeId, (double)item.Amount);
+                                if (item.Type.TypeId == "MyObjectBuilder_Component") Add(stock, item.Type.SubtypeId, (double)item.Amount);
                             }
                         }
                     }

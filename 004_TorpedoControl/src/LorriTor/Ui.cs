@@ -58,9 +58,9 @@ internal sealed class InventoryFillScanner
                     // Distance is measured to the nearest point of the grid's bounding box. A
                     // large grid whose centre lies outside the radius is still included when its
                     // box reaches inside.
-                    var distance = Vector3D.DistanceSquared(Vector3D.Clamp(position,
+                    var distanceSquared = Vector3D.DistanceSquared(Vector3D.Clamp(position,
                         grid.PositionComp.WorldAABB.Min, grid.PositionComp.WorldAABB.Max), position);
-                    if (distance > radius * radius) continue;
+                    if (distanceSquared > radius * radius) continue;
                     var connected = new List<MyCubeGrid>();
                     grid.GetConnectedGrids(GridLinkTypeEnum.Mechanical, connected);
                     if (!connected.Contains(grid)) connected.Add(grid);
