@@ -212,10 +212,6 @@ namespace OreScope
                     safeCorrection = MiningSectionClear(position, from, to, -lateral) && MiningSectionClear(position, from, to, correction);
                 }
             }
-            // While cutting, more than 0.03 m off axis without a verified correction path aborts
-            // the pass. Beyond 0.08 m the autopilot stops outright.
-            if (offset > 0.03 && miningStage == MiningStage.Cutting && !safeCorrection) BeginMiningReturn("Отклонение от оси тоннеля: " + offset.ToString("F3") + " м • проход " + Math.Max(0, progress).ToString("F1") + " м; свободная зона коррекции не подтверждена");
-            if (offset > 0.08 && !safeCorrection) { Stop("Корабль сместился с оси тоннеля: " + offset.ToString("F3") + " м; безопасная коррекция не подтверждена"); return; }
             bool rollVectorReady = miningClear && miningAirDistance > 3 && angle < 0.005 && MiningSlabClear(position, miningRear - 1, miningToolFront + 3, offset + grid.PositionComp.WorldVolume.Radius * 0.005 + 0.5);
             if (miningStage == MiningStage.Cutting && offset > 0.02 && MiningGeometry.CanSettleAirAxis(offset, velocity.Length(), progress, rollVectorReady, MiningMissionAimReady(position, forward, up)))
             {
@@ -227,6 +223,10 @@ namespace OreScope
                 offset = 0;
                 safeCorrection = false;
             }
+            // While cutting, more than 0.03 m off axis without a verified correction path aborts
+            // the pass. Beyond 0.08 m the autopilot stops outright.
+            if (offset > 0.03 && miningStage == MiningStage.Cutting && !safeCorrection) BeginMiningReturn("Отклонение от оси тоннеля: " + offset.ToString("F3") + " м • проход " + Math.Max(0, progress).ToString("F1") + " м; свободная зона коррекции не подтверждена");
+            if (offset > 0.08 && !safeCorrection) { Stop("Корабль сместился с оси тоннеля: " + offset.ToString("F3") + " м; безопасная коррекция не подтверждена"); return; }
             aligned = MiningGeometry.FeedAligned(angle, angular, miningAngleTolerance, rollVectorReady);
             if (miningStage == MiningStage.Cutting && DateTime.UtcNow - miningLastMove > TimeSpan.FromSeconds(30))
             {

@@ -176,16 +176,16 @@ sealed partial class Autopilot
                 recoverableDrift = MiningSectionClear(position, rear, front, -drift) && MiningSectionClear(position, rear, front, lateralStopPath);
                 }
             }
-        // Drift over 0.03 m while cutting starts a return. Drift over 0.08 m stops in any stage,
-        // unless it is recoverable.
-        if (driftDistance > .03 && miningStage == MiningStage.Cutting && !recoverableDrift)
-            BeginMiningReturn("Отклонение от оси тоннеля: " + driftDistance.ToString("F3") + " м • проход " + System.Math.Max(0, progress).ToString("F1") + " м; свободная зона коррекции не подтверждена");
-        if (driftDistance > .08 && !recoverableDrift) { Stop("Корабль сместился с оси тоннеля: " + driftDistance.ToString("F3") + " м; безопасная коррекция не подтверждена", false); return; }
         // Open-air alignment needs more than 3 m of free space ahead and an angle under 0.005 rad.
         bool airAligned = miningClear && miningAirDistance > 3 && angleError < .005 && MiningSlabClear(position, miningRear - 1, miningToolFront + 3, driftDistance + grid.PositionComp.WorldVolume.Radius * .005 + .5);
         // In open air, drift is absorbed by shifting the axis sideways instead of steering back.
         // The zeroed drift then feeds everything below.
         if (miningStage == MiningStage.Cutting && driftDistance > .02 && MiningGeometry.CanSettleAirAxis(driftDistance, velocity.Length(), progress, airAligned, MiningMissionAimReady(position, pilotForward, pilotUp))) { miningEntry += drift; drift = Vector3D.Zero; driftDistance = 0; recoverableDrift = false; }
+        // Drift over 0.03 m while cutting starts a return. Drift over 0.08 m stops in any stage,
+        // unless it is recoverable.
+        if (driftDistance > .03 && miningStage == MiningStage.Cutting && !recoverableDrift)
+            BeginMiningReturn("Отклонение от оси тоннеля: " + driftDistance.ToString("F3") + " м • проход " + System.Math.Max(0, progress).ToString("F1") + " м; свободная зона коррекции не подтверждена");
+        if (driftDistance > .08 && !recoverableDrift) { Stop("Корабль сместился с оси тоннеля: " + driftDistance.ToString("F3") + " м; безопасная коррекция не подтверждена", false); return; }
         aimed = MiningGeometry.FeedAligned(angleError, angular, miningAngleTolerance, airAligned);
         if (miningStage == MiningStage.Cutting && System.DateTime.UtcNow - miningLastMove > System.TimeSpan.FromSeconds(30))
             {
